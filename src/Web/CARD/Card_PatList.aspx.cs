@@ -1,0 +1,162 @@
+using System;
+using System.Data;
+using System.Collections;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Web.UI.HtmlControls;
+using BLL;
+
+namespace Web.CARD
+{
+    public partial class Card_PatList : System.Web.UI.Page
+    {
+        private string strHospitalID = "";
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            HisControl.HisLogin.ChkSession("");
+            HisControl.HisLogin.SetHeaderNoCache();
+            Response.ContentType = "text/plain";
+            Response.Buffer = true;
+            Response.ExpiresAbsolute = DateTime.Now.AddDays(-1);
+            Response.AddHeader("pragma", "no-cache");
+            Response.AddHeader("cache-control", "");
+            Response.CacheControl = "no-cache";
+            if (Session["HospitalID"] != null)
+            {
+                strHospitalID = Session["HospitalID"].ToString();
+            }
+            if (!IsPostBack)
+            {
+                ArrayList str_arrlist = new ArrayList();
+                str_arrlist.Add("Pat_Master_Info.HospitalID='" + strHospitalID + "'");
+                str_arrlist.Add("Pat_Master_Info.HospitalID=Pat_Extension_Info.HospitalID");
+                str_arrlist.Add("Pat_Master_Info.PatientID=Pat_Extension_Info.PatientID");
+
+                if (Request.QueryString["para"] != null)
+                {
+                    string[] para = Request.QueryString["para"].Split('|');
+                    if (para[0] != "") str_arrlist.Add("Pat_Master_Info.PatientID='" + para[0].Replace("'", "''") + "'");
+                    if (para[1] != "") str_arrlist.Add("Pat_Master_Info.Name like '" + para[1].Replace("'", "''") + "%'");
+                    if (para[2] != "-1") str_arrlist.Add("Pat_Master_Info.sex='" + para[2].Replace("'", "''") + "'");
+                    if (para[3] != "")
+                    {
+                        int intAge = Convert.ToInt16(para[3]);
+                        int intAgeNo = 0;
+                        if (para[4] != "") intAgeNo = Convert.ToInt16(para[4]);
+
+                        String strStartDate = DateTime.Today.AddYears(-(intAge - intAgeNo)).ToString();
+                        String strEndDate = DateTime.Today.AddYears(-(intAge + intAgeNo) - 1).ToString();
+
+                        str_arrlist.Add("Birthday<='" + strStartDate + "'");
+                        str_arrlist.Add("Birthday>='" + strEndDate + "'");
+                    }
+                }
+
+                ViewState["str_arr"] = str_arrlist;
+                string strQueryString = Get_SQL(str_arrlist);
+                ViewState["SortExpression"] = "Pat_Master_Info.PatientID";
+
+                ViewState["SortDirection"] = "asc";
+                string order = ViewState["SortExpression"].ToString();
+                string orderType = ViewState["SortDirection"].ToString();
+                Bind(strQueryString, order, orderType);
+                ViewState["Page_Index"] = 0;
+                sgv1.PageIndex = (int)ViewState["Page_Index"];
+            }
+        }
+
+        private void Bind(string strSQL, string order, string orderType)
+        {
+            CreateObjSrcPara(objSrcGridView, strSQL, order, orderType);
+        }
+
+        /// <summary>
+        /// 为ObjectDataSource对象初始化Select参数
+        /// </summary>
+        /// <param name="objSrc">ObjectDataSource对象</param>
+        public void CreateObjSrcPara(ObjectDataSource objSrc, string strSQL, string order, string orderType)
+        {
+            //清空Select查询时的参数
+            objSrc.SelectParameters.Clear();
+
+            //建立Select参数
+            objSrc.SelectMethod = "GetOnePageData";
+            Parameter _Page = new Parameter("strSQL", TypeCode.String);
+            Parameter _PageSize = new Parameter("order", TypeCode.String);
+            Parameter _OrderBy = new Parameter("orderType", TypeCode.String);
+            objSrc.SelectParameters.Add(_Page);
+            objSrc.SelectParameters.Add(_PageSize);
+            objSrc.SelectParameters.Add(_OrderBy);
+            _Page.DefaultValue = strSQL;
+            _PageSize.DefaultValue = order;
+            _OrderBy.DefaultValue = orderType;
+        }
+
+        protected void sgv1_Sorting(object sender, GridViewSortEventArgs e)
+        {
+            ViewState["SortExpression"] = e.SortExpression;
+
+            if (ViewState["SortDirection"] == null)
+            {
+                ViewState["SortDirection"] = "asc";
+            }
+            else
+            {
+                if (ViewState["SortDirection"].ToString() == "asc")
+                {
+                    ViewState["SortDirection"] = "desc";
+                }
+                else
+                {
+                    ViewState["SortDirection"] = "asc";
+                }
+            }
+            string strQueryString = Get_SQL(ViewState["str_arr"] as ArrayList);
+            string order = ViewState["SortExpression"].ToString();
+            string orderType = ViewState["SortDirection"].ToString();
+            Bind(strQueryString, order, orderType);
+        }
+
+        protected void sgv_Sorted(object sender, EventArgs e)
+        {
+            if (ViewState["Page_Index"] != null)
+            {
+                sgv1.PageIndex = (int)ViewState["Page_Index"];
+            }
+            else
+            {
+                sgv1.PageIndex = 0;
+            }
+
+        }
+
+        protected void sgv1_PageIndexChanging(object sender, GridViewPageEventArgs e)
+        {
+            sgv1.PageIndex = e.NewPageIndex;
+            ViewState["Page_Index"] = e.NewPageIndex;
+        }
+
+        protected void sgv1_RowDataBound(object sender, GridViewRowEventArgs e)
+        {
+            if (e.Row.RowType == DataControlRowType.DataRow)
+            {
+                for (int i = 0; i < e.Row.Cells.Count - 1; i++)
+                {
+                    e.Row.Cells[i].ToolTip = "双击行即可选择！";
+                }
+                e.Row.Attributes.Add("id", e.Row.RowIndex.ToString());
+                e.Row.Style.Value = "cursor:hand";
+                e.Row.Attributes.Add("ondblclick", "choice(0)");
+            }
+        }
+        private String Get_SQL(ArrayList AL)
+        {
+            string[] strTable = new string[] { "Pat_Master_Info", "Pat_Extension_Info" };
+            string[] Fie = new string[] { "Pat_Master_Info.PatientID", "Name", "Sex", "Birthday", "Native", "Nation", "Marriage", "Occupation", "Country", "organization"};
+            return DBSelect.GetSqlByCondition(strTable, Fie, AL);
+        }
+    }
+}
