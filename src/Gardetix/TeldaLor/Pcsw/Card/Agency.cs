@@ -280,7 +280,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                     Log.Card(InfoString() + " finishAgent");
                     // On this card type an agent that will repeat later waits in the locked list
                     // instead of finishing.
-                    if (myCard.CmdCenter.IsCardTypeCalvalin)
+                    if (myCard.CmdCenter.IsCardTypeEricsson)
                     {
                         if (agent.PrepareToRepeatAsync())
                         {

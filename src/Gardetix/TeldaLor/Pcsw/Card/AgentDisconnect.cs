@@ -78,7 +78,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         {
 
             // Stops retrying once the state has left Disconnecting, even if the command failed.
-            if (cmd.Result == ResultCode.Completed || myData.State != ConnectionState.Disconnecting)
+            if (cmd.Result == ATCmdResult.Ok || myData.State != ConnectionState.Disconnecting)
                 return AgentAction.Next;
             else
                 return AgentAction.Retry;
@@ -87,7 +87,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
         private AgentAction CSCSParser(CmdAt cmd)
         {
-            if (cmd.Result == ResultCode.Completed)
+            if (cmd.Result == ATCmdResult.Ok)
             {
                 String charset = cmd.ResponseLine(0);
                 Log.Card("Character set = " + cmd.ResponseLine(0));

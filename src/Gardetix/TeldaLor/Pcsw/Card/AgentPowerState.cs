@@ -57,7 +57,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         private AgentAction ParserOk(CmdAt cmd)
         {
             
-            if (cmd.Result == ResultCode.Completed)
+            if (cmd.Result == ATCmdResult.Ok)
             {
                 Log.Card(InfoString() + " got OK");
                 // Setting the chars format to be used succeeded, continue sending the commands in the queue.
@@ -73,7 +73,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
         private AgentAction ParserUnsolicitedOk(CmdAt cmd)
         {
-            if (cmd.Result == ResultCode.Completed)
+            if (cmd.Result == ATCmdResult.Ok)
             {
                 Log.Card(InfoString() + " got OK");
                 // The setting succeeded, continue sending the commands in the queue.
@@ -92,7 +92,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         /// </summary>
         private AgentAction CSCSParser(CmdAt cmd)
         {
-                if (cmd.Result == ResultCode.Completed)
+                if (cmd.Result == ATCmdResult.Ok)
                 {
                     String charset = cmd.ResponseLine(0);
                     Log.Card("Character set = " + cmd.ResponseLine(0));

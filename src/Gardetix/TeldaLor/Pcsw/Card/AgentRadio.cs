@@ -34,7 +34,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
         private AgentAction GetParser(CmdAt cmd)
         {
-            if (cmd.Result == ResultCode.Completed)
+            if (cmd.Result == ATCmdResult.Ok)
             {
                 int value = 0;
                 String[] data = Utilities.ParseLine(cmd.ResponseLine(0));

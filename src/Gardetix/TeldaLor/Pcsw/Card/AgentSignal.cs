@@ -48,7 +48,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         }
         AgentAction CsqParser(CmdAt cmd)
         {
-            if (cmd.Result == ATCmdResult.OK)
+            if (cmd.Result == ATCmdResult.Ok)
             {
                 int csq;
                 string[] tokens = Utilities.ParseLine(cmd.ResponseLine(0));
@@ -84,7 +84,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         }
         AgentAction CindParser(CmdAt cmd)
         {
-            if (cmd.Result == ATCmdResult.OK)
+            if (cmd.Result == ATCmdResult.Ok)
             {
                 int bars;
                 string[] tokens = Utilities.ParseLine(cmd.ResponseLine(0));

@@ -1,7 +1,6 @@
 #region using System;
 #endregion
 using System.Diagnostics;
-using Gardetix.TeldaLor.Pcsw.Device;
 
 namespace Gardetix.TeldaLor.Pcsw.Card
 {

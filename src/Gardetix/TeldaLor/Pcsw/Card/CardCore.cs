@@ -12,7 +12,6 @@ using System.Windows.Forms;
 #endregion
 #region using System.Diagnostics;
 #endregion
-using Gardetix.TeldaLor.Pcsw.Device;
 
 namespace Gardetix.TeldaLor.Pcsw.Card
 {

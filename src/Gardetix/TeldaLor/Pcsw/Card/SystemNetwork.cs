@@ -25,6 +25,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         private AgentPrefNetworks myAgentPrefNetworks;
         private AgentPLMN myAgentPLMN;
         private AgentPLMNSelectionMode myAgentPLMNSelectionMode;
+        private AgentSearching myAgentSearching;
 
         private CardCore myCard;
         #endregion
@@ -234,6 +235,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             myAgentPLMN = new AgentPLMN(myPLMNData, myCard);
             myAgentPLMNSelectionMode = new AgentPLMNSelectionMode(myPLMNSelectionData, myCard);
             myAgentPrefNetworks = new AgentPrefNetworks(myPreferredNetData);
+            myAgentSearching = new AgentSearching(myServiceData, myPLMNSelectionData, myCard);
             
             myServiceData.SubscribeInternal(new EventHandler(OnServiceChange));
             myCard.Startup.Identity.Subscribe(new EventHandler(OnCardChange));
@@ -391,6 +393,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                 myAgentSignal.Start(ct);
                 myAgentPLMNSelectionMode.Start(ct);
                 myAgentAttach.Register();
+                myAgentSearching.Start(ct);
             }
         }
 

@@ -1,5 +1,4 @@
 using System;
-using Gardetix.TeldaLor.Pcsw.Common;
 
 namespace Gardetix.TeldaLor.Pcsw.Card
 {

@@ -1,0 +1,34 @@
+namespace Gardetix.TeldaLor.Pcsw.Card
+{
+    /// <summary>The subscriber identity stored on the SIM (AT+CIMI).</summary>
+    public sealed class DataSubscriberSim : DataAbstractBase
+    {
+        public DataSubscriberSim() { Erase(); }
+
+        public string Imsi { get; internal set; }
+
+        internal override void Erase()
+        {
+            IsValid = false;
+            Imsi = string.Empty;
+        }
+
+        internal override string InfoString() { return "DataSubscriberSim"; }
+    }
+
+    /// <summary>The subscriber number the network gave (AT+CNUM).</summary>
+    public sealed class DataSubscriberNetwork : DataAbstractBase
+    {
+        public DataSubscriberNetwork() { Erase(); }
+
+        public string Msisdn { get; internal set; }
+
+        internal override void Erase()
+        {
+            IsValid = false;
+            Msisdn = string.Empty;
+        }
+
+        internal override string InfoString() { return "DataSubscriberNetwork"; }
+    }
+}

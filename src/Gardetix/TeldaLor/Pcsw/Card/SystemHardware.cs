@@ -1,0 +1,107 @@
+using System;
+using Microsoft.Win32;
+using Gardetix.TeldaLor.Pcsw.Card.Resources;
+
+namespace Gardetix.TeldaLor.Pcsw.Card
+{
+    /// <summary>
+    /// Hardware related: card details, radio and SIM lock.
+    /// </summary>
+    public class SystemHardware
+    {
+        private CardCore myCard;
+        private HardwareData myHardwareData;
+        private RadioData myRadioData;
+        private LockData myLockData;
+        private UnlockData myUnlockData;
+        private LockRetryData myLockRetryData;
+        private FacilityLockData myFacilityLockData;
+
+        private AgentHardware myAgentHardware;
+        private AgentRadio myAgentRadio;
+        private AgentLock myAgentLock;
+        private AgentSetRadio myAgentSetRadio;
+        private AgentSetRadioE2Cfun myAgentSetRadioE2Cfun;
+
+        internal SystemHardware(CardCore card)
+        {
+            Log.Card("SystemHardware constructor");
+            myCard = card;
+            myHardwareData = new HardwareData();
+            myRadioData = new RadioData();
+            myLockData = new LockData();
+            myUnlockData = new UnlockData();
+            myLockRetryData = new LockRetryData();
+            myFacilityLockData = new FacilityLockData();
+        }
+
+        public HardwareData Data { get { return myHardwareData; } }
+        public RadioData Radio { get { return myRadioData; } }
+        public LockData Lock { get { return myLockData; } }
+        public UnlockData Unlock { get { return myUnlockData; } }
+        public LockRetryData LockRetry { get { return myLockRetryData; } }
+        public FacilityLockData FacilityLock { get { return myFacilityLockData; } }
+
+        internal AgentLock AgentLock { get { return myAgentLock; } }
+        internal AgentSetRadioE2Cfun AgentSetRadioE2Cfun { get { return myAgentSetRadioE2Cfun; } }
+
+        internal void Start()
+        {
+            Log.Card("SystemHardware Start");
+            myAgentHardware = new AgentHardware(myHardwareData);
+            myAgentRadio = new AgentRadio(myRadioData, myCard);
+            myAgentLock = new AgentLock(myLockData, myUnlockData, myLockRetryData, myFacilityLockData, myCard);
+            myAgentLock.Start();
+            myAgentSetRadio = new AgentSetRadio(myRadioData, myCard, myHardwareData);
+            myAgentSetRadioE2Cfun = new AgentSetRadioE2Cfun();
+        }
+
+        /// <summary>
+        /// Sets the radio to the function level, e.g. 1 for full function.
+        /// </summary>
+        public void EnableGsmRadio(int ratType)
+        {
+            myAgentSetRadio.EnableRadio(ratType);
+        }
+
+        /// <summary>
+        /// Keeps the last function level sent, so the radio can be restored after a resume.
+        /// </summary>
+        internal void SetRegistryLastCfun()
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(MiscStrings.RegistyPath_WirelessMangerSettings))
+            {
+                key.SetValue("LastCfunSent", myCard.LastCfunSent);
+            }
+        }
+
+        /// <summary>
+        /// "*E2CFUN: fun[,w_disable]": the card changed its function level by itself.
+        /// </summary>
+        internal bool OnE2CfunReceived(string response)
+        {
+            string[] fields = Utilities.ParseLine(response.Replace("*E2CFUN:", string.Empty));
+            int level;
+            if (fields.Length < 1 || !int.TryParse(fields[0], out level))
+            {
+                Log.Warning("SystemHardware invalid " + response);
+                return true;
+            }
+            int wDisable;
+            if (fields.Length > 1 && int.TryParse(fields[1], out wDisable))
+            {
+                myRadioData.LastWDisableRecv = wDisable;
+            }
+            bool radioOn = !((level == 0) || (level == 4));
+            myRadioData.E2CfunPending = level;
+            myRadioData.FunctionLevel = level;
+            myRadioData.LastCfunRecv = level;
+            if (!myRadioData.IsValid || radioOn != myRadioData.IsOn)
+            {
+                myRadioData.IsOn = radioOn;
+                myRadioData.Notify(true);
+            }
+            return true;
+        }
+    }
+}
