@@ -86,6 +86,7 @@ namespace Modem.StandIn
         // Faults
         public HashSet<string> Unanswered = new HashSet<string>();
         public int BusyAnswers;
+        public string BusyCommand = "AT";
 
         /// <summary>Every AT command written, in order.</summary>
         public List<string> Commands = new List<string>();
@@ -290,7 +291,7 @@ namespace Modem.StandIn
             Commands.Add(line);
             if (myEcho) Emit(line + "\r");
             if (Unanswered.Any(line.StartsWith)) return;
-            if (BusyAnswers > 0)
+            if (BusyAnswers > 0 && line.StartsWith(BusyCommand))
             {
                 BusyAnswers--;
                 Cme(513);

@@ -418,7 +418,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
             if (diff == 0)
             {
-                diff = GetIndex(agent1) - GetIndex(agent2);
+                diff = myArrival.IndexOf(agent1) - myArrival.IndexOf(agent2);
             }
 
             return diff;
@@ -508,6 +508,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             lock (myLock)
 			{
                 Log.Card(InfoString() + " Sort ");
+                myArrival = new List<Agent>(myReadyList);
                 myReadyList.Sort(SortAgents);
 			}
         }
@@ -720,6 +721,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         private Agent myActiveAgent;
         private Agent myExpressAgent;
         private List<Agent> myReadyList;
+        private List<Agent> myArrival;
         private List<Agent> myDelayedList;
         private List<Agent> myLockedList;
         private List<Alert> myAlertList;
