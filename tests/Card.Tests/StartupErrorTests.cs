@@ -71,9 +71,12 @@ namespace Card.Tests
         [Fact]
         public void CardOfNeitherFamilyIsFoundButNeverOpened()
         {
-            using (CardRun run = new CardRun("MCCI Generic Modem").Started())
+            using (CardRun run = new CardRun("MCCI Generic Modem"))
             {
-                CardRun.Wait(() => run.Card.Startup.CardFound.IsFound, "found");
+                bool found = false;
+                run.Card.Startup.CardFound.Subscribe((s, e) => found |= run.Card.Startup.CardFound.IsFound);
+                run.Started();
+                CardRun.Wait(() => found, "found");
                 Thread.Sleep(2500);
                 Assert.False(run.Modem.IsOpen);
                 Assert.False(run.Card.Startup.Inserted.IsInserted);
