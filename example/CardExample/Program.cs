@@ -15,6 +15,7 @@ namespace CardExample
         {
             ModemStandIn modem = new ModemStandIn();
             CardCore card = new CardCore(modem, modem);
+            card.SetUcs2State(true);
             card.Start();
 
             bool ok = WaitFor(() => card.Startup.Identity.IsValid && card.Startup.Communicating.DriverVersion != null);

@@ -3,6 +3,7 @@
 // as a 3GPP TS 27.007 modem with the vendor replies the library's parsers read, from the state its
 // caller sets, and sends the unsolicited lines a modem sends when that state changes.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -36,7 +37,7 @@ namespace Modem.StandIn
         private ReadDeviceComplete myReadHandler;
         private EventHandler myRemovalHandler;
         private Thread myDeliveryThread;
-        private bool myOpen, myOpenEx, myEcho = true, myUcs2, myCregUnsolicited, myE2nap, myE2cfun;
+        private bool myOpen, myOpenEx, myEcho = true, myUcs2, myE2nap, myE2cfun;
         private int myCopsFormat;
         private int myConnectionState;
         private DateTime myConnectedAt;
@@ -56,8 +57,9 @@ namespace Modem.StandIn
 
         // Radio and network
         public int Cfun = 1, WDisable;
-        public int CfunError;
         public int Registration = 1;
+        /// <summary>+CREG reporting mode the card keeps in its profile; AT+CREG=n changes it.</summary>
+        public int CregMode;
         public string Lac = "00C3", CellId = "0000A1B2";
         public List<Operator> Operators = new List<Operator>
         {
@@ -85,6 +87,8 @@ namespace Modem.StandIn
 
         // Faults
         public HashSet<string> Unanswered = new HashSet<string>();
+        /// <summary>Commands, by their start, that get +CME ERROR with the code.</summary>
+        public ConcurrentDictionary<string, int> Refused = new ConcurrentDictionary<string, int>();
         public int BusyAnswers;
         public string BusyCommand = "AT";
 
@@ -194,7 +198,7 @@ namespace Modem.StandIn
             lock (myLock)
             {
                 Registration = status;
-                if (myCregUnsolicited) Unsolicited("+CREG: " + status + (status == 1 || status == 5 ? ",\"" + Lac + "\",\"" + CellId + "\"" : ""));
+                if (CregMode > 0) Unsolicited("+CREG: " + status + (status == 1 || status == 5 ? ",\"" + Lac + "\",\"" + CellId + "\"" : ""));
             }
         }
 
@@ -297,6 +301,10 @@ namespace Modem.StandIn
                 Cme(513);
                 return;
             }
+            foreach (var refused in Refused)
+            {
+                if (line.StartsWith(refused.Key)) { Cme(refused.Value); return; }
+            }
             string command = myUcs2 && !line.Contains("CSCS") ? DecodeQuoted(line) : line;
             string name = command, args = null;
             int i = command.IndexOfAny(new[] { '=', '?' });
@@ -321,7 +329,7 @@ namespace Modem.StandIn
                 case "AT+CMEE":
                     Ok(); return;
                 case "AT+CSCS":
-                    if (read) { Line("+CSCS: " + Q(myUcs2 ? "UCS2" : "GSM")); Ok(); return; }
+                    if (read) { Line("+CSCS: \"" + (myUcs2 ? "UCS2" : "GSM") + "\""); Ok(); return; }
                     myUcs2 = p.Length > 0 && p[0] == "UCS2"; Ok(); return;
                 case "AT+CGMI": Line(Manufacturer); Ok(); return;
                 case "AT+CGMM": Line(Model); Ok(); return;
@@ -331,7 +339,6 @@ namespace Modem.StandIn
                 case "AT*E2RESET": Ok(); return;
                 case "AT+CFUN":
                     if (read) { Line("+CFUN: " + Cfun); Ok(); return; }
-                    if (CfunError != 0) { Cme(CfunError); return; }
                     int level;
                     if (p.Length > 0 && int.TryParse(p[0], out level)) { Ok(); SetFunction(level, WDisable); return; }
                     Error(); return;
@@ -353,7 +360,8 @@ namespace Modem.StandIn
                 case "AT+CNUM": if (!SimReady()) return; Line("+CNUM: " + Q("") + "," + Q(OwnNumber) + ",145"); Ok(); return;
                 case "AT+CREG":
                     if (read) { Line("+CREG: 2," + (RadioOn() ? Registration : 0) + ",\"" + Lac + "\",\"" + CellId + "\""); Ok(); return; }
-                    myCregUnsolicited = p.Length > 0 && p[0] != "0"; Ok(); return;
+                    if (p.Length > 0) int.TryParse(p[0], out CregMode);
+                    Ok(); return;
                 case "AT+COPS": Cops(read, test, p); return;
                 case "AT*ERINFO": Line("*ERINFO: 0," + GsmRat + "," + UmtsRat); Ok(); return;
                 case "AT*MRINFO": Line("*MRINFO: " + GsmRat + "," + UmtsRat); Ok(); return;
@@ -531,7 +539,7 @@ namespace Modem.StandIn
             for (int i = 1; i < parts.Length; i += 2)
             {
                 string hex = parts[i];
-                if (hex.Length % 4 != 0) continue;
+                if (hex.Length % 4 != 0 || !hex.All(Uri.IsHexDigit)) continue;
                 byte[] bytes = new byte[hex.Length / 2];
                 for (int j = 0; j < bytes.Length; j++) bytes[j] = Convert.ToByte(hex.Substring(j * 2, 2), 16);
                 parts[i] = Encoding.BigEndianUnicode.GetString(bytes);

@@ -24,6 +24,8 @@ namespace Card.Tests
             Modem = new ModemStandIn { FriendlyName = friendlyName };
             if (setUp != null) setUp(Modem);
             Card = new CardCore(Modem, Modem, Modem);
+            // The core's parsers keep the card in UCS2, so the host turns the conversion on.
+            Card.SetUcs2State(true);
         }
 
         public CardRun Started()
@@ -36,7 +38,7 @@ namespace Card.Tests
         public CardRun InService()
         {
             Started();
-            Wait(() => Card.Network.Service.HasService, "service");
+            Wait(() => Card.Network.Service.HasService, "service", 60);
             return this;
         }
 

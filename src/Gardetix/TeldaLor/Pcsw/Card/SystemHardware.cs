@@ -54,6 +54,26 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             myAgentLock.Start();
             myAgentSetRadio = new AgentSetRadio(myRadioData, myCard, myHardwareData);
             myAgentSetRadioE2Cfun = new AgentSetRadioE2Cfun();
+            myCard.Startup.Identity.Subscribe(new EventHandler(OnCardChange));
+        }
+
+        // A removed card's lock and radio state go with it; a card inserted again after the
+        // removal, which flushed every agent, is read anew.
+        private void OnCardChange(object sender, EventArgs e)
+        {
+            if (myCard.Startup.Identity.Type == CardType.None)
+            {
+                myLockData.Erase();
+                myLockData.Notify(false);
+                myRadioData.Erase();
+                myRadioData.Notify(false);
+            }
+            else
+            {
+                myAgentHardware.Register();
+                myAgentRadio.Register();
+                myAgentLock.Start();
+            }
         }
 
         /// <summary>
