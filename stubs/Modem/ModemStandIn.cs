@@ -84,6 +84,8 @@ namespace Modem.StandIn
         public string LastError = "SM26 Insufficient resources";
         public ulong RxBytes, TxBytes;
         public ConnectParametersPC300 LastConnect;
+        /// <summary>APN of the last connect, decoded when the card is in UCS2.</summary>
+        public string LastApn;
 
         // Faults
         public HashSet<string> Unanswered = new HashSet<string>();
@@ -243,6 +245,7 @@ namespace Modem.StandIn
                         return 0;
                     case DeviceIoctlCode.GprsConnectEx:
                         LastConnect = (ConnectParametersPC300)Marshal.PtrToStructure(input, typeof(ConnectParametersPC300));
+                        LastApn = myUcs2 ? DecodeQuoted("\"" + LastConnect.Apn + "\"").Trim('"') : LastConnect.Apn;
                         if (RefuseConnect || !Attached || Registration != 1 && Registration != 5) return -1;
                         SetConnection(2);
                         SetConnection(1);
