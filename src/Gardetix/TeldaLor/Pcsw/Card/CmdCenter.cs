@@ -872,6 +872,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                         if (commandPosition == command.Length)
                         {
                             paranthesisNotClosed = true;
+                            outputCommand.Append(commandParamater);
                         }
 
                         // the command seems to be ok - encode it
