@@ -1,0 +1,28 @@
+-- Lookup rows of the patient card site for hospital H001 (T-SQL).
+insert into Card_Usage_Type (HospitalID, UsageTypeCode, UsageType, Price, UseFlag) values ('H001', '01', N'就诊卡', 10, '1');
+insert into Card_Usage_Type (HospitalID, UsageTypeCode, UsageType, Price, UseFlag) values ('H001', '02', N'医保卡', 0, '1');
+insert into Card_Usage_Type (HospitalID, UsageTypeCode, UsageType, Price, UseFlag) values ('H001', '16', N'临时卡', 5, '1');
+insert into Card_Usage_Type (HospitalID, UsageTypeCode, UsageType, Price, UseFlag) values ('H001', '09', N'停用卡', 20, '0');
+insert into G_S_Nation (NationCode, NationName) values ('01', N'汉族');
+insert into G_S_Nation (NationCode, NationName) values ('02', N'蒙古族');
+insert into G_S_Nation (NationCode, NationName) values ('03', N'回族');
+insert into G_S_Country (CountryCode, CountryName) values ('156', N'中国');
+insert into G_S_Country (CountryCode, CountryName) values ('840', N'美国');
+insert into G_S_Area (AreaCode, AreaName) values ('110000', N'北京市');
+insert into G_S_Area (AreaCode, AreaName) values ('310000', N'上海市');
+insert into G_S_Occupation (OccupationCode, OccupationName) values ('11', N'国家公务员');
+insert into G_S_Occupation (OccupationCode, OccupationName) values ('13', N'专业技术人员');
+insert into G_S_Occupation (OccupationCode, OccupationName) values ('90', N'其他');
+insert into G_S_CertificateClass (CertificateClassCode, CertificateClassName) values ('01', N'身份证');
+insert into G_S_CertificateClass (CertificateClassCode, CertificateClassName) values ('02', N'护照');
+insert into G_S_Relationship (RelationshipCode, RelationshipName) values ('1', N'配偶');
+insert into G_S_Relationship (RelationshipCode, RelationshipName) values ('2', N'子女');
+insert into G_S_Relationship (RelationshipCode, RelationshipName) values ('3', N'父母');
+insert into G_B_FeeType (HospitalID, FeeType) values ('H001', N'自费');
+insert into G_B_FeeType (HospitalID, FeeType) values ('H001', N'医保');
+insert into G_B_InsuranceType (HospitalID, InsuranceType, FeeType) values ('H001', N'城镇职工', N'医保');
+insert into G_B_InsuranceType (HospitalID, InsuranceType, FeeType) values ('H001', N'商业保险', N'自费');
+insert into G_B_Worker (HospitalID, WorkerID, Name) values ('H001', 'W001', N'张护士');
+insert into G_B_flow_parameter (HospitalID, pname, pvalue, PDisableFlag) values ('H001', N'区域医疗中心使用模式', '0', 0);
+insert into G_B_System_Parameter (HospitalID, ParamName, ParamValue) values ('H001', N'启用证件扫描功能', '0');
+insert into G_B_Account_Rights (HospitalID, AccountID, SystemCode, Rights) values ('H001', 'A001', 'PREPAY', N',挂号,收费,');

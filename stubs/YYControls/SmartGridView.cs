@@ -1,0 +1,10 @@
+// Stand-in for YYControls.SmartGridView (no package of it is served here): the pages use it as a
+// plain GridView, with its sorting, paging and row events.
+using System.Web.UI.WebControls;
+
+namespace YYControls
+{
+    public class SmartGridView : GridView
+    {
+    }
+}
