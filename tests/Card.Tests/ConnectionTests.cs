@@ -52,6 +52,17 @@ namespace Card.Tests
         }
 
         [Fact]
+        public void CauseWhoseNumberStartsLikeAnotherIsReadWhole()
+        {
+            using (CardRun run = new CardRun(setUp: m => { m.RefuseConnect = true; m.LastError = "SM81 Invalid transaction identifier value"; }).InService())
+            {
+                Connect(run);
+                CardRun.Wait(() => run.Card.Connection.Diagnostic.IsValid, "diagnostic");
+                Assert.Equal(SMCauses.SM81_Invalid_transaction_identifier_value, run.Card.Connection.Diagnostic.SMCause);
+            }
+        }
+
+        [Fact]
         public void UnknownCauseLeavesTheDiagnosticInvalid()
         {
             using (CardRun run = new CardRun(setUp: m => { m.RefuseConnect = true; m.LastError = "No cause information"; }).InService())

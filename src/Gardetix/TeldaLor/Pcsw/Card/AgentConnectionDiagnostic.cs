@@ -47,12 +47,9 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                 if (parts.Length == 1)
                 {   
                     Log.Card(InfoString() + " Connection error: " + parts[0]);
-                    // Matching is by substring, so the order of these checks matters. "SM8" is
-                    // found inside text such as "SM81" or "SM80", and "SM10" inside "SM100" or
-                    // "SM101". The earlier check wins, so a longer code can land on a shorter
-                    // one's cause, and text containing "SM10" would never reach the SM100 or SM101
-                    // branches. Keep this in mind before reordering or adding codes.
-                    if (parts[0].Contains("SM8"))
+                    // Matching is by substring, so the order of these checks matters; "SM8" is
+                    // matched as a whole code, so "SM81" or "SM80" does not land on its cause.
+                    if (System.Text.RegularExpressions.Regex.IsMatch(parts[0], @"\bSM8\b"))
                     {
                         myData.SMCause = SMCauses.SM8_Operator_Determined_Barring;
                         myData.CMEError = CmeeErrorCodes.Cmee100;
