@@ -289,7 +289,8 @@ namespace SqlServer.StandIn
                             myWriter.UShort(0xFFFF);
                             continue;
                         }
-                        string text = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+                        string text = value is DateTime ? ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss")
+                            : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
                         if (text.Length > 4000) text = text.Substring(0, 4000);
                         myWriter.UShort(text.Length * 2);
                         myWriter.Bytes(Encoding.Unicode.GetBytes(text));

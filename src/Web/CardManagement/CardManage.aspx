@@ -2,6 +2,7 @@
 <!DOCTYPE html>
 <html>
 <head runat="server">
+    <meta http-equiv="Content-Type" content="text/html; charset=utf-8" />
     <title>卡管理</title>
     <script type="text/javascript">
         function el(id) { return document.getElementById(id); }

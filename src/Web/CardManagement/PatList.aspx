@@ -2,6 +2,7 @@
 <!DOCTYPE html>
 <html>
 <head id="Head1" runat="server">
+    <meta http-equiv="Content-Type" content="text/html; charset=utf-8" />
     <title>病人列表</title>
     <script type="text/javascript">
         // Double click on a row: hands the patient ID (the cell given) to the page that opened

@@ -2,6 +2,7 @@
 <!DOCTYPE html>
 <html>
 <head id="Head1" runat="server">
+    <meta http-equiv="Content-Type" content="text/html; charset=utf-8" />
     <title>卡列表</title>
     <script type="text/javascript">
         function el(id) { return document.getElementById(id); }
