@@ -243,16 +243,17 @@ namespace Card.Tests
         }
 
         [Fact]
-        public void BusyNetworkIsRetriedForCallForwarding()
+        public void BusyNetworkIsRetriedForCallForwardingThenFails()
         {
-            using (CardRun run = new CardRun(setUp: m => m.ForwardingBusyAnswers = 1).InService())
+            using (CardRun run = new CardRun(setUp: m => m.ForwardingBusyAnswers = 6).InService())
             {
                 ServiceData service = run.Card.Network.Service;
                 List<DivertCallResults> seen = new List<DivertCallResults>();
                 service.DivertCallChanged += (s, e) => seen.Add(service.CallForwardResultVoiceAlways);
                 run.Card.Network.GetCallForwardByType("AT+CCFC=0,2", GetCallForwardType.Unconditional);
-                CardRun.Wait(() => service.CallForwardResultVoiceAlways == DivertCallResults.NotActive, "retried", 20);
-                Assert.Equal(DivertCallResults.NetworkBusy, seen[0]);
+                CardRun.Wait(() => service.CallForwardResultVoiceAlways == DivertCallResults.RetrieveFailure, "failure", 90);
+                Assert.Equal(Enumerable.Repeat(DivertCallResults.NetworkBusy, 5), seen.Take(5));
+                Assert.Equal(6, run.Modem.Commands.Count(c => c == "AT+CCFC=0,2"));
             }
         }
 
