@@ -9,14 +9,10 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     internal class AgentConnection : Agent
     {
         private ConnectionData myData;
-        private CardCore myCard;
-        private StatisticsData myStatistics;
 
         internal AgentConnection(ConnectionData data, CardCore card, StatisticsData statistics)
         {
             myData = data;
-            myCard = card;
-            myStatistics = statistics;
             Priority = AgentPriority.Rush;
         }
 

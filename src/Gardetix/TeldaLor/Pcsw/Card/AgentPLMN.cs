@@ -6,12 +6,10 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     internal class AgentPLMN : Agent
     {
         private PLMNData myData;
-        private CardCore myCard;
 
         internal AgentPLMN(PLMNData data, CardCore card)
         {
             myData = data;
-            myCard = card;
             Access = AgentAccess.NoService | AgentAccess.Idle;
         }
 
@@ -45,13 +43,11 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     internal class AgentPLMNSelectionMode : Agent
     {
         private PLMNSelectionData myData;
-        private CardCore myCard;
         private int myRequestedMode;
 
         internal AgentPLMNSelectionMode(PLMNSelectionData data, CardCore card)
         {
             myData = data;
-            myCard = card;
             Priority = AgentPriority.Rush;
             Access = AgentAccess.NoService | AgentAccess.Idle;
         }

@@ -23,11 +23,6 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             myListeners += handler;
         }
 
-        public void Unsubscribe(EventHandler handler)
-        {
-            myListeners -= handler;
-        }
-
         internal void SubscribeInternal(EventHandler handler)
         {
             myInternalListeners += handler;
@@ -91,11 +86,6 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         public void Subscribe(EventHandler<CardTextEventArgs> handler)
         {
             myTextListeners += handler;
-        }
-
-        public void Unsubscribe(EventHandler<CardTextEventArgs> handler)
-        {
-            myTextListeners -= handler;
         }
 
         internal void Notify(string text)

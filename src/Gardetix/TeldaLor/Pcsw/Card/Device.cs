@@ -129,11 +129,6 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                 Address = BitConverter.ToUInt32(parsed.GetAddressBytes(), 0);
             }
         }
-
-        public override string ToString()
-        {
-            return new IPAddress(Address).ToString();
-        }
     }
 
     /// <summary>

@@ -56,8 +56,6 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
         public static void Device(string text) { LogString(LogLevels.Device, text); }
         public static void Card(string text) { LogString(LogLevels.Card, text); }
-        public static void Presenter(string text) { LogString(LogLevels.Presenter, text); }
-        public static void View(string text) { LogString(LogLevels.View, text); }
         public static void Warning(string text) { LogString(LogLevels.Warning, text); }
         public static void Error(string text) { LogString(LogLevels.Error, text); }
 

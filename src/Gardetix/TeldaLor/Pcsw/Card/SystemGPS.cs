@@ -5,12 +5,10 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     /// </summary>
     public class SystemGPS
     {
-        private CardCore myCard;
         private IGpsDevice myGpsDevice;
 
         internal SystemGPS(CardCore card, IGpsDevice gpsDevice)
         {
-            myCard = card;
             myGpsDevice = gpsDevice;
         }
 

@@ -5,12 +5,10 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     /// </summary>
     public class SystemMessages
     {
-        private CardCore myCard;
         private AgentMessageSettings myAgentSettings;
 
         internal SystemMessages(CardCore card)
         {
-            myCard = card;
         }
 
         internal void Start()

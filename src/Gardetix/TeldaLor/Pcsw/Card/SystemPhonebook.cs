@@ -5,13 +5,11 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     /// </summary>
     public class SystemPhonebook
     {
-        private CardCore myCard;
         private DataText myIncomingCall = new DataText();
         private DataText myCallerId = new DataText();
 
         internal SystemPhonebook(CardCore card)
         {
-            myCard = card;
         }
 
         /// <summary>Type of the ringing call, e.g. VOICE.</summary>
