@@ -94,8 +94,13 @@ namespace Modem.StandIn
         public int BusyAnswers;
         public string BusyCommand = "AT";
 
-        /// <summary>Every AT command written, in order.</summary>
-        public List<string> Commands = new List<string>();
+        private readonly List<string> myCommands = new List<string>();
+
+        /// <summary>Every AT command written, in order (a copy, as the card core keeps writing).</summary>
+        public List<string> Commands
+        {
+            get { lock (myLock) return new List<string>(myCommands); }
+        }
 
         public int ConnectionState { get { return myConnectionState; } }
         public bool IsOpen { get { return myOpen; } }
@@ -295,7 +300,7 @@ namespace Modem.StandIn
 
         private void Execute(string line)
         {
-            Commands.Add(line);
+            myCommands.Add(line);
             if (myEcho) Emit(line + "\r");
             if (Unanswered.Any(line.StartsWith)) return;
             if (BusyAnswers > 0 && line.StartsWith(BusyCommand))
