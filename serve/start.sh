@@ -19,7 +19,8 @@ fastcgi-mono-server4 /applications=/:"$root/src/Web/" /socket=tcp:127.0.0.1:9001
 echo $! > "$run/web.pid"
 fastcgi-mono-server4 /applications=/:"$root/src/Card/" /socket=tcp:127.0.0.1:9002 > "$run/card.log" 2>&1 &
 echo $! > "$run/card.pid"
-sed -e "s|ROOT|$root|g" -e "s|RUN|$run|g" -e "s|WEB_PORT|$WEB_PORT|" -e "s|CARD_PORT|$CARD_PORT|" "$root/serve/nginx.conf" > "$run/nginx.conf"
+sed -e "s|ROOT|$root|g" -e "s|RUN|$run|g" -e "s|WEB_PORT|$WEB_PORT|" -e "s|CARD_PORT|$CARD_PORT|" \
+    -e "s|WORKERS|$(id -un) $(id -gn)|" "$root/serve/nginx.conf" > "$run/nginx.conf"
 nginx -c "$run/nginx.conf"
 for url in "http://127.0.0.1:$WEB_PORT/SignIn.ashx" "http://127.0.0.1:$CARD_PORT/Default.aspx"; do
     for i in $(seq 1 120); do

@@ -1,7 +1,9 @@
 // Part of the SQL Server stand-in: runs T-SQL on SQLite. It splits a batch into statements,
 // keeps DECLAREd variables, runs IF ... BEGIN ... END and SELECT @v=..., and rewrites only the
-// T-SQL forms the project's SQL uses: "alias=expr" select items, CONVERT(varchar(n),x,style),
-// DATEDIFF(part,a,b), GETDATE(), ISNUMERIC(x), N'' literals and dates written M/d/yyyy.
+// T-SQL forms the project's SQL uses: "alias=expr" and "table.column" select items, CONVERT(varchar(n),x,style),
+// DATEDIFF(part,a,b), GETDATE(), ISNUMERIC(x), N'' literals and dates written yyyy/M/d, yyyy-M-d or
+// M/d/yyyy (each with or without a time), which it stores as yyyy-MM-dd[ HH:mm:ss[.fff]]. A batch that
+// fails is answered with an error; the server goes on.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,7 +17,7 @@ namespace SqlServer.StandIn
     internal class TSql
     {
         private static readonly string[] StatementStarts = { "SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "IF", "BEGIN", "END", "CREATE", "DROP" };
-        private static readonly Regex UsDate = new Regex(@"^(\d{1,2})/(\d{1,2})/(\d{4})(?: (\d{1,2}):(\d{2}):(\d{2})(?: ?(AM|PM))?)?$");
+        private static readonly Regex DateForm = new Regex(@"^(?:(\d{4})[/-](\d{1,2})[/-](\d{1,2})|(\d{1,2})/(\d{1,2})/(\d{4}))(?: (\d{1,2}):(\d{2})(?::(\d{2})(\.\d+)?)?(?: ?(AM|PM))?)?$");
 
         private readonly SqliteConnection myConnection;
         private readonly object myLock = new object();
@@ -41,7 +43,15 @@ namespace SqlServer.StandIn
                 List<string> tokens = Tokenize(sql);
                 Dictionary<string, object> variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 int position = 0;
-                RunBlock(tokens, ref position, false, parameters, variables, writer);
+                try
+                {
+                    RunBlock(tokens, ref position, false, parameters, variables, writer);
+                }
+                catch (Exception e)
+                {
+                    if (writer == null) throw;
+                    writer.Error(102, 15, e.Message.Replace("\n", " "));
+                }
             }
         }
 
@@ -234,7 +244,8 @@ namespace SqlServer.StandIn
             return output;
         }
 
-        // "name=expr" items of the outer select list become "(expr) as name".
+        // "name=expr" items of the outer select list become "(expr) as name", and "table.column" items
+        // "table.column as column", so that ORDER BY column names the select list's column, as on SQL Server.
         private static List<string> AliasItems(List<string> tokens)
         {
             int from = tokens.Count;
@@ -259,6 +270,12 @@ namespace SqlServer.StandIn
                     output.Add("as");
                     output.Add(item[0]);
                 }
+                else if (item.Count == 1 && Regex.IsMatch(item[0], @"^[A-Za-z_]\w*\.\w+$"))
+                {
+                    output.Add(item[0]);
+                    output.Add("as");
+                    output.Add(item[0].Substring(item[0].IndexOf('.') + 1));
+                }
                 else
                 {
                     output.AddRange(item);
@@ -270,13 +287,16 @@ namespace SqlServer.StandIn
 
         private static string IsoDate(string literal)
         {
-            Match m = UsDate.Match(literal.Substring(1, literal.Length - 2));
+            Match m = DateForm.Match(literal.Substring(1, literal.Length - 2));
             if (!m.Success) return literal;
-            int hour = m.Groups[4].Success ? int.Parse(m.Groups[4].Value) : 0;
-            if (m.Groups[7].Value == "PM" && hour < 12) hour += 12;
-            if (m.Groups[7].Value == "AM" && hour == 12) hour = 0;
-            return string.Format("'{0}-{1:00}-{2:00} {3:00}:{4}:{5}'", m.Groups[3].Value, int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value),
-                hour, m.Groups[5].Success ? m.Groups[5].Value : "00", m.Groups[6].Success ? m.Groups[6].Value : "00");
+            bool yearFirst = m.Groups[1].Success;
+            string date = string.Format("{0}-{1:00}-{2:00}", yearFirst ? m.Groups[1].Value : m.Groups[6].Value,
+                int.Parse(yearFirst ? m.Groups[2].Value : m.Groups[4].Value), int.Parse(yearFirst ? m.Groups[3].Value : m.Groups[5].Value));
+            if (!m.Groups[7].Success) return "'" + date + "'";
+            int hour = int.Parse(m.Groups[7].Value);
+            if (m.Groups[11].Value == "PM" && hour < 12) hour += 12;
+            if (m.Groups[11].Value == "AM" && hour == 12) hour = 0;
+            return string.Format("'{0} {1:00}:{2}:{3}{4}'", date, hour, m.Groups[8].Value, m.Groups[9].Success ? m.Groups[9].Value : "00", m.Groups[10].Value);
         }
 
         private static int Match(List<string> tokens, int open)

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Web.Tests
 {
-    /// <summary>W0 to W8 through the served pages, and the checks the pages make.</summary>
+    /// <summary>Each page's jobs through the served sites, and the checks the pages make.</summary>
     [Collection("sites")]
     public class SiteTests
     {
@@ -88,6 +88,9 @@ namespace Web.Tests
             Assert.Equal("李A", visitor.Rows()[0][1]);
             visitor.PostBack("sgv1", "Sort$Name");
             Assert.Equal("李K", visitor.Rows()[0][1]);
+            visitor.PostBack("sgv1", "Sort$PatientID");
+            List<string> ids = visitor.Rows().Select(r => r[0]).ToList();
+            Assert.Equal(ids.OrderBy(id => id, System.StringComparer.Ordinal).ToList(), ids);
             Assert.Contains("choice(0)", visitor.Html);
 
             int age = System.DateTime.Today.Year - 1980 - (System.DateTime.Today.DayOfYear < 121 ? 1 : 0);
@@ -163,6 +166,8 @@ namespace Web.Tests
             Assert.Equal(new[] { "W6-001", "在用", "01" }, row.Skip(4).Take(3).ToArray());
             visitor.PostBack("sgv1", "Sort$Name");
             Assert.Single(visitor.Rows());
+            visitor.PostBack("sgv1", "Sort$PatientID");
+            Assert.Single(visitor.Rows());
             visitor.PostBack("sgv1", "Page$1");
 
             string[] card = { "W6-001", "", patientID, "0", "2026-01-02", "test", "", "01" };
@@ -201,7 +206,7 @@ namespace Web.Tests
             Visitor visitor = new Visitor();
             string patientID = Issue(visitor, "W7-001", "吴八");
             Issue(visitor, "W7-002", "吴八", patientID);
-            SetState(visitor, "W7-002", "1", patientID, "0", "2030-01-01", "lost", "", "01");
+            Assert.Equal("1", SetState(visitor, "W7-002", "1", patientID, "0", "2030/01/01", "lost", "", "01"));
             visitor.Get("CardManagement/CardListByPatID.aspx?PatID=" + patientID);
             Assert.Equal("吴八", visitor.Field("txt_name"));
             Assert.Equal("男", visitor.Field("txt_sex"));
@@ -214,6 +219,8 @@ namespace Web.Tests
             Assert.Equal("lost", lost[9]);
             Assert.Equal("张护士", lost[11]);
             Assert.Equal("发卡", rows.Single(r => r[0] == "W7-001")[8]);
+            visitor.PostBack("sgv1", "Sort$OperDate");
+            Assert.Equal(new[] { "W7-001", "W7-002" }, visitor.Rows().Select(r => r[0]).ToArray());
         }
 
         [Fact]

@@ -52,7 +52,7 @@ namespace Web.CardManagement
                 Bind(strQueryString, order, orderType);
                 ViewState["Page_Index"] = 0;
                 sgv1.PageIndex = (int)ViewState["Page_Index"];
-                str_arrlist.Clear(); 
+                str_arrlist = new ArrayList();
                 str_arrlist.Add("PatientID='" + strPatID.Replace("'", "''") + "'");
                 str_arrlist.Add("HospitalID='" + strHospitalID + "'");
                 strQueryString = Get_PatInfo_SQL(str_arrlist);
