@@ -11,28 +11,46 @@ namespace CardExample
     /// </summary>
     internal static class Program
     {
+        private static CardCore ourCard;
+        private static string ourReply;
+
         private static int Main()
         {
             ModemStandIn modem = new ModemStandIn();
             CardCore card = new CardCore(modem, modem);
+            ourCard = card;
             card.SetUcs2State(true);
             card.Start();
 
-            bool ok = WaitFor(() => card.Startup.Identity.IsValid && card.Startup.Communicating.DriverVersion != null);
+            bool ok = WaitFor(new Func<bool>(IsIdentified));
             Console.WriteLine("Card found: " + card.Startup.CardFound.IsFound);
             Console.WriteLine("Inserted: " + card.Startup.Inserted.IsInserted);
             Console.WriteLine("Communicating: " + card.Startup.Communicating.IsCommunicating + ", driver " + card.Startup.Communicating.DriverVersion);
             Console.WriteLine("Identity: " + card.Startup.Identity.FriendlyName + ", " + card.Startup.Identity.Type + " " + card.Startup.Identity.Model);
 
-            string reply = null;
-            card.SendATCmd("AT+CGMI", 5000, (sender, e) => reply = e.Text);
-            ok &= WaitFor(() => reply != null);
-            Console.WriteLine("AT+CGMI: " + (reply ?? "").Trim().Replace("\r\n", " | "));
+            card.SendATCmd("AT+CGMI", 5000, new EventHandler<CardTextEventArgs>(OnReply));
+            ok &= WaitFor(new Func<bool>(HasReply));
+            Console.WriteLine("AT+CGMI: " + (ourReply ?? "").Trim().Replace("\r\n", " | "));
             Console.WriteLine("Version: " + string.Join(", ", card.Version()));
 
             card.Stop();
             Console.WriteLine("Stopped: " + !card.IsRunning);
             return ok ? 0 : 1;
+        }
+
+        private static bool IsIdentified()
+        {
+            return ourCard.Startup.Identity.IsValid && ourCard.Startup.Communicating.DriverVersion != null;
+        }
+
+        private static void OnReply(object sender, CardTextEventArgs e)
+        {
+            ourReply = e.Text;
+        }
+
+        private static bool HasReply()
+        {
+            return ourReply != null;
         }
 
         private static bool WaitFor(Func<bool> condition)

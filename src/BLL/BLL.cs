@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Data;
 using System.Globalization;
-using System.Linq;
 using DAL;
 
 namespace BLL
@@ -25,20 +24,35 @@ namespace BLL
         internal static string Where(ArrayList conditions)
         {
             if (conditions == null || conditions.Count == 0) return "";
-            return " where " + string.Join(" and ", conditions.Cast<object>().Select(c => c.ToString()).ToArray());
+            string[] items = new string[conditions.Count];
+            for (int i = 0; i < conditions.Count; i++)
+            {
+                items[i] = conditions[i].ToString();
+            }
+            return " where " + string.Join(" and ", items);
         }
 
         public static string getInsertSQL(string table, Hashtable values)
         {
-            string[] keys = values.Keys.Cast<object>().Select(k => k.ToString()).ToArray();
-            return "insert into " + table + " (" + string.Join(",", keys) + ") values ("
-                + string.Join(",", keys.Select(k => Literal(values[k])).ToArray()) + ")";
+            ArrayList keys = new ArrayList();
+            ArrayList literals = new ArrayList();
+            foreach (DictionaryEntry entry in values)
+            {
+                keys.Add(entry.Key.ToString());
+                literals.Add(Literal(entry.Value));
+            }
+            return "insert into " + table + " (" + string.Join(",", (string[])keys.ToArray(typeof(string))) + ") values ("
+                + string.Join(",", (string[])literals.ToArray(typeof(string))) + ")";
         }
 
         public static string getUpdateSQL(string table, Hashtable values, ArrayList conditions)
         {
-            string[] sets = values.Keys.Cast<object>().Select(k => k + "=" + Literal(values[k])).ToArray();
-            return "update " + table + " set " + string.Join(",", sets) + Where(conditions);
+            ArrayList sets = new ArrayList();
+            foreach (DictionaryEntry entry in values)
+            {
+                sets.Add(entry.Key + "=" + Literal(entry.Value));
+            }
+            return "update " + table + " set " + string.Join(",", (string[])sets.ToArray(typeof(string))) + Where(conditions);
         }
 
         public static int ExecuteNonQuery(string sql)
@@ -66,7 +80,11 @@ namespace BLL
         /// </summary>
         public static string GetSqlByCondition(string[] tables, string[] fields, ArrayList conditions)
         {
-            string[] items = fields.Select(f => f == RowNumber ? "ROW_NUMBER() OVER (ORDER BY " + OrderMark + ") as " + RowNumber : f).ToArray();
+            string[] items = new string[fields.Length];
+            for (int i = 0; i < fields.Length; i++)
+            {
+                items[i] = fields[i] == RowNumber ? "ROW_NUMBER() OVER (ORDER BY " + OrderMark + ") as " + RowNumber : fields[i];
+            }
             return "select " + string.Join(",", items) + " from " + string.Join(",", tables) + BLL.Where(conditions);
         }
 

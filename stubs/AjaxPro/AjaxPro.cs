@@ -1,11 +1,9 @@
-// Stand-in for the AjaxPro library (no package of it is served here): the method attribute, the
-// page registration that writes the script proxy into the page, and a handler that serves the
-// proxy and runs a marked method on a POST, answering JSON {"value":..., "error":...}, with the
-// session the attribute asks for.
+// Stand-in for the AjaxPro library: the method attribute, the page registration that writes the
+// script proxy into the page, and a handler that serves the proxy and runs a marked method on a
+// POST, answering JSON {"value":..., "error":...}, with the session the attribute asks for.
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Web;
@@ -26,6 +24,8 @@ namespace AjaxPro
     [AttributeUsage(AttributeTargets.Method)]
     public class AjaxMethodAttribute : Attribute
     {
+        private HttpSessionStateRequirement myRequirement;
+
         public AjaxMethodAttribute() : this(HttpSessionStateRequirement.ReadWrite) { }
 
         public AjaxMethodAttribute(HttpSessionStateRequirement requirement)
@@ -33,7 +33,11 @@ namespace AjaxPro
             Requirement = requirement;
         }
 
-        public HttpSessionStateRequirement Requirement { get; private set; }
+        public HttpSessionStateRequirement Requirement
+        {
+            get { return myRequirement; }
+            private set { myRequirement = value; }
+        }
     }
 
     public static class Utility
@@ -109,13 +113,22 @@ namespace AjaxPro
         {
             StringBuilder js = new StringBuilder();
             js.AppendFormat("AjaxPro.ns('{0}'); {1} = {{\n", myType.Namespace, myType.FullName);
-            MethodInfo[] methods = myType.GetMethods().Where(m => Attribute.IsDefined(m, typeof(AjaxMethodAttribute))).ToArray();
-            for (int i = 0; i < methods.Length; i++)
+            List<MethodInfo> methods = new List<MethodInfo>();
+            foreach (MethodInfo method in myType.GetMethods())
             {
-                string[] names = methods[i].GetParameters().Select(p => p.Name).ToArray();
+                if (Attribute.IsDefined(method, typeof(AjaxMethodAttribute))) methods.Add(method);
+            }
+            for (int i = 0; i < methods.Count; i++)
+            {
+                StringBuilder names = new StringBuilder();
+                List<string> pairs = new List<string>();
+                foreach (ParameterInfo p in methods[i].GetParameters())
+                {
+                    names.Append(p.Name + ", ");
+                    pairs.Add("'" + p.Name + "': " + p.Name);
+                }
                 js.AppendFormat(" {0}: function ({1}callback) {{ return AjaxPro.call('{2}', '{0}', {{{3}}}, callback); }}{4}\n",
-                    methods[i].Name, string.Concat(names.Select(n => n + ", ").ToArray()), Utility.Url(myType),
-                    string.Join(", ", names.Select(n => "'" + n + "': " + n).ToArray()), i < methods.Length - 1 ? "," : "");
+                    methods[i].Name, names, Utility.Url(myType), string.Join(", ", pairs.ToArray()), i < methods.Count - 1 ? "," : "");
             }
             js.Append("};\n");
             context.Response.ContentType = "text/javascript";
@@ -145,11 +158,13 @@ namespace AjaxPro
             {
                 string body = new System.IO.StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
                 Dictionary<string, object> args = body.Trim().Length == 0 ? new Dictionary<string, object>() : json.Deserialize<Dictionary<string, object>>(body);
-                object[] values = myMethod.GetParameters().Select(p =>
+                ParameterInfo[] parameters = myMethod.GetParameters();
+                object[] values = new object[parameters.Length];
+                for (int i = 0; i < parameters.Length; i++)
                 {
                     object value;
-                    return args.TryGetValue(p.Name, out value) && value != null ? Convert.ChangeType(value, p.ParameterType) : null;
-                }).ToArray();
+                    values[i] = args.TryGetValue(parameters[i].Name, out value) && value != null ? Convert.ChangeType(value, parameters[i].ParameterType) : null;
+                }
                 object target = myMethod.IsStatic ? null : Activator.CreateInstance(myType);
                 answer["value"] = ToJson(myMethod.Invoke(target, values));
                 answer["error"] = null;
@@ -169,12 +184,22 @@ namespace AjaxPro
         {
             DataTable table = value as DataTable;
             if (table == null) return value;
-            return new Dictionary<string, object>
+            List<string> columns = new List<string>();
+            foreach (DataColumn c in table.Columns)
             {
-                { "Columns", table.Columns.Cast<DataColumn>().Select(c => c.ColumnName).ToArray() },
-                { "Rows", table.Rows.Cast<DataRow>().Select(r => table.Columns.Cast<DataColumn>()
-                    .ToDictionary(c => c.ColumnName, c => r.IsNull(c) ? null : r[c].ToString())).ToArray() }
-            };
+                columns.Add(c.ColumnName);
+            }
+            List<Dictionary<string, string>> rows = new List<Dictionary<string, string>>();
+            foreach (DataRow r in table.Rows)
+            {
+                Dictionary<string, string> row = new Dictionary<string, string>();
+                foreach (DataColumn c in table.Columns)
+                {
+                    row[c.ColumnName] = r.IsNull(c) ? null : r[c].ToString();
+                }
+                rows.Add(row);
+            }
+            return new Dictionary<string, object> { { "Columns", columns.ToArray() }, { "Rows", rows.ToArray() } };
         }
     }
 

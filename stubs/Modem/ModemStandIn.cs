@@ -205,7 +205,7 @@ namespace Modem.StandIn
             lock (myLock)
             {
                 Registration = status;
-                if (CregMode > 0) Unsolicited("+CREG: " + status + (status == 1 || status == 5 ? ",\"" + Lac + "\",\"" + CellId + "\"" : ""));
+                if (CregMode > 0) Unsolicited("+CREG: " + status + (CregMode == 2 && Registered() ? "," + Q(Lac) + "," + Q(CellId) : ""));
             }
         }
 
@@ -367,7 +367,7 @@ namespace Modem.StandIn
                 case "AT+CIMI": if (!SimReady()) return; Line(Imsi); Ok(); return;
                 case "AT+CNUM": if (!SimReady()) return; Line("+CNUM: " + Q("") + "," + Q(OwnNumber) + ",145"); Ok(); return;
                 case "AT+CREG":
-                    if (read) { Line("+CREG: 2," + (RadioOn() ? Registration : 0) + ",\"" + Lac + "\",\"" + CellId + "\""); Ok(); return; }
+                    if (read) { Line("+CREG: " + CregMode + "," + (RadioOn() ? Registration : 0) + (CregMode == 2 && Registered() ? "," + Q(Lac) + "," + Q(CellId) : "")); Ok(); return; }
                     if (p.Length > 0) int.TryParse(p[0], out CregMode);
                     Ok(); return;
                 case "AT+COPS": Cops(read, test, p); return;
@@ -375,7 +375,7 @@ namespace Modem.StandIn
                 case "AT*MRINFO": Line("*MRINFO: " + GsmRat + "," + UmtsRat); Ok(); return;
                 case "AT+CGEQNEG": Line("+CGEQNEG: 1,2,384," + DownlinkKbps + ",0,0,0,1500"); Ok(); return;
                 case "AT+CSQ": Line("+CSQ: " + Csq + ",99"); Ok(); return;
-                case "AT+CIND": Line("+CIND: 5," + Bars + ",1,0,0,0,0,0"); Ok(); return;
+                case "AT+CIND": Line("+CIND: 5," + Bars + "," + (Registered() ? 1 : 0) + ",0,0,0,0,0"); Ok(); return;
                 case "AT+CGATT":
                     if (read) { Line("+CGATT: " + (Attached ? 1 : 0)); Ok(); return; }
                     if (!Registered()) { Cme(30); return; }
@@ -417,7 +417,7 @@ namespace Modem.StandIn
         private void Cops(bool read, bool test, string[] p)
         {
             if (!Registered() && (read || test)) { Cme(30); return; }
-            Operator current = Operators.FirstOrDefault(o => o.Status == 2);
+            Operator current = OperatorWhere(2, null);
             if (read)
             {
                 if (current == null) { Line("+COPS: " + SelectionMode); Ok(); return; }
@@ -428,7 +428,12 @@ namespace Modem.StandIn
             }
             if (test)
             {
-                Line("+COPS: " + string.Join(",", Operators.Select(o => "(" + o.Status + "," + Q(o.Long) + "," + Q(o.Short) + "," + Q(o.Numeric) + "," + o.Act + ")")) + ",,(0,1,3,4),(0,1,2)");
+                StringBuilder list = new StringBuilder("+COPS: ");
+                foreach (Operator o in Operators)
+                {
+                    list.Append("(" + o.Status + "," + Q(o.Long) + "," + Q(o.Short) + "," + Q(o.Numeric) + "," + o.Act + "),");
+                }
+                Line(list + ",(0,1,3,4),(0,1,2)");
                 Ok();
                 return;
             }
@@ -437,13 +442,23 @@ namespace Modem.StandIn
             if (mode == 3) { int.TryParse(p.Length > 1 ? p[1] : "0", out myCopsFormat); Ok(); return; }
             if (mode == 1 || mode == 4)
             {
-                Operator wanted = Operators.FirstOrDefault(o => p.Length > 2 && o.Numeric == p[2]);
+                Operator wanted = p.Length > 2 ? OperatorWhere(-1, p[2]) : null;
                 if (wanted == null || wanted.Status == 3) { Cme(wanted == null ? 32 : 31); return; }
                 if (current != null) current.Status = 1;
                 wanted.Status = 2;
             }
             SelectionMode = mode;
             Ok();
+        }
+
+        // The first operator with the status given, or with the numeric name given.
+        private Operator OperatorWhere(int status, string numeric)
+        {
+            foreach (Operator o in Operators)
+            {
+                if (o.Status == status || o.Numeric == numeric) return o;
+            }
+            return null;
         }
 
         // AT+CCFC=reason,mode[,number[,type[,class]]]: mode 0 disable, 1 enable, 2 query, 3 register, 4 erase.
@@ -538,7 +553,12 @@ namespace Modem.StandIn
         private string Q(string text)
         {
             if (!myUcs2) return "\"" + text + "\"";
-            return "\"" + string.Concat(Encoding.BigEndianUnicode.GetBytes(text).Select(b => b.ToString("X2"))) + "\"";
+            StringBuilder hex = new StringBuilder("\"");
+            foreach (byte b in Encoding.BigEndianUnicode.GetBytes(text))
+            {
+                hex.Append(b.ToString("X2"));
+            }
+            return hex.Append('"').ToString();
         }
 
         private static string DecodeQuoted(string line)

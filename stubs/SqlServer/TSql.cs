@@ -71,7 +71,11 @@ namespace SqlServer.StandIn
                 }
                 if (word == "IF")
                 {
-                    int begin = tokens.FindIndex(position, t => t.ToUpperInvariant() == "BEGIN");
+                    int begin = position;
+                    while (tokens[begin].ToUpperInvariant() != "BEGIN")
+                    {
+                        begin++;
+                    }
                     List<string> condition = tokens.GetRange(position + 1, begin - position - 1);
                     position = begin + 1;
                     bool run = Convert.ToInt64(Scalar("select case when " + Join(Substitute(condition, variables)) + " then 1 else 0 end", parameters)) == 1;
@@ -197,14 +201,28 @@ namespace SqlServer.StandIn
 
         private static List<string> Substitute(List<string> tokens, Dictionary<string, object> variables)
         {
-            return tokens.Select(t =>
+            List<string> output = new List<string>();
+            foreach (string t in tokens)
             {
                 object value;
-                if (!t.StartsWith("@") || !variables.TryGetValue(t, out value)) return t;
-                if (value == null) return "null";
-                if (value is string) return "'" + ((string)value).Replace("'", "''") + "'";
-                return Convert.ToString(value, CultureInfo.InvariantCulture);
-            }).ToList();
+                if (!t.StartsWith("@") || !variables.TryGetValue(t, out value))
+                {
+                    output.Add(t);
+                }
+                else if (value == null)
+                {
+                    output.Add("null");
+                }
+                else if (value is string)
+                {
+                    output.Add("'" + ((string)value).Replace("'", "''") + "'");
+                }
+                else
+                {
+                    output.Add(Convert.ToString(value, CultureInfo.InvariantCulture));
+                }
+            }
+            return output;
         }
 
         private static List<string> Rewrite(List<string> tokens)

@@ -36,7 +36,9 @@ namespace SqlServer.StandIn
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
-                new Thread(() => new TdsSession(client, engine).Serve()) { IsBackground = true }.Start();
+                Thread thread = new Thread(new ThreadStart(new TdsSession(client, engine).Serve));
+                thread.IsBackground = true;
+                thread.Start();
             }
         }
     }

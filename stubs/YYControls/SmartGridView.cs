@@ -1,5 +1,5 @@
-// Stand-in for YYControls.SmartGridView (no package of it is served here): the pages use it as a
-// plain GridView, with its sorting, paging and row events.
+// Stand-in for YYControls.SmartGridView: the pages use it as a plain GridView, with its sorting,
+// paging and row events.
 using System.Web.UI.WebControls;
 
 namespace YYControls

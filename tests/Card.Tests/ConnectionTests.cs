@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Card.Tests
 {
-    /// <summary>C17: connect, status, statistics, disconnect and diagnostics on the stand-in.</summary>
+    /// <summary>The packet connection: connect, status, statistics, disconnect and diagnostics on the stand-in.</summary>
     public class ConnectionTests
     {
         private static void Connect(CardRun run)
@@ -21,6 +21,7 @@ namespace Card.Tests
                 CardRun.Wait(() => status.IsConnected, "connected");
                 Assert.Equal("10.64.12.7", status.IPAdress);
                 Assert.Equal("internet", run.Modem.LastApn);
+                Assert.True(run.Modem.Commands.FindIndex(c => c.StartsWith("AT+CGDCONT=1")) < run.Modem.Commands.IndexOf("AT+CGPADDR=1"));
                 Assert.Equal(AgentAccess.Connected, run.Card.Agency.AccessLevel);
 
                 StatisticsData statistics = run.Card.Connection.Statistics;
@@ -38,6 +39,21 @@ namespace Card.Tests
         }
 
         [Fact]
+        public void ConnectAfterTheCardWasPulledOutAndPutBack()
+        {
+            using (CardRun run = new CardRun().InService())
+            {
+                run.Modem.Remove();
+                CardRun.Wait(() => !run.Card.Startup.Inserted.IsInserted, "removal");
+                run.Modem.Removed = false;
+                CardRun.Wait(() => run.Card.Network.Service.HasService, "service again", 60);
+                Connect(run);
+                CardRun.Wait(() => run.Card.Connection.Status.IsConnected, "connected");
+                Assert.Equal("10.64.12.7", run.Card.Connection.Status.IPAdress);
+            }
+        }
+
+        [Fact]
         public void RefusedConnectIsDiagnosedAndTriedOnceMore()
         {
             using (CardRun run = new CardRun(setUp: m => m.RefuseConnect = true).InService())
@@ -48,6 +64,7 @@ namespace Card.Tests
                 Assert.Equal(SMCauses.SM26_Insufficient_resources, diagnostic.SMCause);
                 Assert.Equal(ConnectionReason.CmeError, run.Card.Connection.Status.Reason);
                 CardRun.Wait(() => !run.Card.Connection.Status.FirstReconnectAttempt && run.Modem.Commands.FindAll(c => c == "AT+CEER").Count == 2, "second attempt diagnosed");
+                Assert.Equal("internet", run.Modem.LastApn);
             }
         }
 

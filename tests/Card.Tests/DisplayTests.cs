@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Card.Tests
 {
-    /// <summary>C20 MessageDisplay on a real window (run under Xvfb).</summary>
+    /// <summary>MessageDisplay's status label, message box, progress bar and caption on a real window (run under Xvfb).</summary>
     public class DisplayTests
     {
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Card.Tests
 {
-    /// <summary>C7 to C16 through CardCore and its systems on the stand-in.</summary>
+    /// <summary>Radio, SIM lock, service, signal, attach, operators, PLMN, preferred networks, call forwarding and subscriber data through CardCore and its systems on the stand-in.</summary>
     public class NetworkTests
     {
         [Fact]
@@ -26,6 +26,20 @@ namespace Card.Tests
                 CardRun.Wait(() => radio.IsOn && run.Modem.Cfun == 1, "radio on");
                 Assert.Equal(1, run.Card.LastCfunSent);
                 CardRun.Wait(() => service.HasService, "service again");
+            }
+        }
+
+        [Fact]
+        public void RadioGoesOffAndComesBackThroughTheDriver()
+        {
+            using (CardRun run = new CardRun("MCCI PC300 Modem").InService())
+            {
+                run.Card.Hardware.DisableGsmRadio();
+                CardRun.Wait(() => !run.Card.Hardware.Radio.IsOn && run.Modem.Cfun == 4, "radio off");
+                Assert.Equal(4, run.Card.LastCfunSent);
+                CardRun.Wait(() => run.Card.Agency.AccessLevel == AgentAccess.RadioOff, "radio off level");
+                run.Card.Hardware.SetFunctionFull();
+                CardRun.Wait(() => run.Card.Hardware.Radio.IsOn && run.Card.Network.Service.HasService, "radio on and service", 60);
             }
         }
 
@@ -59,6 +73,39 @@ namespace Card.Tests
         }
 
         [Fact]
+        public void WrongPinCostsAnAttemptAndTheRightOneBringsService()
+        {
+            using (CardRun run = new CardRun(setUp: m => m.PinRequired = true).Started())
+            {
+                SystemHardware hardware = run.Card.Hardware;
+                CardRun.Wait(() => hardware.Lock.Lock == LockType.Sim && hardware.LockRetry.Chv1 == 3, "SIM PIN");
+                hardware.UnlockSim("0000");
+                CardRun.Wait(() => hardware.LockRetry.Chv1 == 2 && !hardware.Unlock.IsSimUnlocking, "attempt spent");
+                Assert.False(hardware.Unlock.Success);
+                Assert.Equal(LockType.Sim, hardware.Lock.Lock);
+
+                hardware.UnlockSim("1234");
+                CardRun.Wait(() => hardware.Lock.Lock == LockType.Ready && hardware.Unlock.Success, "unlocked");
+                Assert.Equal(3, hardware.LockRetry.Chv1);
+                CardRun.Wait(() => run.Card.Network.Service.HasService, "service", 60);
+            }
+        }
+
+        [Fact]
+        public void PukSetsANewPin()
+        {
+            using (CardRun run = new CardRun(setUp: m => { m.PinRequired = true; m.PinRetries = 0; }).Started())
+            {
+                SystemHardware hardware = run.Card.Hardware;
+                CardRun.Wait(() => hardware.Lock.Lock == LockType.Puk, "SIM PUK");
+                hardware.UnlockSimPuk("12345678", "4321");
+                CardRun.Wait(() => hardware.Lock.Lock == LockType.Ready && hardware.Unlock.Success, "unlocked");
+                Assert.Equal("4321", run.Modem.Pin);
+                Assert.Equal(3, hardware.LockRetry.Chv1);
+            }
+        }
+
+        [Fact]
         public void ServiceGivesRegistrationOperatorNamesPlmnAndTechnology()
         {
             using (CardRun run = new CardRun().InService())
@@ -81,6 +128,7 @@ namespace Card.Tests
                 ServiceData service = run.Card.Network.Service;
                 run.Modem.SetRegistration(5);
                 CardRun.Wait(() => service.Registration == RegistrationType.Roaming && service.unsolCREGvalue == 5, "roaming");
+                Assert.Equal("00C3", service.LocationAreaCode);
                 run.Modem.SetRegistration(0);
                 CardRun.Wait(() => service.Registration == RegistrationType.None && !service.HasService, "unregistered");
             }

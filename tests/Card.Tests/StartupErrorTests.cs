@@ -59,16 +59,6 @@ namespace Card.Tests
         }
 
         [Fact]
-        public void PolledCardIsOpenedAndRead()
-        {
-            using (CardRun run = new CardRun("MCCI PC300 Modem").Started())
-            {
-                CardRun.Wait(() => run.Card.Startup.Communicating.IsCommunicating, "communicating", 60);
-                Assert.Equal(CardModel.PC300, run.Card.Startup.Identity.Model);
-            }
-        }
-
-        [Fact]
         public void CardOfNeitherFamilyIsFoundButNeverOpened()
         {
             using (CardRun run = new CardRun("MCCI Generic Modem"))

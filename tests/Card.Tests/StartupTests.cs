@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Card.Tests
 {
-    /// <summary>C1 to C6 and C18 through CardCore on the stand-in, and the error paths under them.</summary>
+    /// <summary>Start, stop, AT commands, version, logs, CME errors, character set and resume through CardCore on the stand-in.</summary>
     public class StartupTests
     {
         [Fact]

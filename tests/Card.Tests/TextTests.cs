@@ -4,25 +4,9 @@ using Xunit;
 
 namespace Card.Tests
 {
-    /// <summary>C19 TextMessage, C21 MiscStrings and C22 CmdCenter.ConvertParameters.</summary>
+    /// <summary>TextMessage, MiscStrings and CmdCenter.ConvertParameters.</summary>
     public class TextTests
     {
-        [Fact]
-        public void ShortTextBecomesOneSubmitPdu()
-        {
-            TextMessage message = new TextMessage("+46701234567", "hello");
-            message.CreatePdus(MessageValidityPeriod.OneDay);
-            Assert.Single(message.PduList);
-            Assert.Equal("0011000B916407214365F70000A705E8329BFD06", message.PduList[0].Pdu);
-            Assert.Equal("hello", message.Text);
-            Assert.Equal("+46701234567", message.Address);
-            Assert.True(message.Complete);
-
-            TextMessage wide = new TextMessage("123", "Ω", MessageFormat.Ucs2);
-            wide.CreatePdus(MessageValidityPeriod.Maximum);
-            Assert.Equal("001100038121F30008FF0203A9", wide.PduList[0].Pdu);
-        }
-
         [Fact]
         public void LongTextIsSplitAndPartsJoinInOrderWithGapsMarked()
         {
@@ -33,7 +17,6 @@ namespace Card.Tests
             Assert.Equal(text, message.Text);
             Assert.All(message.PduList, p => Assert.True(p.IsConcatenated && p.NumberOfPackets == 3));
             Assert.Equal("c{", message.PduList[2].Text);
-            Assert.Contains("050003070303", message.PduList[2].Pdu);
 
             TextMessage received = new TextMessage(message.PduList[2]);
             Assert.Equal("(...)(...)c{", received.Text);

@@ -47,8 +47,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                 if (parts.Length == 1)
                 {   
                     Log.Card(InfoString() + " Connection error: " + parts[0]);
-                    // Matching is by substring, so the order of these checks matters; "SM8" is
-                    // matched as a whole code, so "SM81" or "SM80" does not land on its cause.
+                    // "SM8" is matched as a whole code, so "SM81" or "SM80" does not land on its cause.
                     if (System.Text.RegularExpressions.Regex.IsMatch(parts[0], @"\bSM8\b"))
                     {
                         myData.SMCause = SMCauses.SM8_Operator_Determined_Barring;

@@ -76,6 +76,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             myAgentDisconnectAT.StartAT();
             myAgentStatistics.Start();
             myAgentConnectionAT.StartAT();
+            mycard.Agency.AddAlert(new Alert("*E2NAP", new Alert.AlertCallback(ConnectionStatusParser)));
         }
          ///<summary>
         /// Kill all agents.

@@ -139,8 +139,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         ///</summary>
         public void ReConnect()
         {
-            // The stored values are used as they are. After a UCS2 Connect, UserName, Password and
-            // Apn already hold hex-encoded text, so this encodes them a second time.
+            // The stored values are the plain ones of the last Connect, encoded again as there.
             Connect(Apn, UserName, Password, IPDNS, IPAltDNS, IPAddr, AutProtocols, enableHeaderComp, enableDataComp);
         }
         
@@ -182,18 +181,18 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             Account = "Calvalin";
             if (myUseUcs2)
             {
-                // Encoding replaces the stored properties themselves, not copies, which is what
-                // ReConnect later reads.
+                // Only the values handed to the driver are encoded; the stored ones stay plain for
+                // ReConnect.
                 dialString = EncodeCommandParameter(dialString);
-                UserName = EncodeCommandParameter(UserName);
-                Password = EncodeCommandParameter(Password);
-                Apn = EncodeCommandParameter(Apn);
+                userName = EncodeCommandParameter(userName);
+                password = EncodeCommandParameter(password);
+                apn = EncodeCommandParameter(apn);
                 Account = EncodeCommandParameter(Account);
             }
             uint flags = 0;
 
             ConnectParametersPC300 p =
-                new ConnectParametersPC300(dialString, UserName, Password, Apn, Account, flags, ipAddr, DNSAddr, AltDNSAddr, authenticationProtocols);
+                new ConnectParametersPC300(dialString, userName, password, apn, Account, flags, ipAddr, DNSAddr, AltDNSAddr, authenticationProtocols);
 
             AddCmd (new CmdIo (this, new CmdIoHandler (ConnectParser),
                 DeviceIoctlCode.GprsConnectEx, p, null));

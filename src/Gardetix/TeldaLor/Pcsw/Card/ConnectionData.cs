@@ -23,21 +23,62 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
     public sealed class ConnectionData : DataAbstractBase
     {
+        private ConnectionState myState;
+        private ConnectionReason myReason;
+        private string myIPAdress;
+        private string myDNSAdress;
+        private int myCmeeErrorCode;
+        private bool myIsRasError;
+        private int myRasErrorCode;
+        private bool myFirstReconnectAttempt;
+
         public ConnectionData()
         {
             Erase();
             FirstReconnectAttempt = true;
         }
 
-        public ConnectionState State { get; internal set; }
-        public ConnectionReason Reason { get; internal set; }
-        public string IPAdress { get; internal set; }
-        public string DNSAdress { get; internal set; }
-        public int CmeeErrorCode { get; internal set; }
-        public bool IsRasError { get; internal set; }
-        public int RasErrorCode { get; internal set; }
+        public ConnectionState State
+        {
+            get { return myState; }
+            internal set { myState = value; }
+        }
+        public ConnectionReason Reason
+        {
+            get { return myReason; }
+            internal set { myReason = value; }
+        }
+        public string IPAdress
+        {
+            get { return myIPAdress; }
+            internal set { myIPAdress = value; }
+        }
+        public string DNSAdress
+        {
+            get { return myDNSAdress; }
+            internal set { myDNSAdress = value; }
+        }
+        public int CmeeErrorCode
+        {
+            get { return myCmeeErrorCode; }
+            internal set { myCmeeErrorCode = value; }
+        }
+        public bool IsRasError
+        {
+            get { return myIsRasError; }
+            internal set { myIsRasError = value; }
+        }
+        public int RasErrorCode
+        {
+            get { return myRasErrorCode; }
+            internal set { myRasErrorCode = value; }
+        }
         /// <summary>A connection that fails for lack of resources is tried once more.</summary>
-        public bool FirstReconnectAttempt { get; internal set; }
+        public bool FirstReconnectAttempt
+        {
+            get { return myFirstReconnectAttempt; }
+            internal set { myFirstReconnectAttempt = value; }
+        }
 
         public bool IsConnected { get { return State == ConnectionState.Connected; } }
         public bool IsDisconnected { get { return State == ConnectionState.Disconnected; } }
@@ -65,6 +106,19 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     /// </summary>
     public sealed class StatisticsData : DataAbstractBase
     {
+        private ulong myTxBytes;
+        private ulong myRxBytes;
+        private ulong myTmpTxBytes;
+        private ulong myTmpRxBytes;
+        private ulong myTxFrames;
+        private ulong myRxFrames;
+        private ulong myErrors;
+        private ulong myMilliseconds;
+        private ulong myRxRate;
+        private ulong myTxRate;
+        private bool myCorruptTimer;
+        private DateTime myTimeStamp;
+
         private bool myConnectionStartup;
 
         public StatisticsData() { Erase(); }
@@ -72,21 +126,69 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         /// <summary>Samples the rates are averaged over, one a second.</summary>
         public int RateAveragingWindow { get { return 5; } }
 
-        public ulong TxBytes { get; internal set; }
-        public ulong RxBytes { get; internal set; }
-        public ulong TmpTxBytes { get; internal set; }
-        public ulong TmpRxBytes { get; internal set; }
-        public ulong TxFrames { get; internal set; }
-        public ulong RxFrames { get; internal set; }
-        public ulong Errors { get; internal set; }
-        public ulong Milliseconds { get; internal set; }
-        public ulong RxRate { get; internal set; }
-        public ulong TxRate { get; internal set; }
-        public bool CorruptTimer { get; internal set; }
+        public ulong TxBytes
+        {
+            get { return myTxBytes; }
+            internal set { myTxBytes = value; }
+        }
+        public ulong RxBytes
+        {
+            get { return myRxBytes; }
+            internal set { myRxBytes = value; }
+        }
+        public ulong TmpTxBytes
+        {
+            get { return myTmpTxBytes; }
+            internal set { myTmpTxBytes = value; }
+        }
+        public ulong TmpRxBytes
+        {
+            get { return myTmpRxBytes; }
+            internal set { myTmpRxBytes = value; }
+        }
+        public ulong TxFrames
+        {
+            get { return myTxFrames; }
+            internal set { myTxFrames = value; }
+        }
+        public ulong RxFrames
+        {
+            get { return myRxFrames; }
+            internal set { myRxFrames = value; }
+        }
+        public ulong Errors
+        {
+            get { return myErrors; }
+            internal set { myErrors = value; }
+        }
+        public ulong Milliseconds
+        {
+            get { return myMilliseconds; }
+            internal set { myMilliseconds = value; }
+        }
+        public ulong RxRate
+        {
+            get { return myRxRate; }
+            internal set { myRxRate = value; }
+        }
+        public ulong TxRate
+        {
+            get { return myTxRate; }
+            internal set { myTxRate = value; }
+        }
+        public bool CorruptTimer
+        {
+            get { return myCorruptTimer; }
+            internal set { myCorruptTimer = value; }
+        }
         internal bool firstTimeVisit;
 
         /// <summary>When the connection was started; the own timer counts from it.</summary>
-        public DateTime TimeStamp { get; internal set; }
+        public DateTime TimeStamp
+        {
+            get { return myTimeStamp; }
+            internal set { myTimeStamp = value; }
+        }
 
         /// <summary>Set when a connection starts, which restarts the own timer.</summary>
         public bool ConnectionStartup
@@ -117,10 +219,21 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     /// <summary>Cause of the last failed connection, as AT+CEER gives it.</summary>
     public sealed class ConnectionDiagnosticData : DataAbstractBase
     {
+        private SMCauses mySMCause;
+        private CmeeErrorCodes myCMEError;
+
         public ConnectionDiagnosticData() { Erase(); }
 
-        public SMCauses SMCause { get; internal set; }
-        public CmeeErrorCodes CMEError { get; internal set; }
+        public SMCauses SMCause
+        {
+            get { return mySMCause; }
+            internal set { mySMCause = value; }
+        }
+        public CmeeErrorCodes CMEError
+        {
+            get { return myCMEError; }
+            internal set { myCMEError = value; }
+        }
 
         internal override void Erase()
         {

@@ -83,6 +83,42 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     /// </summary>
     public sealed class ServiceData : DataAbstractBase
     {
+        private RegistrationType myRegistration;
+        private ServiceType myServiceType;
+        private string myLongOperatorName;
+        private string myShortOperatorName;
+        private string myPlmn;
+        private int myAcT;
+        private string myLocationAreaCode;
+        private string myCellId;
+        private ATCmdResult myLatestATCmdResult;
+        private int myErrorCode;
+        private bool myDivertCall;
+        private string myStatusMessage;
+        private string myCallForwardNumberVoiceAlways;
+        private string myCallForwardNumberVoiceMobileBusy;
+        private string myCallForwardNumberVoiceNoReply;
+        private string myCallForwardNumberVoiceNotReachable;
+        private string myCallForwardNumberFaxAlways;
+        private string myCallForwardNumberDataAlways;
+        private DivertCallResults myCallForwardResultVoiceAlways;
+        private DivertCallResults myCallForwardResultVoiceMobileBusy;
+        private DivertCallResults myCallForwardResultVoiceNoReply;
+        private DivertCallResults myCallForwardResultVoiceNotReachable;
+        private DivertCallResults myCallForwardResultFaxAlways;
+        private DivertCallResults myCallForwardResultDataAlways;
+        private bool myHasVoiceAlwaysCallForwardingNumberSetRoutineReturned;
+        private bool myHasVoiceMobileBusyCallForwardingNumberSetRoutineReturned;
+        private bool myHasVoiceNoReplyCallForwardingNumberSetRoutineReturned;
+        private bool myHasVoiceNotReachableCallForwardingNumberSetRoutineReturned;
+        private bool myHasFaxAlwaysCallForwardingNumberSetRoutineReturned;
+        private bool myHasDataSyncAlwaysCallForwardingNumberSetRoutineReturned;
+        private bool myHasDataAsyncAlwaysCallForwardingNumberSetRoutineReturned;
+        private bool myHasUnconditionalCallForwardingRetrieveRoutineReturned;
+        private bool myHasMobileBusyCallForwardingRetrieveRoutineReturned;
+        private bool myHasNoReplyCallForwardingRetrieveRoutineReturned;
+        private bool myHasNotReachableCallForwardingRetrieveRoutineReturned;
+
         public int unsolCREGvalue;
         public ArrayList OperatorList = new ArrayList();
         public bool blnManualOperator;
@@ -97,16 +133,56 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
         public ServiceData() { Erase(); }
 
-        public RegistrationType Registration { get; internal set; }
-        public ServiceType ServiceType { get; internal set; }
-        public string LongOperatorName { get; internal set; }
-        public string ShortOperatorName { get; internal set; }
-        public string Plmn { get; internal set; }
-        public int AcT { get; internal set; }
-        public string LocationAreaCode { get; internal set; }
-        public string CellId { get; internal set; }
-        public ATCmdResult LatestATCmdResult { get; internal set; }
-        public int ErrorCode { get; internal set; }
+        public RegistrationType Registration
+        {
+            get { return myRegistration; }
+            internal set { myRegistration = value; }
+        }
+        public ServiceType ServiceType
+        {
+            get { return myServiceType; }
+            internal set { myServiceType = value; }
+        }
+        public string LongOperatorName
+        {
+            get { return myLongOperatorName; }
+            internal set { myLongOperatorName = value; }
+        }
+        public string ShortOperatorName
+        {
+            get { return myShortOperatorName; }
+            internal set { myShortOperatorName = value; }
+        }
+        public string Plmn
+        {
+            get { return myPlmn; }
+            internal set { myPlmn = value; }
+        }
+        public int AcT
+        {
+            get { return myAcT; }
+            internal set { myAcT = value; }
+        }
+        public string LocationAreaCode
+        {
+            get { return myLocationAreaCode; }
+            internal set { myLocationAreaCode = value; }
+        }
+        public string CellId
+        {
+            get { return myCellId; }
+            internal set { myCellId = value; }
+        }
+        public ATCmdResult LatestATCmdResult
+        {
+            get { return myLatestATCmdResult; }
+            internal set { myLatestATCmdResult = value; }
+        }
+        public int ErrorCode
+        {
+            get { return myErrorCode; }
+            internal set { myErrorCode = value; }
+        }
 
         public bool IsRegistered
         {
@@ -119,33 +195,133 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             get { return IsRegistered && ServiceType != ServiceType.None; }
         }
 
-        public bool DivertCall { get; set; }
-        public string StatusMessage { get; internal set; }
+        public bool DivertCall
+        {
+            get { return myDivertCall; }
+            set { myDivertCall = value; }
+        }
+        public string StatusMessage
+        {
+            get { return myStatusMessage; }
+            internal set { myStatusMessage = value; }
+        }
 
-        public string CallForwardNumberVoiceAlways { get; internal set; }
-        public string CallForwardNumberVoiceMobileBusy { get; internal set; }
-        public string CallForwardNumberVoiceNoReply { get; internal set; }
-        public string CallForwardNumberVoiceNotReachable { get; internal set; }
-        public string CallForwardNumberFaxAlways { get; internal set; }
-        public string CallForwardNumberDataAlways { get; internal set; }
-        public DivertCallResults CallForwardResultVoiceAlways { get; internal set; }
-        public DivertCallResults CallForwardResultVoiceMobileBusy { get; internal set; }
-        public DivertCallResults CallForwardResultVoiceNoReply { get; internal set; }
-        public DivertCallResults CallForwardResultVoiceNotReachable { get; internal set; }
-        public DivertCallResults CallForwardResultFaxAlways { get; internal set; }
-        public DivertCallResults CallForwardResultDataAlways { get; internal set; }
+        public string CallForwardNumberVoiceAlways
+        {
+            get { return myCallForwardNumberVoiceAlways; }
+            internal set { myCallForwardNumberVoiceAlways = value; }
+        }
+        public string CallForwardNumberVoiceMobileBusy
+        {
+            get { return myCallForwardNumberVoiceMobileBusy; }
+            internal set { myCallForwardNumberVoiceMobileBusy = value; }
+        }
+        public string CallForwardNumberVoiceNoReply
+        {
+            get { return myCallForwardNumberVoiceNoReply; }
+            internal set { myCallForwardNumberVoiceNoReply = value; }
+        }
+        public string CallForwardNumberVoiceNotReachable
+        {
+            get { return myCallForwardNumberVoiceNotReachable; }
+            internal set { myCallForwardNumberVoiceNotReachable = value; }
+        }
+        public string CallForwardNumberFaxAlways
+        {
+            get { return myCallForwardNumberFaxAlways; }
+            internal set { myCallForwardNumberFaxAlways = value; }
+        }
+        public string CallForwardNumberDataAlways
+        {
+            get { return myCallForwardNumberDataAlways; }
+            internal set { myCallForwardNumberDataAlways = value; }
+        }
+        public DivertCallResults CallForwardResultVoiceAlways
+        {
+            get { return myCallForwardResultVoiceAlways; }
+            internal set { myCallForwardResultVoiceAlways = value; }
+        }
+        public DivertCallResults CallForwardResultVoiceMobileBusy
+        {
+            get { return myCallForwardResultVoiceMobileBusy; }
+            internal set { myCallForwardResultVoiceMobileBusy = value; }
+        }
+        public DivertCallResults CallForwardResultVoiceNoReply
+        {
+            get { return myCallForwardResultVoiceNoReply; }
+            internal set { myCallForwardResultVoiceNoReply = value; }
+        }
+        public DivertCallResults CallForwardResultVoiceNotReachable
+        {
+            get { return myCallForwardResultVoiceNotReachable; }
+            internal set { myCallForwardResultVoiceNotReachable = value; }
+        }
+        public DivertCallResults CallForwardResultFaxAlways
+        {
+            get { return myCallForwardResultFaxAlways; }
+            internal set { myCallForwardResultFaxAlways = value; }
+        }
+        public DivertCallResults CallForwardResultDataAlways
+        {
+            get { return myCallForwardResultDataAlways; }
+            internal set { myCallForwardResultDataAlways = value; }
+        }
 
-        public bool HasVoiceAlwaysCallForwardingNumberSetRoutineReturned { get; internal set; }
-        public bool HasVoiceMobileBusyCallForwardingNumberSetRoutineReturned { get; internal set; }
-        public bool HasVoiceNoReplyCallForwardingNumberSetRoutineReturned { get; internal set; }
-        public bool HasVoiceNotReachableCallForwardingNumberSetRoutineReturned { get; internal set; }
-        public bool HasFaxAlwaysCallForwardingNumberSetRoutineReturned { get; internal set; }
-        public bool HasDataSyncAlwaysCallForwardingNumberSetRoutineReturned { get; internal set; }
-        public bool HasDataAsyncAlwaysCallForwardingNumberSetRoutineReturned { get; internal set; }
-        public bool HasUnconditionalCallForwardingRetrieveRoutineReturned { get; internal set; }
-        public bool HasMobileBusyCallForwardingRetrieveRoutineReturned { get; internal set; }
-        public bool HasNoReplyCallForwardingRetrieveRoutineReturned { get; internal set; }
-        public bool HasNotReachableCallForwardingRetrieveRoutineReturned { get; internal set; }
+        public bool HasVoiceAlwaysCallForwardingNumberSetRoutineReturned
+        {
+            get { return myHasVoiceAlwaysCallForwardingNumberSetRoutineReturned; }
+            internal set { myHasVoiceAlwaysCallForwardingNumberSetRoutineReturned = value; }
+        }
+        public bool HasVoiceMobileBusyCallForwardingNumberSetRoutineReturned
+        {
+            get { return myHasVoiceMobileBusyCallForwardingNumberSetRoutineReturned; }
+            internal set { myHasVoiceMobileBusyCallForwardingNumberSetRoutineReturned = value; }
+        }
+        public bool HasVoiceNoReplyCallForwardingNumberSetRoutineReturned
+        {
+            get { return myHasVoiceNoReplyCallForwardingNumberSetRoutineReturned; }
+            internal set { myHasVoiceNoReplyCallForwardingNumberSetRoutineReturned = value; }
+        }
+        public bool HasVoiceNotReachableCallForwardingNumberSetRoutineReturned
+        {
+            get { return myHasVoiceNotReachableCallForwardingNumberSetRoutineReturned; }
+            internal set { myHasVoiceNotReachableCallForwardingNumberSetRoutineReturned = value; }
+        }
+        public bool HasFaxAlwaysCallForwardingNumberSetRoutineReturned
+        {
+            get { return myHasFaxAlwaysCallForwardingNumberSetRoutineReturned; }
+            internal set { myHasFaxAlwaysCallForwardingNumberSetRoutineReturned = value; }
+        }
+        public bool HasDataSyncAlwaysCallForwardingNumberSetRoutineReturned
+        {
+            get { return myHasDataSyncAlwaysCallForwardingNumberSetRoutineReturned; }
+            internal set { myHasDataSyncAlwaysCallForwardingNumberSetRoutineReturned = value; }
+        }
+        public bool HasDataAsyncAlwaysCallForwardingNumberSetRoutineReturned
+        {
+            get { return myHasDataAsyncAlwaysCallForwardingNumberSetRoutineReturned; }
+            internal set { myHasDataAsyncAlwaysCallForwardingNumberSetRoutineReturned = value; }
+        }
+        public bool HasUnconditionalCallForwardingRetrieveRoutineReturned
+        {
+            get { return myHasUnconditionalCallForwardingRetrieveRoutineReturned; }
+            internal set { myHasUnconditionalCallForwardingRetrieveRoutineReturned = value; }
+        }
+        public bool HasMobileBusyCallForwardingRetrieveRoutineReturned
+        {
+            get { return myHasMobileBusyCallForwardingRetrieveRoutineReturned; }
+            internal set { myHasMobileBusyCallForwardingRetrieveRoutineReturned = value; }
+        }
+        public bool HasNoReplyCallForwardingRetrieveRoutineReturned
+        {
+            get { return myHasNoReplyCallForwardingRetrieveRoutineReturned; }
+            internal set { myHasNoReplyCallForwardingRetrieveRoutineReturned = value; }
+        }
+        public bool HasNotReachableCallForwardingRetrieveRoutineReturned
+        {
+            get { return myHasNotReachableCallForwardingRetrieveRoutineReturned; }
+            internal set { myHasNotReachableCallForwardingRetrieveRoutineReturned = value; }
+        }
 
         internal void ClearCallForwardingRoutinesReturnFlags()
         {
@@ -192,11 +368,27 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
     public sealed class SignalData : DataAbstractBase
     {
+        private int myCsq;
+        private int myDbm;
+        private SignalStrength myBars;
+
         public SignalData() { Erase(); }
 
-        public int Csq { get; internal set; }
-        public int Dbm { get; internal set; }
-        public SignalStrength Bars { get; internal set; }
+        public int Csq
+        {
+            get { return myCsq; }
+            internal set { myCsq = value; }
+        }
+        public int Dbm
+        {
+            get { return myDbm; }
+            internal set { myDbm = value; }
+        }
+        public SignalStrength Bars
+        {
+            get { return myBars; }
+            internal set { myBars = value; }
+        }
 
         internal override void Erase()
         {
@@ -212,9 +404,15 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     /// <summary>Packet service attach state (+CGATT).</summary>
     public sealed class AttachData : DataAbstractBase
     {
+        private bool myIsAttached;
+
         public AttachData() { Erase(); }
 
-        public bool IsAttached { get; internal set; }
+        public bool IsAttached
+        {
+            get { return myIsAttached; }
+            internal set { myIsAttached = value; }
+        }
 
         internal override void Erase()
         {
@@ -244,9 +442,15 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     /// <summary>The +COPS selection mode: 0 automatic, 1 manual, 4 manual then automatic.</summary>
     public sealed class PLMNSelectionData : DataAbstractBase
     {
+        private int myMode;
+
         public PLMNSelectionData() { Erase(); }
 
-        public int Mode { get; internal set; }
+        public int Mode
+        {
+            get { return myMode; }
+            internal set { myMode = value; }
+        }
 
         internal override void Erase()
         {
@@ -263,12 +467,18 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     /// </summary>
     public sealed class PreferredNetworkData : DataAbstractBase
     {
+        private PrefNetState myPreferredNetworkState;
+
         public List<string> PreferredNetworkCache = new List<string>();
         public Dictionary<string, string> CopnCache = new Dictionary<string, string>();
 
         public PreferredNetworkData() { Erase(); }
 
-        public PrefNetState PreferredNetworkState { get; internal set; }
+        public PrefNetState PreferredNetworkState
+        {
+            get { return myPreferredNetworkState; }
+            internal set { myPreferredNetworkState = value; }
+        }
 
         internal override void Erase()
         {

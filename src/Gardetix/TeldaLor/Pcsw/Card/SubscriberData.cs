@@ -3,9 +3,15 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     /// <summary>The subscriber identity stored on the SIM (AT+CIMI).</summary>
     public sealed class DataSubscriberSim : DataAbstractBase
     {
+        private string myImsi;
+
         public DataSubscriberSim() { Erase(); }
 
-        public string Imsi { get; internal set; }
+        public string Imsi
+        {
+            get { return myImsi; }
+            internal set { myImsi = value; }
+        }
 
         internal override void Erase()
         {
@@ -19,9 +25,15 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     /// <summary>The subscriber number the network gave (AT+CNUM).</summary>
     public sealed class DataSubscriberNetwork : DataAbstractBase
     {
+        private string myMsisdn;
+
         public DataSubscriberNetwork() { Erase(); }
 
-        public string Msisdn { get; internal set; }
+        public string Msisdn
+        {
+            get { return myMsisdn; }
+            internal set { myMsisdn = value; }
+        }
 
         internal override void Erase()
         {

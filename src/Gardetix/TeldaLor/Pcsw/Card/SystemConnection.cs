@@ -16,6 +16,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         private AgentConnectionDiagnostic myAgentConnectionDiagnostic;
         private AgentSetUpRas myAgentSetUpRas;
         private bool myConnectionTypeNdis;
+        private bool myCardRemoved;
 
         internal SystemConnection(CardCore card)
         {
@@ -37,7 +38,26 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             myAgentPC300 = new AgentPC300(myCard, myStatisticsData, myConnectionData, useUcs2);
             myAgentConnectionDiagnostic = new AgentConnectionDiagnostic(myDiagnosticData, myAgentPC300, myConnectionData);
             myAgentSetUpRas = new AgentSetUpRas(myConnectionData);
+            // The context is set up while connecting, ahead of the dial's commands.
+            myAgentSetUpRas.Access |= AgentAccess.Connecting;
+            myAgentSetUpRas.Priority = AgentPriority.Rush;
             myConnectionData.SubscribeInternal(new EventHandler(OnConnectionChange));
+            myCard.Startup.Identity.Subscribe(new EventHandler(OnCardChange));
+        }
+
+        // A removal drops every agent and alert; the card that comes back gets them again.
+        private void OnCardChange(object sender, EventArgs e)
+        {
+            if (myCard.Startup.Identity.Type == CardType.None)
+            {
+                myAgentPC300.StopAgents();
+                myCardRemoved = true;
+            }
+            else if (myCardRemoved)
+            {
+                myAgentPC300.StartAgents();
+                myCardRemoved = false;
+            }
         }
 
         /// <summary>

@@ -6,13 +6,18 @@ namespace Gardetix.TeldaLor.Pcsw.Card
     public class SystemGPS
     {
         private IGpsDevice myGpsDevice;
+        private bool myIsOpen;
 
         internal SystemGPS(CardCore card, IGpsDevice gpsDevice)
         {
             myGpsDevice = gpsDevice;
         }
 
-        public bool IsOpen { get; private set; }
+        public bool IsOpen
+        {
+            get { return myIsOpen; }
+            private set { myIsOpen = value; }
+        }
 
         internal void Start()
         {

@@ -85,6 +85,70 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         }
 
         /// <summary>
+        /// Switches the radio off (AT+CFUN=4).
+        /// </summary>
+        public void DisableGsmRadio()
+        {
+            myAgentSetRadio.DisableRadio();
+        }
+
+        /// <summary>
+        /// Switches the radio off for a shutdown; a card that does not answer in time counts as shut down.
+        /// </summary>
+        public void ShutDownGsmRadio()
+        {
+            myAgentSetRadio.ShutDownRadio();
+        }
+
+        /// <summary>
+        /// Full function through the driver.
+        /// </summary>
+        public void SetFunctionFull()
+        {
+            myAgentSetRadio.SetFunctionFull();
+        }
+
+        /// <summary>
+        /// Minimal function through the driver.
+        /// </summary>
+        public void SetFuncMinimal()
+        {
+            myAgentSetRadio.SetFuncMinimal();
+        }
+
+        /// <summary>
+        /// Resets the card (AT*E2RESET); Data.ResetDone tells when it is done.
+        /// </summary>
+        public void ResetDevice()
+        {
+            myAgentHardware.ResetDevice();
+        }
+
+        /// <summary>
+        /// Enters the SIM PIN; Unlock tells whether it was taken, LockRetry the attempts left.
+        /// </summary>
+        public void UnlockSim(string pin)
+        {
+            myAgentLock.Unlock(pin);
+        }
+
+        /// <summary>
+        /// Enters the PUK and the new PIN.
+        /// </summary>
+        public void UnlockSimPuk(string puk, string pin)
+        {
+            myAgentLock.UnlockPuk(puk, pin);
+        }
+
+        /// <summary>
+        /// Reads the attempts left for the PINs and PUKs into LockRetry.
+        /// </summary>
+        public void GetUnlockRetries()
+        {
+            myAgentLock.GetUnlockRetries();
+        }
+
+        /// <summary>
         /// Keeps the last function level sent, so the radio can be restored after a resume.
         /// </summary>
         internal void SetRegistryLastCfun()

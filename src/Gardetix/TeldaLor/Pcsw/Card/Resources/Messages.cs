@@ -9,6 +9,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card.Resources
     public class Messages
     {
         private static ResourceManager resourceMan;
+        private static CultureInfo ourCulture;
 
         public static ResourceManager ResourceManager
         {
@@ -22,7 +23,11 @@ namespace Gardetix.TeldaLor.Pcsw.Card.Resources
             }
         }
 
-        public static CultureInfo Culture { get; set; }
+        public static CultureInfo Culture
+        {
+            get { return ourCulture; }
+            set { ourCulture = value; }
+        }
 
         public static string CallForwardingApply_Message_VoiceAlways { get { return ResourceManager.GetString("CallForwardingApply_Message_VoiceAlways", Culture); } }
         public static string CallForwardingApply_Message_VoiceMobileBusy { get { return ResourceManager.GetString("CallForwardingApply_Message_VoiceMobileBusy", Culture); } }
