@@ -205,7 +205,7 @@ namespace Modem.StandIn
             lock (myLock)
             {
                 Registration = status;
-                if (CregMode > 0) Unsolicited("+CREG: " + status + (CregMode == 2 && Registered() ? "," + Q(Lac) + "," + Q(CellId) : ""));
+                if (CregMode > 0) Unsolicited("+CREG: " + status + AreaAndCell());
             }
         }
 
@@ -367,7 +367,7 @@ namespace Modem.StandIn
                 case "AT+CIMI": if (!SimReady()) return; Line(Imsi); Ok(); return;
                 case "AT+CNUM": if (!SimReady()) return; Line("+CNUM: " + Q("") + "," + Q(OwnNumber) + ",145"); Ok(); return;
                 case "AT+CREG":
-                    if (read) { Line("+CREG: " + CregMode + "," + (RadioOn() ? Registration : 0) + (CregMode == 2 && Registered() ? "," + Q(Lac) + "," + Q(CellId) : "")); Ok(); return; }
+                    if (read) { Line("+CREG: " + CregMode + "," + (RadioOn() ? Registration : 0) + AreaAndCell()); Ok(); return; }
                     if (p.Length > 0) int.TryParse(p[0], out CregMode);
                     Ok(); return;
                 case "AT+COPS": Cops(read, test, p); return;
@@ -417,7 +417,7 @@ namespace Modem.StandIn
         private void Cops(bool read, bool test, string[] p)
         {
             if (!Registered() && (read || test)) { Cme(30); return; }
-            Operator current = OperatorWhere(2, null);
+            Operator current = CurrentOperator();
             if (read)
             {
                 if (current == null) { Line("+COPS: " + SelectionMode); Ok(); return; }
@@ -442,7 +442,7 @@ namespace Modem.StandIn
             if (mode == 3) { int.TryParse(p.Length > 1 ? p[1] : "0", out myCopsFormat); Ok(); return; }
             if (mode == 1 || mode == 4)
             {
-                Operator wanted = p.Length > 2 ? OperatorWhere(-1, p[2]) : null;
+                Operator wanted = p.Length > 2 ? OperatorNumbered(p[2]) : null;
                 if (wanted == null || wanted.Status == 3) { Cme(wanted == null ? 32 : 31); return; }
                 if (current != null) current.Status = 1;
                 wanted.Status = 2;
@@ -451,12 +451,21 @@ namespace Modem.StandIn
             Ok();
         }
 
-        // The first operator with the status given, or with the numeric name given.
-        private Operator OperatorWhere(int status, string numeric)
+        // The operator registered on (status 2), if any.
+        private Operator CurrentOperator()
         {
             foreach (Operator o in Operators)
             {
-                if (o.Status == status || o.Numeric == numeric) return o;
+                if (o.Status == 2) return o;
+            }
+            return null;
+        }
+
+        private Operator OperatorNumbered(string numeric)
+        {
+            foreach (Operator o in Operators)
+            {
+                if (o.Numeric == numeric) return o;
             }
             return null;
         }
@@ -518,6 +527,12 @@ namespace Modem.StandIn
             if (!SimInserted) { Cme(10); return false; }
             if (PinRequired) { Cme(11); return false; }
             return true;
+        }
+
+        // ",area,cell" of a +CREG report: only in mode 2 and while registered.
+        private string AreaAndCell()
+        {
+            return CregMode == 2 && Registered() ? "," + Q(Lac) + "," + Q(CellId) : "";
         }
 
         private bool Registered()
