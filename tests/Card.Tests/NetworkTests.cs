@@ -176,6 +176,24 @@ namespace Card.Tests
         }
 
         [Fact]
+        public void SignalFollowsCievOnTheCardPutInAfterAnother()
+        {
+            using (CardRun run = new CardRun("MCCI Dell Wireless 5530 HSPA Mini-Card").InService())
+            {
+                run.Modem.Remove();
+                CardRun.Wait(() => !run.Card.Startup.Inserted.IsInserted, "removal");
+                run.Modem.FriendlyName = CardRun.CallbackCard;
+                run.Modem.Removed = false;
+                CardRun.Wait(() => run.Card.Network.Service.HasService, "service again", 60);
+                Assert.Equal(CardModel.F3507g, run.Card.Startup.Identity.Model);
+                SignalData signal = run.Card.Network.Signal;
+                CardRun.Wait(() => signal.IsValid && signal.Bars == SignalStrength.ThreeBars, "signal");
+                run.Modem.SetSignal(25, 5);
+                CardRun.Wait(() => signal.Bars == SignalStrength.FiveBars, "five bars");
+            }
+        }
+
+        [Fact]
         public void SignalFromCsqOnAnAgereCard()
         {
             using (CardRun run = new CardRun("MCCI GC99 F3507g").InService())

@@ -241,9 +241,6 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             myCard.Startup.Identity.Subscribe(new EventHandler(OnCardChange));
             myCard.Hardware.Radio.Subscribe(new EventHandler(OnRadioChange));
             myCard.Network.PLMNSelection.Subscribe(new EventHandler(OnPLMNSelectionModeChange));
-            // Every +CIEV indicator event restarts unsolicited signal reporting with no polling
-            // period.
-            myCard.Agency.AddAlert(new Alert("+CIEV", new Alert.AlertCallback(EventReceiveParser)));
         }
 
         bool EventReceiveParser(string response) {
@@ -389,6 +386,9 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                 myCard.Agency.AddAlert(new Alert("+CGREG", new Alert.AlertCallback(GprsRegistrationParser)));
                 myCard.Agency.AddAlert(new Alert("*MRINFO", new Alert.AlertCallback(PacketInformationParser)));
                 myCard.Agency.AddAlert(new Alert("*MTZ", new Alert.AlertCallback(CarrierParser)));
+                // Every +CIEV indicator event restarts unsolicited signal reporting with no polling
+                // period.
+                myCard.Agency.AddAlert(new Alert("+CIEV", new Alert.AlertCallback(EventReceiveParser)));
                 myAgentService.Start(ct, myCard.Startup.Identity.Model);
                 myAgentSignal.Start(ct);
                 myAgentPLMNSelectionMode.Start(ct);
