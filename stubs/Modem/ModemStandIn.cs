@@ -113,7 +113,11 @@ namespace Modem.StandIn
         }
 
         public bool GpsOpen;
-        bool IGpsDevice.Open() { GpsOpen = true; return true; }
+        bool IGpsDevice.Open()
+        {
+            GpsOpen = true;
+            return true;
+        }
         void IGpsDevice.Close() { GpsOpen = false; }
 
         #endregion
@@ -311,7 +315,11 @@ namespace Modem.StandIn
             }
             foreach (var refused in Refused)
             {
-                if (line.StartsWith(refused.Key)) { Cme(refused.Value); return; }
+                if (line.StartsWith(refused.Key))
+                {
+                    Cme(refused.Value);
+                    return;
+                }
             }
             string command = myUcs2 && !line.Contains("CSCS") ? DecodeQuoted(line) : line;
             string name = command, args = null;
@@ -324,6 +332,7 @@ namespace Modem.StandIn
             Answer(name.ToUpperInvariant(), args);
         }
 
+        // A command answered with data or nothing breaks to the final OK; one answered otherwise returns.
         private void Answer(string name, string args)
         {
             string[] p = args != null && args.StartsWith("=") ? Fields(args.Substring(1)) : new string[0];
@@ -331,70 +340,150 @@ namespace Modem.StandIn
             switch (name)
             {
                 case "AT": case "ATV1": case "AT+CRC": case "AT+CLIP": case "AT+CMGF": case "AT+CNMI": case "AT+CGDCONT":
-                    Ok(); return;
+                case "AT+CMEE": case "AT*E2RESET":
+                    break;
                 case "ATE1": case "ATE0":
-                    myEcho = name == "ATE1"; Ok(); return;
-                case "AT+CMEE":
-                    Ok(); return;
+                    myEcho = name == "ATE1";
+                    break;
                 case "AT+CSCS":
-                    if (read) { Line("+CSCS: \"" + (myUcs2 ? "UCS2" : "GSM") + "\""); Ok(); return; }
-                    myUcs2 = p.Length > 0 && p[0] == "UCS2"; Ok(); return;
-                case "AT+CGMI": Line(Manufacturer); Ok(); return;
-                case "AT+CGMM": Line(Model); Ok(); return;
-                case "AT+CGMR": Line(Firmware); Ok(); return;
-                case "AT+CGSN": Line(Serial); Ok(); return;
-                case "AT*EVER": Line("*EVER: Build Date " + BuildDate); Line("Hardware Revision " + HardwareRevision); Ok(); return;
-                case "AT*E2RESET": Ok(); return;
+                    if (read)
+                        Line("+CSCS: \"" + (myUcs2 ? "UCS2" : "GSM") + "\"");
+                    else
+                        myUcs2 = p.Length > 0 && p[0] == "UCS2";
+                    break;
+                case "AT+CGMI":
+                    Line(Manufacturer);
+                    break;
+                case "AT+CGMM":
+                    Line(Model);
+                    break;
+                case "AT+CGMR":
+                    Line(Firmware);
+                    break;
+                case "AT+CGSN":
+                    Line(Serial);
+                    break;
+                case "AT*EVER":
+                    Line("*EVER: Build Date " + BuildDate);
+                    Line("Hardware Revision " + HardwareRevision);
+                    break;
                 case "AT+CFUN":
-                    if (read) { Line("+CFUN: " + Cfun); Ok(); return; }
+                    if (read)
+                    {
+                        Line("+CFUN: " + Cfun);
+                        break;
+                    }
                     int level;
-                    if (p.Length > 0 && int.TryParse(p[0], out level)) { Ok(); SetFunction(level, WDisable); return; }
-                    Error(); return;
+                    if (p.Length > 0 && int.TryParse(p[0], out level))
+                    {
+                        Ok();
+                        SetFunction(level, WDisable);
+                        return;
+                    }
+                    Error();
+                    return;
                 case "AT*E2CFUN":
-                    if (read) { Line("*E2CFUN: " + Cfun + "," + WDisable); Ok(); return; }
-                    myE2cfun = p.Length > 0 && p[0] == "1"; Ok(); return;
+                    if (read)
+                        Line("*E2CFUN: " + Cfun + "," + WDisable);
+                    else
+                        myE2cfun = p.Length > 0 && p[0] == "1";
+                    break;
                 case "AT*E2NAP":
-                    myE2nap = p.Length > 0 && p[0] == "1"; Ok(); return;
+                    myE2nap = p.Length > 0 && p[0] == "1";
+                    break;
                 case "AT*ENAP":
                     if (p.Length > 0 && p[0] == "0" && myConnectionState != 0) SetConnection(0);
-                    Ok(); return;
-                case "AT+CPIN": Cpin(read, p); return;
+                    break;
+                case "AT+CPIN":
+                    Cpin(read, p);
+                    return;
                 case "AT*EPIN":
-                    if (!SimInserted) { Cme(10); return; }
-                    Line(string.Format("*EPIN: {0},{1},{2},{3}", PinRetries, PukRetries, Pin2Retries, Puk2Retries)); Ok(); return;
+                    if (!SimInserted)
+                    {
+                        Cme(10);
+                        return;
+                    }
+                    Line(string.Format("*EPIN: {0},{1},{2},{3}", PinRetries, PukRetries, Pin2Retries, Puk2Retries));
+                    break;
                 case "AT+CLCK":
-                    Line("+CLCK: " + (PinLockEnabled ? 1 : 0)); Ok(); return;
-                case "AT+CIMI": if (!SimReady()) return; Line(Imsi); Ok(); return;
-                case "AT+CNUM": if (!SimReady()) return; Line("+CNUM: " + Q("") + "," + Q(OwnNumber) + ",145"); Ok(); return;
+                    Line("+CLCK: " + (PinLockEnabled ? 1 : 0));
+                    break;
+                case "AT+CIMI":
+                    if (!SimReady())
+                        return;
+                    Line(Imsi);
+                    break;
+                case "AT+CNUM":
+                    if (!SimReady())
+                        return;
+                    Line("+CNUM: " + Q("") + "," + Q(OwnNumber) + ",145");
+                    break;
                 case "AT+CREG":
-                    if (read) { Line("+CREG: " + CregMode + "," + (RadioOn() ? Registration : 0) + AreaAndCell()); Ok(); return; }
-                    if (p.Length > 0) int.TryParse(p[0], out CregMode);
-                    Ok(); return;
-                case "AT+COPS": Cops(read, test, p); return;
-                case "AT*ERINFO": Line("*ERINFO: 0," + GsmRat + "," + UmtsRat); Ok(); return;
-                case "AT*MRINFO": Line("*MRINFO: " + GsmRat + "," + UmtsRat); Ok(); return;
-                case "AT+CGEQNEG": Line("+CGEQNEG: 1,2,384," + DownlinkKbps + ",0,0,0,1500"); Ok(); return;
-                case "AT+CSQ": Line("+CSQ: " + Csq + ",99"); Ok(); return;
-                case "AT+CIND": Line("+CIND: 5," + Bars + "," + (Registered() ? 1 : 0) + ",0,0,0,0,0"); Ok(); return;
+                    if (read)
+                        Line("+CREG: " + CregMode + "," + (RadioOn() ? Registration : 0) + AreaAndCell());
+                    else if (p.Length > 0)
+                        int.TryParse(p[0], out CregMode);
+                    break;
+                case "AT+COPS":
+                    Cops(read, test, p);
+                    return;
+                case "AT*ERINFO":
+                    Line("*ERINFO: 0," + GsmRat + "," + UmtsRat);
+                    break;
+                case "AT*MRINFO":
+                    Line("*MRINFO: " + GsmRat + "," + UmtsRat);
+                    break;
+                case "AT+CGEQNEG":
+                    Line("+CGEQNEG: 1,2,384," + DownlinkKbps + ",0,0,0,1500");
+                    break;
+                case "AT+CSQ":
+                    Line("+CSQ: " + Csq + ",99");
+                    break;
+                case "AT+CIND":
+                    Line("+CIND: 5," + Bars + "," + (Registered() ? 1 : 0) + ",0,0,0,0,0");
+                    break;
                 case "AT+CGATT":
-                    if (read) { Line("+CGATT: " + (Attached ? 1 : 0)); Ok(); return; }
-                    if (!Registered()) { Cme(30); return; }
-                    Attached = p.Length > 0 && p[0] == "1"; Ok(); return;
-                case "AT+CCFC": Ccfc(p); return;
+                    if (read)
+                    {
+                        Line("+CGATT: " + (Attached ? 1 : 0));
+                        break;
+                    }
+                    if (!Registered())
+                    {
+                        Cme(30);
+                        return;
+                    }
+                    Attached = p.Length > 0 && p[0] == "1";
+                    break;
+                case "AT+CCFC":
+                    Ccfc(p);
+                    return;
                 case "AT+COPN":
                     foreach (var pair in OperatorNames) Line("+COPN: " + Q(pair.Key) + "," + Q(pair.Value));
-                    Ok(); return;
-                case "AT+CPOL": Cpol(read, p); return;
+                    break;
+                case "AT+CPOL":
+                    Cpol(read, p);
+                    return;
                 case "AT+CGPADDR":
-                    Line("+CGPADDR: 1,\"" + (myConnectionState == 1 ? Address : "0.0.0.0") + "\""); Ok(); return;
-                case "AT+CEER": Line("+CEER: " + LastError); Ok(); return;
+                    Line("+CGPADDR: 1,\"" + (myConnectionState == 1 ? Address : "0.0.0.0") + "\"");
+                    break;
+                case "AT+CEER":
+                    Line("+CEER: " + LastError);
+                    break;
+                default:
+                    Error();
+                    return;
             }
-            Error();
+            Ok();
         }
 
         private void Cpin(bool read, string[] p)
         {
-            if (!SimInserted) { Cme(10); return; }
+            if (!SimInserted)
+            {
+                Cme(10);
+                return;
+            }
             if (read)
             {
                 Line("+CPIN: " + (PukRetries == 0 ? "SIM PUK" : PinRetries == 0 ? "SIM PUK" : PinRequired ? "SIM PIN" : "READY"));
@@ -403,24 +492,51 @@ namespace Modem.StandIn
             }
             if (p.Length == 2)
             {
-                if (p[0] == Puk) { PukRetries = 10; PinRetries = 3; Pin = p[1]; PinRequired = false; Ok(); return; }
-                PukRetries--; Cme(16); return;
+                if (p[0] == Puk)
+                {
+                    PukRetries = 10;
+                    PinRetries = 3;
+                    Pin = p[1];
+                    PinRequired = false;
+                    Ok();
+                    return;
+                }
+                PukRetries--;
+                Cme(16);
+                return;
             }
             if (p.Length == 1 && PinRequired && PinRetries > 0)
             {
-                if (p[0] == Pin) { PinRetries = 3; PinRequired = false; Ok(); return; }
-                PinRetries--; Cme(16); return;
+                if (p[0] == Pin)
+                {
+                    PinRetries = 3;
+                    PinRequired = false;
+                    Ok();
+                    return;
+                }
+                PinRetries--;
+                Cme(16);
+                return;
             }
             Cme(3);
         }
 
         private void Cops(bool read, bool test, string[] p)
         {
-            if (!Registered() && (read || test)) { Cme(30); return; }
+            if (!Registered() && (read || test))
+            {
+                Cme(30);
+                return;
+            }
             Operator current = CurrentOperator();
             if (read)
             {
-                if (current == null) { Line("+COPS: " + SelectionMode); Ok(); return; }
+                if (current == null)
+                {
+                    Line("+COPS: " + SelectionMode);
+                    Ok();
+                    return;
+                }
                 string oper = myCopsFormat == 0 ? current.Long : myCopsFormat == 1 ? current.Short : current.Numeric;
                 Line("+COPS: " + SelectionMode + "," + myCopsFormat + "," + Q(oper) + "," + current.Act);
                 Ok();
@@ -438,12 +554,25 @@ namespace Modem.StandIn
                 return;
             }
             int mode;
-            if (p.Length == 0 || !int.TryParse(p[0], out mode)) { Error(); return; }
-            if (mode == 3) { int.TryParse(p.Length > 1 ? p[1] : "0", out myCopsFormat); Ok(); return; }
+            if (p.Length == 0 || !int.TryParse(p[0], out mode))
+            {
+                Error();
+                return;
+            }
+            if (mode == 3)
+            {
+                int.TryParse(p.Length > 1 ? p[1] : "0", out myCopsFormat);
+                Ok();
+                return;
+            }
             if (mode == 1 || mode == 4)
             {
                 Operator wanted = p.Length > 2 ? OperatorNumbered(p[2]) : null;
-                if (wanted == null || wanted.Status == 3) { Cme(wanted == null ? 32 : 31); return; }
+                if (wanted == null || wanted.Status == 3)
+                {
+                    Cme(wanted == null ? 32 : 31);
+                    return;
+                }
                 if (current != null) current.Status = 1;
                 wanted.Status = 2;
             }
@@ -474,8 +603,17 @@ namespace Modem.StandIn
         private void Ccfc(string[] p)
         {
             int reason, mode, cls = 7;
-            if (p.Length < 2 || !int.TryParse(p[0], out reason) || !int.TryParse(p[1], out mode)) { Error(); return; }
-            if (ForwardingBusyAnswers > 0) { ForwardingBusyAnswers--; Cme(14); return; }
+            if (p.Length < 2 || !int.TryParse(p[0], out reason) || !int.TryParse(p[1], out mode))
+            {
+                Error();
+                return;
+            }
+            if (ForwardingBusyAnswers > 0)
+            {
+                ForwardingBusyAnswers--;
+                Cme(14);
+                return;
+            }
             if (p.Length > 4) int.TryParse(p[4], out cls);
             Dictionary<int, string> numbers;
             if (!Forwarding.TryGetValue(reason, out numbers)) Forwarding[reason] = numbers = new Dictionary<int, string>();
@@ -509,7 +647,11 @@ namespace Modem.StandIn
                 return;
             }
             int index;
-            if (p.Length == 0 || !int.TryParse(p[0], out index)) { Ok(); return; }
+            if (p.Length == 0 || !int.TryParse(p[0], out index))
+            {
+                Ok();
+                return;
+            }
             if (p.Length == 1)
             {
                 if (index <= Preferred.Count) Preferred.RemoveAt(index - 1);
@@ -524,8 +666,16 @@ namespace Modem.StandIn
 
         private bool SimReady()
         {
-            if (!SimInserted) { Cme(10); return false; }
-            if (PinRequired) { Cme(11); return false; }
+            if (!SimInserted)
+            {
+                Cme(10);
+                return false;
+            }
+            if (PinRequired)
+            {
+                Cme(11);
+                return false;
+            }
             return true;
         }
 
@@ -557,8 +707,17 @@ namespace Modem.StandIn
             bool quoted = false;
             foreach (char c in text)
             {
-                if (c == '"') { quoted = !quoted; continue; }
-                if (c == ',' && !quoted) { fields.Add(field.ToString().Trim()); field.Length = 0; continue; }
+                if (c == '"')
+                {
+                    quoted = !quoted;
+                    continue;
+                }
+                if (c == ',' && !quoted)
+                {
+                    fields.Add(field.ToString().Trim());
+                    field.Length = 0;
+                    continue;
+                }
                 field.Append(c);
             }
             fields.Add(field.ToString().Trim());

@@ -61,8 +61,16 @@ namespace SqlServer.StandIn
             while (position < tokens.Count)
             {
                 string word = tokens[position].ToUpperInvariant();
-                if (word == ";") { position++; continue; }
-                if (word == "END" && untilEnd) { position++; return; }
+                if (word == ";")
+                {
+                    position++;
+                    continue;
+                }
+                if (word == "END" && untilEnd)
+                {
+                    position++;
+                    return;
+                }
                 if (word == "DECLARE")
                 {
                     variables[tokens[position + 1]] = null;
@@ -126,7 +134,11 @@ namespace SqlServer.StandIn
                 if (word == "(") depth++;
                 else if (word == ")") depth--;
                 else if (word == "CASE") cases++;
-                else if (word == "END" && cases > 0) { cases--; continue; }
+                else if (word == "END" && cases > 0)
+                {
+                    cases--;
+                    continue;
+                }
                 if (depth == 0 && cases == 0 && (word == ";" || StatementStarts.Contains(word))) return i;
             }
             return tokens.Count;
@@ -272,7 +284,11 @@ namespace SqlServer.StandIn
             {
                 if (tokens[i] == "(") depth++;
                 else if (tokens[i] == ")") depth--;
-                else if (depth == 0 && tokens[i].ToUpperInvariant() == "FROM") { from = i; break; }
+                else if (depth == 0 && tokens[i].ToUpperInvariant() == "FROM")
+                {
+                    from = i;
+                    break;
+                }
             }
             List<string> output = new List<string> { tokens[0] };
             List<List<string>> items = Split(tokens.GetRange(1, from - 1));
@@ -354,7 +370,11 @@ namespace SqlServer.StandIn
             while (i < sql.Length)
             {
                 char c = sql[i];
-                if (char.IsWhiteSpace(c)) { i++; continue; }
+                if (char.IsWhiteSpace(c))
+                {
+                    i++;
+                    continue;
+                }
                 if (c == '-' && i + 1 < sql.Length && sql[i + 1] == '-')
                 {
                     while (i < sql.Length && sql[i] != '\n') i++;
@@ -367,8 +387,16 @@ namespace SqlServer.StandIn
                     i++;
                     while (i < sql.Length)
                     {
-                        if (sql[i] == '\'' && i + 1 < sql.Length && sql[i + 1] == '\'') { i += 2; continue; }
-                        if (sql[i] == '\'') { i++; break; }
+                        if (sql[i] == '\'' && i + 1 < sql.Length && sql[i + 1] == '\'')
+                        {
+                            i += 2;
+                            continue;
+                        }
+                        if (sql[i] == '\'')
+                        {
+                            i++;
+                            break;
+                        }
                         i++;
                     }
                 }

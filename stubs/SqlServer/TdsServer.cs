@@ -68,11 +68,21 @@ namespace SqlServer.StandIn
                 {
                     switch (type)
                     {
-                        case 0x12: Send(0x04, PreLoginResponse()); break;
-                        case 0x10: Send(0x04, LoginResponse()); break;
-                        case 0x01: Send(0x04, Batch(message)); break;
-                        case 0x03: Send(0x04, Rpc(message)); break;
-                        case 0x06: Send(0x04, Done(0x0020, 0, 0)); break;
+                        case 0x12:
+                            Send(0x04, PreLoginResponse());
+                            break;
+                        case 0x10:
+                            Send(0x04, LoginResponse());
+                            break;
+                        case 0x01:
+                            Send(0x04, Batch(message));
+                            break;
+                        case 0x03:
+                            Send(0x04, Rpc(message));
+                            break;
+                        case 0x06:
+                            Send(0x04, Done(0x0020, 0, 0));
+                            break;
                         default: return;
                     }
                 }
@@ -167,17 +177,17 @@ namespace SqlServer.StandIn
         {
             TokenWriter w = new TokenWriter();
             byte[] env = EnvChange(1, "HIS", "master");
-            w.Byte(0xE3); w.UShort(env.Length); w.Bytes(env);
+            w.Token(0xE3, env);
             // The collation that SqlClient writes with its string parameters.
             byte[] collation = { 7, 5, 0x04, 0x08, 0xD0, 0x00, 0x34, 0 };
-            w.Byte(0xE3); w.UShort(collation.Length); w.Bytes(collation);
+            w.Token(0xE3, collation);
             TokenWriter ack = new TokenWriter();
             ack.Byte(1);
             ack.Bytes(new byte[] { 0x74, 0x00, 0x00, 0x04 });
             ack.BVarChar("Microsoft SQL Server");
             ack.Bytes(new byte[] { 15, 0, 0x07, 0xD0 });
             byte[] a = ack.ToArray();
-            w.Byte(0xAD); w.UShort(a.Length); w.Bytes(a);
+            w.Token(0xAD, a);
             w.Bytes(Done(0, 0, 0));
             return w.ToArray();
         }
@@ -194,7 +204,10 @@ namespace SqlServer.StandIn
         private static byte[] Done(int status, int command, long rows)
         {
             TokenWriter w = new TokenWriter();
-            w.Byte(0xFD); w.UShort(status); w.UShort(command); w.Long(rows);
+            w.Byte(0xFD);
+            w.UShort(status);
+            w.UShort(command);
+            w.Long(rows);
             return w.ToArray();
         }
 
@@ -256,7 +269,7 @@ namespace SqlServer.StandIn
             e.Int(1);
             byte[] body = e.ToArray();
             TokenWriter w = new TokenWriter();
-            w.Byte(0xAA); w.UShort(body.Length); w.Bytes(body);
+            w.Token(0xAA, body);
             w.Bytes(Done(0x0002, 0, 0));
             return w.ToArray();
         }
@@ -319,9 +332,21 @@ namespace SqlServer.StandIn
 
         internal void Byte(byte b) { myStream.WriteByte(b); }
         internal void Bytes(byte[] b) { myStream.Write(b, 0, b.Length); }
-        internal void UShort(int v) { Byte((byte)v); Byte((byte)(v >> 8)); }
+        internal void UShort(int v)
+        {
+            Byte((byte)v);
+            Byte((byte)(v >> 8));
+        }
         internal void Int(int v) { Bytes(BitConverter.GetBytes(v)); }
         internal void Long(long v) { Bytes(BitConverter.GetBytes(v)); }
+
+        // A token with its two-byte length ahead of its body.
+        internal void Token(byte type, byte[] body)
+        {
+            Byte(type);
+            UShort(body.Length);
+            Bytes(body);
+        }
 
         internal void BVarChar(string s)
         {
@@ -345,8 +370,18 @@ namespace SqlServer.StandIn
 
         internal bool End { get { return myPosition >= myData.Length; } }
         internal byte Byte() { return myData[myPosition++]; }
-        internal int UShort() { int v = BitConverter.ToUInt16(myData, myPosition); myPosition += 2; return v; }
-        internal int Int() { int v = BitConverter.ToInt32(myData, myPosition); myPosition += 4; return v; }
+        internal int UShort()
+        {
+            int v = BitConverter.ToUInt16(myData, myPosition);
+            myPosition += 2;
+            return v;
+        }
+        internal int Int()
+        {
+            int v = BitConverter.ToInt32(myData, myPosition);
+            myPosition += 4;
+            return v;
+        }
 
         internal string BVarChar()
         {
