@@ -14,9 +14,10 @@ namespace Web.Tests
         private const string ListType = "Web.CardManagement.CardList";
 
         /// <summary>Issues a card on the card issue page; returns the patient ID it saved.</summary>
-        private static string Issue(Visitor visitor, string cardNo, string name, string patientID = null, bool knownCard = false, string birthday = "1980-05-01")
+        private static string Issue(Visitor visitor, string cardNo, string name, string patientID = null, bool knownCard = false, string birthday = "1980-05-01", System.Action meanwhile = null)
         {
             visitor.Get(AddPage);
+            if (meanwhile != null) meanwhile();
             Dictionary<string, string> changes = new Dictionary<string, string>
             {
                 { "txt_cardNo", cardNo }, { "txt_Name", name }, { "txt_Birthday", birthday }, { "ddl_cardType", "01" },
@@ -78,6 +79,7 @@ namespace Web.Tests
             Visitor visitor = new Visitor();
             for (int i = 0; i < 11; i++) Issue(visitor, "W3-" + i, "李" + (char)('A' + i));
             visitor.Get("CARD/Card_PatList.aspx?para=|李|-1||");
+            Assert.Equal("text/html", visitor.ContentType);
             List<string[]> rows = visitor.Rows();
             Assert.Equal(10, rows.Count);
             Assert.All(rows, r => Assert.StartsWith("李", r[1]));
@@ -126,6 +128,8 @@ namespace Web.Tests
             Assert.Equal(2, ((ArrayList)((Dictionary<string, object>)visitor.Ajax(AddType, "InsuranceTypeSelectedFeeType2", new { }))["Rows"]).Count);
             Dictionary<string, object> patient = (Dictionary<string, object>)((ArrayList)((Dictionary<string, object>)visitor.Ajax(AddType, "GetPatient_Info", new { PID = patientID, HID = "H001" }))["Rows"])[0];
             Assert.Equal("赵四", patient["Name"]);
+            Dictionary<string, object> elsewhere = (Dictionary<string, object>)new Visitor(true, "H002").Ajax(AddType, "GetPatient_Info", new { PID = patientID, HID = "H001" });
+            Assert.Empty((ArrayList)elsewhere["Rows"]);
             Assert.Equal((int.Parse(patientID) + 1).ToString(), visitor.Ajax(AddType, "MaxPatientID", new { HospitalID = "H001" }));
 
             Issue(visitor, "W4-002", "赵四改", patientID);
@@ -134,10 +138,16 @@ namespace Web.Tests
 
             Assert.Equal("1", SetState(visitor, "W4-001", "2", patientID, "0", "", "", "", "01"));
             Assert.Equal("2", visitor.Ajax(AddType, "CardFlag", new { CardNo = "W4-001", Hid = "H001" }));
-            string other = Issue(visitor, "W4-001", "钱五", null, true);
+            string meanwhileID = null;
+            string other = Issue(visitor, "W4-001", "钱五", null, true, meanwhile: () => meanwhileID = Issue(new Visitor(), "W4-003", "孙三"));
             Assert.NotEqual(patientID, other);
+            Assert.NotEqual(meanwhileID, other);
             Assert.Equal("0", visitor.Ajax(AddType, "CardFlag", new { CardNo = "W4-001", Hid = "H001" }));
             Assert.Equal(other, visitor.Ajax(AddType, "GetPatientID", new { CarNo = "W4-001", HospitalID = "H001" }));
+
+            visitor.Get(AddPage);
+            visitor.PostBack("LbtnSave", "", new Dictionary<string, string> { { "txt_cardNo", "W4-001" }, { "txt_Name", "钱六" }, { "txt_Birthday", "1980-05-01" }, { "ddl_cardType", "01" } });
+            Assert.Contains("操作失败", visitor.Html);
         }
 
         [Fact]
@@ -155,7 +165,7 @@ namespace Web.Tests
         public void CardListSearchesSortsPagesAndRunsEachRowAction()
         {
             Visitor visitor = new Visitor();
-            string patientID = Issue(visitor, "W6-001", "孙六");
+            string patientID = Issue(visitor, "W6-001", "孙<六>");
             Issue(visitor, "W6-IN-USE", "周七");
             visitor.Get("CardManagement/card_list.aspx");
             Assert.Contains(visitor.Rows(), r => r[4] == "W6-001");
@@ -164,6 +174,7 @@ namespace Web.Tests
             visitor.PostBack("btn_search", "", new Dictionary<string, string> { { "h_value", patientID + "|||||||||1|1|1|1" } });
             string[] row = visitor.Rows().Single();
             Assert.Equal(new[] { "W6-001", "在用", "01" }, row.Skip(4).Take(3).ToArray());
+            Assert.Equal("孙<六>", row[10]);
             visitor.PostBack("sgv1", "Sort$Name");
             Assert.Single(visitor.Rows());
             visitor.PostBack("sgv1", "Sort$PatientID");
@@ -229,6 +240,7 @@ namespace Web.Tests
             Visitor visitor = new Visitor();
             string patientID = Issue(visitor, "W8-001", "郑九");
             visitor.Get("CardManagement/PatList.aspx?para=|郑九||||");
+            Assert.Equal("text/html", visitor.ContentType);
             string[] row = visitor.Rows().Single();
             Assert.Equal(patientID, row[0]);
             Assert.Equal("1980-05-01", row[3]);

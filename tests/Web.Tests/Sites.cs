@@ -60,17 +60,18 @@ namespace Web.Tests
         private readonly HttpClient myClient;
         private readonly JavaScriptSerializer myJson = new JavaScriptSerializer();
 
-        public Visitor(bool signedIn = true)
+        public Visitor(bool signedIn = true, string hospitalID = "H001")
         {
             myClient = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = true }) { BaseAddress = new Uri(Sites.Web) };
             if (signedIn)
             {
-                Post("SignIn.ashx", new Dictionary<string, string> { { "HospitalID", "H001" }, { "WorkerID", "W001" }, { "AccountID", "A001" }, { "ReturnUrl", "/SignIn.ashx" } });
+                Post("SignIn.ashx", new Dictionary<string, string> { { "HospitalID", hospitalID }, { "WorkerID", "W001" }, { "AccountID", "A001" }, { "ReturnUrl", "/SignIn.ashx" } });
             }
         }
 
         public string Url { get; private set; }
         public string Html { get; private set; }
+        public string ContentType { get; private set; }
 
         public string Get(string url)
         {
@@ -87,6 +88,7 @@ namespace Web.Tests
         {
             Url = response.RequestMessage.RequestUri.PathAndQuery;
             Html = response.Content.ReadAsStringAsync().Result;
+            ContentType = response.Content.Headers.ContentType.MediaType;
             Assert.True(response.IsSuccessStatusCode, Url + ": " + (int)response.StatusCode + " " + Html);
             return Html;
         }

@@ -18,7 +18,7 @@ namespace Web.CARD
         {
             HisControl.HisLogin.ChkSession("");
             HisControl.HisLogin.SetHeaderNoCache();
-            Response.ContentType = "text/plain";
+            Response.ContentType = "text/html";
             Response.Buffer = true;
             Response.ExpiresAbsolute = DateTime.Now.AddDays(-1);
             Response.AddHeader("pragma", "no-cache");

@@ -207,8 +207,10 @@ namespace Web.CardManagement
                         log.Debug("操作失败");
                     }
                 }
-                catch (Exception )
+                catch (Exception ex)
                 {
+                    Label1.Text = "<script>javascript:alert('操作失败！');</script>";
+                    log.Error("操作失败", ex);
                 }
             }
         }
@@ -241,8 +243,11 @@ namespace Web.CardManagement
             }
             finally
             {
-                sdr.Close();
-                sdr.Dispose();
+                if (sdr != null)
+                {
+                    sdr.Close();
+                    sdr.Dispose();
+                }
             }
 
             return flag;
@@ -275,8 +280,11 @@ namespace Web.CardManagement
             }
             finally
             {
-                sdr.Close();
-                sdr.Dispose();
+                if (sdr != null)
+                {
+                    sdr.Close();
+                    sdr.Dispose();
+                }
             }
 
             return flag;
@@ -510,7 +518,7 @@ namespace Web.CardManagement
             HT.Add("Sex", Drp_sex.SelectedItem.Value.Trim());//sex
             HT.Add("Birthday", Convert.ToDateTime(txt_Birthday.Text.Trim()));
             HT.Add("Country", Drp_Country.SelectedItem.Value.Trim());//国籍
-            HT.Add("Native", txtNative.Text.Trim());//籍贯
+            HT.Add("Native", hidNativeCode.Value.Trim());//籍贯
             HT.Add("Nation", Drp_Nation.SelectedItem.Value.Trim());//民族
             HT.Add("BloodType", Drp_BloodType.SelectedItem.Value.Trim());
             HT.Add("CertificateClass", Drp_CertificateClass.SelectedItem.Value.Trim());
@@ -558,7 +566,7 @@ namespace Web.CardManagement
         {
             Hashtable HT = new Hashtable();
 
-            HT.Add("PatientID", txt_patID.Text.Trim());
+            HT.Add("PatientID", hid_PatID.Value);
             HT.Add("CardFlag", "0");
             HT.Add("BlacklistFlag", "0");
             if (txt_DateTime.Text.Trim() != "")
@@ -620,7 +628,7 @@ namespace Web.CardManagement
         public DataTable GetPatient_Info(string PID, string HID)
         {
             ArrayList AL = new ArrayList();
-            AL.Add("PM.Hospitalid='" + SqlEscape(HID) + "'");
+            AL.Add("PM.Hospitalid='" + SqlEscape(Session["HospitalID"].ToString()) + "'");
             AL.Add("PM.PatientID='" + SqlEscape(PID) + "'");
 
             DataSet ds = BLL.Card.Card.GetDat_PatMaster_Exteninfo(AL);
@@ -632,12 +640,12 @@ namespace Web.CardManagement
         [AjaxPro.AjaxMethod]
         public string GetPatient_PatientID(string Hid,string InsuraceType ,string InsuranceNO)
         {
-            return BLL.Card.Card.Get_PatId_InsuranceNO(Hid,InsuraceType, InsuranceNO);
+            return BLL.Card.Card.Get_PatId_InsuranceNO(Session["HospitalID"].ToString(),InsuraceType, InsuranceNO);
         }
         [AjaxPro.AjaxMethod]
         public bool GetPatient_InsuranceNO_Bool(string Hid,string InsuraceType, string InsuranceNO)
         {
-            return BLL.Card.Card.Check_Pat_InsuranceNO_Bool(Hid,InsuraceType, InsuranceNO);
+            return BLL.Card.Card.Check_Pat_InsuranceNO_Bool(Session["HospitalID"].ToString(),InsuraceType, InsuranceNO);
         }
 
         //得到一卡通的卡费
@@ -670,7 +678,7 @@ namespace Web.CardManagement
         {
             ArrayList AL = new ArrayList();
             AL.Add("CardNo='" + SqlEscape(CardNo) + "'");
-            AL.Add("HospitalID='" + SqlEscape(Hid) + "'");
+            AL.Add("HospitalID='" + SqlEscape(Session["HospitalID"].ToString()) + "'");
             DataTable dt = BLL.Card.Card.Card_Master_Info(AL);
             string CardFlag = "9";
             if (dt.Rows.Count > 0)
@@ -687,7 +695,7 @@ namespace Web.CardManagement
         {
             ArrayList AL = new ArrayList();
             AL.Add("PatientID='" + SqlEscape(PatientID) + "'");
-            AL.Add("HospitalID='" + SqlEscape(HospitalID) + "'");
+            AL.Add("HospitalID='" + SqlEscape(Session["HospitalID"].ToString()) + "'");
 
             AL.Add("(CardFlag='0' or CardFlag='1')");
 
@@ -707,7 +715,7 @@ namespace Web.CardManagement
             string PatientID = "";
             ArrayList AL = new ArrayList();
             AL.Add("CardNo='" + SqlEscape(CarNo) + "'");
-            AL.Add("HospitalID='" + SqlEscape(HospitalID) + "'");
+            AL.Add("HospitalID='" + SqlEscape(Session["HospitalID"].ToString()) + "'");
             AL.Add("(CardFlag='0' or CardFlag='1')");
             DataTable dt = BLL.Card.Card.Card_Master_Info(AL);
             if (dt.Rows.Count > 0)

@@ -284,9 +284,9 @@ namespace Web.CardManagement
             {
                 DataRowView rowview = (DataRowView)e.Row.DataItem;
                  e.Row.Cells[9].Text="<a href='#' title='查看病人卡列表' onclick=\"OpenCardList()\">"
-                                +rowview["patientid"].ToString().Trim()
+                                +HttpUtility.HtmlEncode(rowview["patientid"].ToString().Trim())
                                 +"</a>";
-                 e.Row.Cells[10].Text = rowview["Name"].ToString().Trim();
+                 e.Row.Cells[10].Text = HttpUtility.HtmlEncode(rowview["Name"].ToString().Trim());
                 if(rowview["CardFlag"].ToString()=="0")
                 {
                 e.Row.Cells[0].Text="<input type='button' name='1' value='挂起' class='htc_btn'  onclick=\"if(confirm('您确定要挂起吗？'))operate();else return false;\"  />";
@@ -396,7 +396,7 @@ namespace Web.CardManagement
             }
             if(p[4].Trim() != "")
             {
-                hash.Add("OperDate",p[4]+" "+DateTime.Now.TimeOfDay.ToString().Substring(0,12));
+                hash.Add("OperDate",p[4]+" "+DateTime.Now.TimeOfDay.ToString(@"hh\:mm\:ss\.fff"));
             }
             else
             {
