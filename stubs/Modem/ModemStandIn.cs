@@ -13,7 +13,10 @@ using Gardetix.TeldaLor.Pcsw.Card;
 
 namespace Modem.StandIn
 {
-    /// <summary>An operator in reach: +COPS stat 0 unknown, 1 available, 2 current, 3 forbidden.</summary>
+    /// <summary>
+    /// An operator in reach: +COPS stat 0 unknown, 1 available, 2 current, 3 forbidden. A negative
+    /// Act is left out of the +COPS? reply, as on modems that do not report it.
+    /// </summary>
     public class Operator
     {
         public string Long, Short, Numeric;
@@ -210,6 +213,15 @@ namespace Modem.StandIn
             {
                 Registration = status;
                 if (CregMode > 0) Unsolicited("+CREG: " + status + AreaAndCell());
+            }
+        }
+
+        /// <summary>The card sends a line by itself, e.g. a status report ahead of its PDU line.</summary>
+        public void Report(string text)
+        {
+            lock (myLock)
+            {
+                Unsolicited(text);
             }
         }
 
@@ -538,7 +550,7 @@ namespace Modem.StandIn
                     return;
                 }
                 string oper = myCopsFormat == 0 ? current.Long : myCopsFormat == 1 ? current.Short : current.Numeric;
-                Line("+COPS: " + SelectionMode + "," + myCopsFormat + "," + Q(oper) + "," + current.Act);
+                Line("+COPS: " + SelectionMode + "," + myCopsFormat + "," + Q(oper) + (current.Act < 0 ? "" : "," + current.Act));
                 Ok();
                 return;
             }

@@ -118,6 +118,11 @@ namespace Card.Tests
                 Assert.Equal(ServiceType.Hsdpa, service.ServiceType);
                 Assert.Equal(AgentAccess.Idle, run.Card.Agency.AccessLevel);
             }
+            using (CardRun run = new CardRun(setUp: m => m.Operators.ForEach(o => o.Act = -1)).InService())
+            {
+                CardRun.Wait(() => run.Card.Network.Service.AcT == -1 && run.Card.Network.Service.LongOperatorName == "Telia Mobile", "names without AcT");
+                Assert.Equal("24001", run.Card.Network.Service.Plmn);
+            }
         }
 
         [Fact]

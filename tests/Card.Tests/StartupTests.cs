@@ -86,6 +86,22 @@ namespace Card.Tests
         }
 
         [Fact]
+        public void StatusReportWhosePduLineIsYetToComeGoesOnAlone()
+        {
+            using (CardRun run = new CardRun().Started())
+            {
+                string handled = null;
+                run.Card.CardLogs.Subscribe((EventHandler<CardTextEventArgs>)((s, e) => { if (e.Text.Contains("HandleLine: +CDS")) handled = e.Text; }));
+                CardRun.Wait(() => run.Card.Startup.Communicating.IsCommunicating, "communicating");
+                run.Card.SetLogLevel(LogLevels.All);
+                run.Modem.Report("+CDS: 25");
+                CardRun.Wait(() => handled != null, "status report handled");
+                run.Card.SetLogLevel(LogLevels.Warning | LogLevels.Error);
+                Assert.Contains("HandleLine: +CDS: 25,", handled);
+            }
+        }
+
+        [Fact]
         public void CmeErrorsMapBothWays()
         {
             CardCore card = new CardRun().Card;
@@ -103,11 +119,12 @@ namespace Card.Tests
                 CardRun.Wait(() => run.Card.Startup.Communicating.IsCommunicating, "communicating");
                 run.Card.Startup.SetCharacterSet(true);
                 CardRun.Wait(() => run.Modem.Commands.Contains("AT+CSCS=\"UCS2\""), "UCS2 set");
+                run.Card.Startup.RestoreAfterS2(true);
+                CardRun.Wait(() => run.Modem.Commands.Contains("AT+CREG=2") && run.Modem.Commands.Contains("AT+CNMI=2,1,0,2,0"), "reports restored on a card already in UCS2");
 
                 run.Card.Startup.RestoreAfterS2(false);
-                CardRun.Wait(() => run.Modem.Commands.Count(c => c == "AT+CNMI=2,1,0,2,0") >= 2, "message settings again");
+                CardRun.Wait(() => run.Modem.Commands.Count(c => c == "AT+CNMI=2,1,0,2,0") >= 2 && run.Modem.Commands.Count(c => c == "AT+CREG=2") >= 2, "message settings and reports again");
                 Assert.Contains("AT+CSCS=\"GSM\"", run.Modem.Commands);
-                Assert.Contains("AT+CREG=2", run.Modem.Commands);
 
                 run.Card.Startup.OnSystemResume(false);
                 Assert.True(run.Card.Startup.IsResuming);

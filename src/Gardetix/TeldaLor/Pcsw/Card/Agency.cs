@@ -155,6 +155,12 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                     myActiveAgent = null;
                 }
 
+                if (myExpressAgent != null)
+                {
+                    flushetAgents.Add(myExpressAgent);
+                    myExpressAgent = null;
+                }
+
                 myAlertList.Clear();
                 myActiveAlert = null;
 
@@ -244,15 +250,18 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         /// </summary>
         public Cmd GetExpressCmd()
         {
-            for (int i = 0; i < myReadyList.Count; i++)
+            lock (myLock)
             {
-                if (myReadyList[i].IsExpress)
+                for (int i = 0; i < myReadyList.Count; i++)
                 {
-                    myExpressAgent = myReadyList[i];
-                    myReadyList.RemoveAt(i);
-                    Log.Card(InfoString() + " Express Agent: " + myExpressAgent.InfoString());
-                    myExpressAgent.Status = AgentStatus.Express;
-                    return myExpressAgent.ActiveCmd;
+                    if (myReadyList[i].IsExpress)
+                    {
+                        myExpressAgent = myReadyList[i];
+                        myReadyList.RemoveAt(i);
+                        Log.Card(InfoString() + " Express Agent: " + myExpressAgent.InfoString());
+                        myExpressAgent.Status = AgentStatus.Express;
+                        return myExpressAgent.ActiveCmd;
+                    }
                 }
             }
             return null;
@@ -260,7 +269,11 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
         public void ExpressCmdComplete()
         {
-            FinishAgent(myExpressAgent);
+            lock (myLock)
+            {
+                FinishAgent(myExpressAgent);
+                myExpressAgent = null;
+            }
         }
 
 
@@ -319,27 +332,30 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         /// <returns>True if an alert processed the text.</returns>
         public bool HandleAlert(string text)
         {
-            // An alert that did not finish its text keeps receiving all following unsolicited
-            // lines until Process returns true.
-            if (myActiveAlert != null)
+            lock (myLock)
             {
-                if (myActiveAlert.Process(text))
+                // An alert that did not finish its text keeps receiving all following unsolicited
+                // lines until Process returns true.
+                if (myActiveAlert != null)
                 {
-                    myActiveAlert = null;
-                }
-                return true;
-            }
-
-            foreach (Alert alert in myAlertList)
-            {
-                if (text.StartsWith(alert.Prefix))
-                {
-                    Log.Card(InfoString() + " found Alert to handle: " + text);
-                    if (!alert.Process(text))
+                    if (myActiveAlert.Process(text))
                     {
-                        myActiveAlert = alert;
+                        myActiveAlert = null;
                     }
                     return true;
+                }
+
+                foreach (Alert alert in myAlertList)
+                {
+                    if (text.StartsWith(alert.Prefix))
+                    {
+                        Log.Card(InfoString() + " found Alert to handle: " + text);
+                        if (!alert.Process(text))
+                        {
+                            myActiveAlert = alert;
+                        }
+                        return true;
+                    }
                 }
             }
             return false;
@@ -377,19 +393,22 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             Log.Card(InfoString() + " AddAgent " + agent.InfoString());
             // Re-adding the active agent is refused; an agent in any waiting list is pulled out
             // and reinitialized before requeueing, so it is never listed twice.
-            if (agent == myActiveAgent)
+            lock (myLock)
             {
-                return false;
-            }
+                if (agent == myActiveAgent)
+                {
+                    return false;
+                }
 
-            List<Agent> list = FindList(agent);
-            if (list != null)
-            {
-                list.Remove(agent);
-            }
+                List<Agent> list = FindList(agent);
+                if (list != null)
+                {
+                    list.Remove(agent);
+                }
 
-            agent.Initialize();
-            Enqueue(agent);
+                agent.Initialize();
+                Enqueue(agent);
+            }
             return true;
         }
 

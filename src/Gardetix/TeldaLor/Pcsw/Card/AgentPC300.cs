@@ -124,7 +124,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                         if (status.State == ConnectionState.Connected)
                         {
                             Log.Card("Check IP address");
-                            myAgentConnection.StartAT();
+                            myAgentConnectionAT.StartAT();
                             return true;
                         }
                         else if ((status.State == ConnectionState.Connected && myConnectionData.State == ConnectionState.Disconnecting) ||

@@ -26,8 +26,8 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
             if (useUcs2)
             {
-                // Queried first; CSCSParser aborts the rest of the queue when the card already
-                // reports a UCS charset, so the set command is sent only when needed.
+                // Queried first; CSCSParser skips the set command when the card already reports a
+                // UCS charset, so it is sent only when needed.
                 AddCmd(new CmdAt(this, "AT+CSCS?", "", 5000, new CmdAtHandler(CSCSParser)));
                 AddCmd(new CmdAt(this, "AT+CSCS=\"UCS2\"", "", 5000, new CmdAtHandler(ParserOk)));
             }
@@ -100,8 +100,8 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                     // its reported form.
                     if (charset.Contains("UCS"))
                     {
-                        // UCS2 is the char format being used
-                        return AgentAction.Abort;
+                        // UCS2 is the char format being used; skip the set command
+                        Index++;
                     }
                 }
             return AgentAction.Next;

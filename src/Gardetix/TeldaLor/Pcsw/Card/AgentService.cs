@@ -271,9 +271,8 @@ namespace Gardetix.TeldaLor.Pcsw.Card {
                     myPLMNSelectionData.Mode = scancode;
                     myPLMNSelectionData.IsValid = true;
                 }
-				// Exactly four fields (mode, format, oper, AcT) are required. A three-field reply
-				// without AcT clears Plmn.
-				if (fields.Length == 4) {
+				// Mode, format and oper are required; the AcT field may be left out.
+				if (fields.Length >= 3) {
 					char[] trim = { '"' };
 					myData.Plmn = fields[2].Trim(trim);
 				} else {

@@ -181,10 +181,9 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                     // then give 2,000 bytes per second.
                     float lifetime = myDurationAverageSum / 1000; // Convert to seconds instead of milliseconds
 
-                    // If the window durations sum to zero, the division yields infinity or NaN
-                    // before the cast.
-                    float rxAverage = (float)(myRxAverageSum) / lifetime;
-                    float txAverage = (float)(myTxAverageSum) / lifetime;
+                    // If the window durations sum to zero, no rate can be told yet and both stay zero.
+                    float rxAverage = lifetime > 0 ? (float)(myRxAverageSum) / lifetime : 0;
+                    float txAverage = lifetime > 0 ? (float)(myTxAverageSum) / lifetime : 0;
 
                     myData.RxRate = (UInt64)rxAverage;
                     myData.TxRate = (UInt64)txAverage;

@@ -359,7 +359,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                 ProcessInput();
             }
 
-            if (myTimeCount >= 3000)
+            if (myTimeCount >= 3000 && myActiveATCmd != null)
             {
                 SendATCmd(myActiveATCmd);
             }
@@ -486,7 +486,10 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                     {
                         converted = converted + ",";
                         text = ExtractNextLine();
-                        converted += ConvertParameters(text, false, ref myUcs2Conversion);
+                        if (text != null)
+                        {
+                            converted += ConvertParameters(text, false, ref myUcs2Conversion);
+                        }
                     }
                     HandleLine(converted);
                 }
@@ -660,7 +663,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         /// <summary>
         /// Read callback used when the port was opened with OpenEx. It appends the data, then
         /// parses, checks for timeout and dispatches, all under the same lock as the poll. Any
-        /// exception here is swallowed, so one bad read does not end the callback.
+        /// exception here is logged, so one bad read does not end the callback.
         /// </summary>
         private void OnReadNotification(object sender, ReadStringEventArgs e)
         {
@@ -693,8 +696,9 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                     }
                 }
             }
-            catch
-            { 
+            catch (Exception ex)
+            {
+                Log.Error("CmdCenter read notification failed: " + ex);
             }
         }
         private void OnDeviceRemoval(object sender, EventArgs e)
