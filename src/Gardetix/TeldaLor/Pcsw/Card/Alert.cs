@@ -1,5 +1,3 @@
-#region using System;
-#endregion
 using System.Diagnostics;
 
 namespace Gardetix.TeldaLor.Pcsw.Card

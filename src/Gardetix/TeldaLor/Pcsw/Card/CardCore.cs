@@ -1,17 +1,7 @@
-#region using System;
 using System;
-#endregion
-#region using System.Collections.Generic;
 using System.Collections.Generic;
-#endregion
-#region using System.Threading;
 using System.Threading;
-#endregion
-#region using System.Windows.Forms;
 using System.Windows.Forms;
-#endregion
-#region using System.Diagnostics;
-#endregion
 
 namespace Gardetix.TeldaLor.Pcsw.Card
 {
