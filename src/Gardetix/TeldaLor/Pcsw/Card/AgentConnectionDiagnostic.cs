@@ -37,9 +37,9 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
         private AgentAction ErrorParser(CmdAt cmd)
         {
-            // A non-zero result falls through to the shared tail, which records Unknown and
+            // A result other than Ok falls through to the shared tail, which records Unknown and
             // notifies with false.
-            if ((int)cmd.Result == 0)
+            if (cmd.Result == ATCmdResult.Ok)
             {
                 string[] parts = Utilities.ParseLine(cmd.ResponseLine(0));
                 // Only a response that parses to exactly one field is classified. Any other field

@@ -128,8 +128,8 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                             return true;
                         }
                         else if ((status.State == ConnectionState.Connected && myConnectionData.State == ConnectionState.Disconnecting) ||
-                            ((int) myConnectionData.State == 0 && status.State != ConnectionState.Connected) ||
-                            (myConnectionData.State == ConnectionState.Disconnecting && (int) status.State != 0))
+                            (myConnectionData.State == ConnectionState.Disconnected && status.State != ConnectionState.Connected) ||
+                            (myConnectionData.State == ConnectionState.Disconnecting && status.State != ConnectionState.Disconnected))
                         {
                             
                         }

@@ -234,7 +234,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
         private AgentAction Parser (CmdAt cmd)
         {
-            if ((int) cmd.Result == 0)
+            if (cmd.Result == ATCmdResult.Ok)
             {
                 return AgentAction.Next;
             }
@@ -247,7 +247,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
         private AgentAction WakeUpParser (CmdAt cmd)
         {
-            if ((int)cmd.Result == 0)
+            if (cmd.Result == ATCmdResult.Ok)
             {
                 return AgentAction.Next;
             }
@@ -256,7 +256,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
         private AgentAction CSCSParser (CmdAt cmd)
         {
-            if ((int)cmd.Result == 0)
+            if (cmd.Result == ATCmdResult.Ok)
             {
                 string s = cmd.ResponseLine(0);
                 Log.Card ("Character set = " + cmd.ResponseLine (0));
