@@ -134,37 +134,37 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             // flushed exactly once.
             lock (myLock)
             {
-                List<Agent> flushetAgents = new List<Agent>(myReadyList);
+                List<Agent> flushedAgents = new List<Agent>(myReadyList);
                 myReadyList.Clear();
 
                 foreach (Agent agent in myLockedList)
                 {
-                    flushetAgents.Add(agent);
+                    flushedAgents.Add(agent);
                 }
                 myLockedList.Clear();
 
                 foreach (Agent agent in myDelayedList)
                 {
-                    flushetAgents.Add(agent);
+                    flushedAgents.Add(agent);
                 }
                 myDelayedList.Clear();
 
                 if (myActiveAgent != null)
                 {
-                    flushetAgents.Add(myActiveAgent);
+                    flushedAgents.Add(myActiveAgent);
                     myActiveAgent = null;
                 }
 
                 if (myExpressAgent != null)
                 {
-                    flushetAgents.Add(myExpressAgent);
+                    flushedAgents.Add(myExpressAgent);
                     myExpressAgent = null;
                 }
 
                 myAlertList.Clear();
                 myActiveAlert = null;
 
-                foreach (Agent agent in flushetAgents)
+                foreach (Agent agent in flushedAgents)
                 {
                     agent.Flush();
                 }

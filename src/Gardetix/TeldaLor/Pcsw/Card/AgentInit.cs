@@ -14,16 +14,16 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         #endregion
         #region Constructors
 
-        internal AgentInit(CommunicatingData data, bool useUcs2, RadioData rdata)
+        internal AgentInit(CommunicatingData data, bool useUcs2, RadioData radioData)
         {
             Access = AgentAccess.Init;
             myData = data;
-            myRadioData = rdata;
+            myRadioData = radioData;
 
             DriverVersion version;
             // Placeholder text sent with the ioctl; the reply is unmarshalled in
             // DriverVersionParser.
-            version.myOutPtr = "a.b.c.d";
+            version.Text = "a.b.c.d";
 
             AddCmd(new CmdAt(this, "ATV1", "",
                               5000, new CmdAtHandler(ParserOk)));
@@ -84,10 +84,9 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         {
             // Reads up to 25 characters of fixed-length version text from the ioctl output buffer.
             DriverVersion version = (DriverVersion)Marshal.PtrToStructure(cmd.Output, typeof(DriverVersion));
-            string myString = version.myOutPtr;
-            if (myString != null)
+            if (version.Text != null)
             {
-                myData.DriverVersion = myString;
+                myData.DriverVersion = version.Text;
             }
             else
             {
@@ -102,7 +101,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             /// Fixed in-line buffer of 25 characters to match the native structure layout.
             /// </summary>
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 25)]
-            public string myOutPtr;
+            public string Text;
         }    
     }
 }

@@ -15,14 +15,14 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 		private FacilityLockData myFacilityLockData;
 		private ICardCore myCard;
 
-		internal AgentLock(LockData lockData, UnlockData unlockData, LockRetryData retryData, FacilityLockData myFacilityLockD, ICardCore card)
+		internal AgentLock(LockData lockData, UnlockData unlockData, LockRetryData retryData, FacilityLockData facilityLockData, ICardCore card)
 		{
 			Priority = AgentPriority.Normal;
 			Access = AgentAccess.Locked | AgentAccess.RadioOff | AgentAccess.NoService | AgentAccess.Idle | AgentAccess.Disconnecting | AgentAccess.Connecting | AgentAccess.Connected;
 			myLockData = lockData;
 			myUnlockData = unlockData;
 			myLockRetryData = retryData;
-			myFacilityLockData = myFacilityLockD;
+			myFacilityLockData = facilityLockData;
 			myCard = card;
 		}
 		
@@ -104,7 +104,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 	
 		private AgentAction QueryParser(CmdAt cmd)
 		{
-			myLockData.LatestATCmdresult = cmd.Result;
+			myLockData.LatestATCmdResult = cmd.Result;
 			myLockData.ErrorCode = cmd.ErrorCode;
 			
 			if (cmd.Result == ATCmdResult.Ok && cmd.ResponseCount >= 2)

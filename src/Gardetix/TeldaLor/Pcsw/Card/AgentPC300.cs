@@ -28,7 +28,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         private AgentStatistics myAgentStatistics;
         private ConnectionData myConnectionData;
         private StatisticsData myStatistics;
-        private CardCore mycard;
+        private CardCore myCard;
 
         #endregion Fields
 
@@ -39,7 +39,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         /// </summary>
         public AgentPC300 (CardCore card, StatisticsData statisticsData, ConnectionData connectionData, bool useUcs2)
         {
-            mycard = card;
+            myCard = card;
             myConnectionData = connectionData;
             myAgentConnect = new AgentPC300Connect(connectionData, useUcs2, card);
             myAgentConnection = new AgentConnection (connectionData, card, statisticsData);
@@ -59,7 +59,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
             // The alert is registered once per instance. Building a second AgentPC300 would
             // register a second parser for the same notification.
-            mycard.Agency.AddAlert(new Alert("*E2NAP", new Alert.AlertCallback(ConnectionStatusParser)));
+            myCard.Agency.AddAlert(new Alert("*E2NAP", new Alert.AlertCallback(ConnectionStatusParser)));
         }
 
         #endregion Constructors
@@ -76,7 +76,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             myAgentDisconnectAT.StartAT();
             myAgentStatistics.Start();
             myAgentConnectionAT.StartAT();
-            mycard.Agency.AddAlert(new Alert("*E2NAP", new Alert.AlertCallback(ConnectionStatusParser)));
+            myCard.Agency.AddAlert(new Alert("*E2NAP", new Alert.AlertCallback(ConnectionStatusParser)));
         }
          ///<summary>
         /// Kill all agents.

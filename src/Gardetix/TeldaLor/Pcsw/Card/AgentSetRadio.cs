@@ -12,15 +12,15 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
         ICardCore myCard;
         RadioData myData;
-        HardwareData myHdata;
+        HardwareData myHardwareData;
 
         #endregion
         #region Constructors
-        public AgentSetRadio(RadioData data, ICardCore card, HardwareData hData)
+        public AgentSetRadio(RadioData data, ICardCore card, HardwareData hardwareData)
         {
             myData = data;
             myCard = card;
-            myHdata = hData;
+            myHardwareData = hardwareData;
             // Makes the first successful or 272-failed CFUN also send AT*E2CFUN=1, once for this
             // agent's lifetime.
             myData.CfunEnableSent = false;

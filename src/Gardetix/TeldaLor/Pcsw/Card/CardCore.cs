@@ -36,7 +36,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         private int myLastCfunSent;
         private bool myIsSuspending = false;
 
-        private bool voiceMailAlert = false;
+        private bool myVoiceMailAlert = false;
 
         #endregion
 
@@ -88,8 +88,8 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
         public bool VoiceMailAlert
         {
-            get { return voiceMailAlert; }
-            set { voiceMailAlert = value; }
+            get { return myVoiceMailAlert; }
+            set { myVoiceMailAlert = value; }
         }
 
         public bool IsRunning

@@ -172,7 +172,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         private LockType myLock;
         private string myLockString;
         private int myErrorCode;
-        private ATCmdResult myLatestATCmdresult;
+        private ATCmdResult myLatestATCmdResult;
 
         public LockData() { Erase(); }
 
@@ -191,10 +191,10 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             get { return myErrorCode; }
             internal set { myErrorCode = value; }
         }
-        public ATCmdResult LatestATCmdresult
+        public ATCmdResult LatestATCmdResult
         {
-            get { return myLatestATCmdresult; }
-            internal set { myLatestATCmdresult = value; }
+            get { return myLatestATCmdResult; }
+            internal set { myLatestATCmdResult = value; }
         }
 
         internal override void Erase()

@@ -126,8 +126,8 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         /// </summary>
         public ArrayList retrieveOperatorlist(bool reEnableReq, int ratPref, RadioData rData)
         {
-            AgentService myAs = new AgentService(myServiceData, myPLMNSelectionData, myCard);
-            myAs.OperatorList(reEnableReq, ratPref, rData);
+            AgentService agentService = new AgentService(myServiceData, myPLMNSelectionData, myCard);
+            agentService.OperatorList(reEnableReq, ratPref, rData);
             return myServiceData.OperatorList;
         }
         /// <summary>
@@ -182,8 +182,8 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         /// </summary>
         private void SetCallForwardByType(string command, string setCallForwardNumber, SetCallForwardType setCallForwardType) {
            
-            AgentService myAs = new AgentService(myServiceData, myPLMNSelectionData, myCard);
-            myAs.SetCallForward(command, setCallForwardNumber, setCallForwardType);
+            AgentService agentService = new AgentService(myServiceData, myPLMNSelectionData, myCard);
+            agentService.SetCallForward(command, setCallForwardNumber, setCallForwardType);
 
       }
 
@@ -206,13 +206,13 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         }
 
         public void GetCallForwardByType(string command, GetCallForwardType getCallForwardType) {   
-            AgentService myAs = new AgentService(myServiceData, myPLMNSelectionData, myCard);
-            myAs.GetCallForward(command, getCallForwardType);
+            AgentService agentService = new AgentService(myServiceData, myPLMNSelectionData, myCard);
+            agentService.GetCallForward(command, getCallForwardType);
         }
         public void SetOperator(string OperatorNumber, bool reEnableReq, int ratPref, RadioData rData)
         {
-            AgentService myAs = new AgentService(myServiceData,myPLMNSelectionData, myCard);
-            myAs.SetCurrentOperator(OperatorNumber,reEnableReq, ratPref, rData);
+            AgentService agentService = new AgentService(myServiceData,myPLMNSelectionData, myCard);
+            agentService.SetCurrentOperator(OperatorNumber,reEnableReq, ratPref, rData);
         }
         public bool ReEnableRequired
         {
@@ -306,8 +306,8 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                     }
                     // Every registration report, changed or not, restarts the service agent for
                     // the current card type.
-                    AgentService myAs = new AgentService(myServiceData, myPLMNSelectionData, myCard);
-                    myAs.StartOnUnsolicitedResp(myCard.Startup.Identity.Type);
+                    AgentService agentService = new AgentService(myServiceData, myPLMNSelectionData, myCard);
+                    agentService.StartOnUnsolicitedResp(myCard.Startup.Identity.Type);
                 }
 
                 // Area and cell are only present in the extended report, so they are kept from the
