@@ -543,8 +543,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             if (oldLevel == myAccessLevel)
             {
                 // E.g. completing RadioOff moves to the next higher bit of AgentAccess.
-                int shiftedInt = ((int)myAccessLevel) << 1;
-                AgentAccess newLevel = (AgentAccess)shiftedInt;
+                AgentAccess newLevel = (AgentAccess)((int)myAccessLevel << 1);
                 Log.Card(InfoString() + " CompleteAccessLevel " + oldLevel);
                 SetAccessLevel(newLevel);
             }

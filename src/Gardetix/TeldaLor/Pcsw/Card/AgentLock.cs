@@ -92,7 +92,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 				//						1 - active
 				//						0 - not active
 				//
-				myFacilityLockData.IsActiveSC = cmd.ResponseLine(0).Contains("1")?true:false;
+				myFacilityLockData.IsActiveSC = cmd.ResponseLine(0).Contains("1");
 				myFacilityLockData.Notify(true);
 				return AgentAction.Next;
 			}

@@ -216,7 +216,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
             for (int i = 0; i < b.Length; i++)
             {
-                sb.Append(String.Format("{0:X2}", (int)b[i]));
+                sb.Append(String.Format("{0:X2}", b[i]));
             }
 
             string result = sb.ToString();

@@ -182,8 +182,8 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                     float lifetime = myDurationAverageSum / 1000; // Convert to seconds instead of milliseconds
 
                     // If the window durations sum to zero, no rate can be told yet and both stay zero.
-                    float rxAverage = lifetime > 0 ? (float)(myRxAverageSum) / lifetime : 0;
-                    float txAverage = lifetime > 0 ? (float)(myTxAverageSum) / lifetime : 0;
+                    float rxAverage = lifetime > 0 ? myRxAverageSum / lifetime : 0;
+                    float txAverage = lifetime > 0 ? myTxAverageSum / lifetime : 0;
 
                     myData.RxRate = (UInt64)rxAverage;
                     myData.TxRate = (UInt64)txAverage;
@@ -203,8 +203,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         }
         private ulong compareTimeStamp(DateTime newTime, DateTime oldTime)
         {
-            Double newms = (newTime - oldTime).TotalMilliseconds;
-            return ((ulong)newms);
+            return (ulong)(newTime - oldTime).TotalMilliseconds;
         }
 
         /// <summary>

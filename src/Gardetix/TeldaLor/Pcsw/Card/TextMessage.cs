@@ -211,13 +211,13 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 			List<EncodedBytes> splitList = bytes.Fragment();
 			bool concatenated = (splitList.Count > 1);
 
-			int num = 1;
+			int sequenceNumber = 1;
 			foreach (EncodedBytes eb in splitList)
 			{
-				PduMessage pm = new PduMessage(myAddress, eb, 7, splitList.Count, num, period, myStatusReport);
+				PduMessage pm = new PduMessage(myAddress, eb, 7, splitList.Count, sequenceNumber, period, myStatusReport);
 				pm.IsConcatenated = concatenated;
 				pm.NumberOfPackets = splitList.Count;
-				pm.SequenceNumber = num++;
+				pm.SequenceNumber = sequenceNumber++;
 				AddPdu(pm);
 			}
 		}
