@@ -120,7 +120,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card {
 		/// while already out of service. Always returns Abort, which ends the pass.
 		/// </summary>
 		AgentAction LostService() {
-            if (myData.ServiceType != Gardetix.TeldaLor.Pcsw.Card.ServiceType.None) {
+            if (myData.ServiceType != ServiceType.None) {
 				Log.Card(InfoString() + " Lost Service!");
 				myData.Erase();
 				myData.Notify(true);
@@ -213,10 +213,10 @@ namespace Gardetix.TeldaLor.Pcsw.Card {
 					return LostService();
 				string[] fields = Utilities.ParseLine(cmd.ResponseLine(0));
 				if (fields.Length >= 3) {
-					int mode = -1, scanMode, format = -1;
-                    if (int.TryParse(fields[0], out mode) && int.TryParse(fields[1], out scanMode)) {
+					int mode = -1, format, accessTechnology = -1;
+                    if (int.TryParse(fields[0], out mode) && int.TryParse(fields[1], out format)) {
                         myPLMNSelectionData.Mode = mode;
-                        shortname = (1 == scanMode);
+                        shortname = (1 == format);
 						char[] trim = { '"' };
 						name = fields[2].Trim(trim);
 					}
@@ -229,18 +229,18 @@ namespace Gardetix.TeldaLor.Pcsw.Card {
                     // Convert.ToInt32 throws on empty text, and the catch turns that into -1.
                     if (fields.Length >= 4) {
                         try {
-                            format = System.Convert.ToInt32(fields[3]);
+                            accessTechnology = System.Convert.ToInt32(fields[3]);
                             // some modems respond with an empty AcT parameter
                         } catch {
-                            format = -1;
+                            accessTechnology = -1;
                         }
                     }
                     if (shortname == true)
 						myData.ShortOperatorName = name;
-					else if (name != myData.LongOperatorName || format != myData.AcT)	{
-						Log.Card(InfoString() + " Network Name or AcT Changed: " + name + "AcT: " + format);
+					else if (name != myData.LongOperatorName || accessTechnology != myData.AcT)	{
+						Log.Card(InfoString() + " Network Name or AcT Changed: " + name + "AcT: " + accessTechnology);
 						myData.LongOperatorName = name;
-                        myData.AcT = format;
+                        myData.AcT = accessTechnology;
                         if (myData.HasService)
 							myData.Notify(true);
                     }
@@ -264,11 +264,11 @@ namespace Gardetix.TeldaLor.Pcsw.Card {
             }
 			if ((cmd.Result == ATCmdResult.Ok) && (cmd.ResponseCount == 2)) {
                 string[] fields = Utilities.ParseLine(cmd.ResponseLine(0));
-                int scancode;
+                int mode;
                 // fields[0] is the selection mode, so this also marks the PLMN selection data
                 // valid.
-                if (int.TryParse(fields[0], out scancode)) {
-                    myPLMNSelectionData.Mode = scancode;
+                if (int.TryParse(fields[0], out mode)) {
+                    myPLMNSelectionData.Mode = mode;
                     myPLMNSelectionData.IsValid = true;
                 }
 				// Mode, format and oper are required; the AcT field may be left out.
@@ -294,17 +294,17 @@ namespace Gardetix.TeldaLor.Pcsw.Card {
 			myData.ErrorCode = cmd.ErrorCode;
 			if ((cmd.Result == ATCmdResult.Ok) && (cmd.ResponseCount == 2))
 			{
-				int isHsdpa, isGprs;
+				int gprsEdge, umtsHsdpa;
                 ServiceType sType;
 				string[] fields = Utilities.ParseLine(cmd.ResponseLine(0));
 				if (fields.Length > 1)
 				{
-					int.TryParse(fields[0], out isHsdpa);
-					int.TryParse(fields[1], out isGprs);
-					if (isGprs > 1) sType = ServiceType.Hsdpa;
-					else if (isGprs == 1) sType = ServiceType.Umts;
-					else if (isHsdpa > 1) sType = ServiceType.Edge;
-					else if (isHsdpa == 1) sType = ServiceType.Gprs;
+					int.TryParse(fields[0], out gprsEdge);
+					int.TryParse(fields[1], out umtsHsdpa);
+					if (umtsHsdpa > 1) sType = ServiceType.Hsdpa;
+					else if (umtsHsdpa == 1) sType = ServiceType.Umts;
+					else if (gprsEdge > 1) sType = ServiceType.Edge;
+					else if (gprsEdge == 1) sType = ServiceType.Gprs;
                     else sType = ServiceType.None;
 					if (sType != myData.ServiceType)
 					{
@@ -331,7 +331,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card {
 			myData.ErrorCode = cmd.ErrorCode;
 			if ((cmd.Result == ATCmdResult.Ok) && (cmd.ResponseCount == 2))
 			{
-				int isHsdpa, isGprs;
+				int gprsEdge, umtsHsdpa;
 				ServiceType sType;
 				string[] fields = Utilities.ParseLine(cmd.ResponseLine(0));
 				if (fields.Length == 2) {
@@ -340,10 +340,10 @@ namespace Gardetix.TeldaLor.Pcsw.Card {
 				}
 				if (fields.Length > 2)
 				{
-					int.TryParse(fields[1], out isHsdpa);
-					int.TryParse(fields[2], out isGprs);
-					if (isGprs > 1) sType = ServiceType.Hsdpa;
-					else if (isGprs == 1)
+					int.TryParse(fields[1], out gprsEdge);
+					int.TryParse(fields[2], out umtsHsdpa);
+					if (umtsHsdpa > 1) sType = ServiceType.Hsdpa;
+					else if (umtsHsdpa == 1)
 					{
 						// For these models plain UMTS is refined by the AT+CGEQNEG query that
 						// follows; Next lets SpeedParser decide between UMTS and HSDPA.
@@ -351,8 +351,8 @@ namespace Gardetix.TeldaLor.Pcsw.Card {
 							return AgentAction.Next;
 						sType = ServiceType.Umts;
 					}
-					else if (isHsdpa > 1) sType = ServiceType.Edge;
-					else if (isHsdpa == 1) sType = ServiceType.Gprs;
+					else if (gprsEdge > 1) sType = ServiceType.Edge;
+					else if (gprsEdge == 1) sType = ServiceType.Gprs;
 					else sType = ServiceType.None;
 					if (sType != myData.ServiceType)
 					{
