@@ -21,7 +21,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         private int myAutProtocols;
         private bool myEnableHeaderComp;
         private bool myEnableDataComp;
-        private string Account;
+        private string myAccount;
         private bool myUseUcs2;
         private ConnectionData myData;
         private CardCore myCard;
@@ -178,7 +178,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             AddCmd(new CmdAt(this, "AT+CSCS?", "", 10000, new CmdAtHandler(CSCSParser)));
 
             string dialString = "*99***2#";
-            Account = "Calvalin";
+            myAccount = "Calvalin";
             if (myUseUcs2)
             {
                 // Only the values handed to the driver are encoded; the stored ones stay plain for
@@ -187,12 +187,12 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                 userName = EncodeCommandParameter(userName);
                 password = EncodeCommandParameter(password);
                 apn = EncodeCommandParameter(apn);
-                Account = EncodeCommandParameter(Account);
+                myAccount = EncodeCommandParameter(myAccount);
             }
             uint flags = 0;
 
             ConnectParametersPC300 p =
-                new ConnectParametersPC300(dialString, userName, password, apn, Account, flags, ipAddr, DNSAddr, AltDNSAddr, authenticationProtocols);
+                new ConnectParametersPC300(dialString, userName, password, apn, myAccount, flags, ipAddr, DNSAddr, AltDNSAddr, authenticationProtocols);
 
             AddCmd (new CmdIo (this, new CmdIoHandler (ConnectParser),
                 DeviceIoctlCode.GprsConnectEx, p, null));

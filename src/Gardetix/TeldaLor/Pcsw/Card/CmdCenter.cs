@@ -33,12 +33,12 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         StateData myState;
         CmdCenterDeviceFoundData myDeviceFound;
         private bool blnFlagInsertNotify;
-        private bool IsEricssonCard;
+        private bool myIsEricssonCard;
         internal string DeviceFriendlyName { get { return myDeviceFriendlyName; } set { myDeviceFriendlyName = value; } }
 
         internal bool IsCardTypeEricsson
         {
-            get { return IsEricssonCard; }
+            get { return myIsEricssonCard; }
         }
 
         internal DataText CmdAtData { get { return myCmdAtTextData; } }
@@ -210,7 +210,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                         ChangeState(CmdCenterState.Active);
                         // This flag is set after ChangeState, so Active's entry actions do not yet
                         // see the new card type. Run does not act until its next call.
-                        IsEricssonCard = false;
+                        myIsEricssonCard = false;
                         return true;
                     }
                     Log.Warning("CmdCenter failed to open device: " + devnameemp);
@@ -223,7 +223,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                         myDeviceFriendlyName = devnameemp;
                         Log.Card("CmdCenter Device Opened! " + myDeviceFriendlyName);
                         ChangeState(CmdCenterState.Active);
-                        IsEricssonCard = true;
+                        myIsEricssonCard = true;
                         return true;
                     }
                     Log.Warning("CmdCenter failed to open device: " + devnameemp);
@@ -252,7 +252,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                         myDeviceFriendlyName = devnamemapi;
                         Log.Card("CmdCenter Device Opened! " + myDeviceFriendlyName);
                         ChangeState(CmdCenterState.Active);
-                        IsEricssonCard = false;
+                        myIsEricssonCard = false;
                         return true;
                     }
                     Log.Warning("CmdCenter failed to open device: " + devnamemapi);
@@ -265,7 +265,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                         myDeviceFriendlyName = devnamemapi;
                         Log.Card("CmdCenter Device Opened! " + myDeviceFriendlyName);
                         ChangeState(CmdCenterState.Active);
-                        IsEricssonCard = true;
+                        myIsEricssonCard = true;
                         return true;
                     }
                     Log.Warning("CmdCenter failed to open device: " + devnamemapi);
@@ -303,7 +303,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             Log.Card("Go");
             // Ericsson cards are not polled here, because their input arrives through
             // OnReadNotification.
-            if (!IsEricssonCard)
+            if (!myIsEricssonCard)
             {
                 ReadDevice();
             }
@@ -315,7 +315,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                 return;
             }
 
-            if (!IsEricssonCard)
+            if (!myIsEricssonCard)
             {
                 ProcessInput();
             }
@@ -344,7 +344,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
         protected void StateWait()
         {
             Log.Card("Wait");
-            if (!IsEricssonCard)
+            if (!myIsEricssonCard)
             {
                 ReadDevice();
             }
@@ -354,7 +354,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
                 return;
             }
 
-            if (!IsEricssonCard)
+            if (!myIsEricssonCard)
             {
                 ProcessInput();
             }
@@ -438,7 +438,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
 
         protected virtual void SendIoCmd(CmdIo io)
         {
-            if (!IsEricssonCard)
+            if (!myIsEricssonCard)
             {
                 io.BytesRead = myDevice.Ioctl(io.Code, io.Input, io.InputLength, io.Output, io.OutputLength);
             }
@@ -650,7 +650,7 @@ namespace Gardetix.TeldaLor.Pcsw.Card
             {
                 myCmdAtTextData.Notify(string.Format("to UCS2: {0}", text));
             }
-            if (!IsEricssonCard)
+            if (!myIsEricssonCard)
             {
                 myDevice.Write(Utilities.StringToAsciiBytes(converted));
             }
