@@ -61,7 +61,7 @@ namespace Web.Tests
         public void CardAddListsCardTypesAndLooksUpThePatient()
         {
             Visitor visitor = new Visitor();
-            string patientID = Issue(visitor, "W2-001", "王二");
+            string patientID = Issue(visitor, "ADD-001", "王二");
             visitor.Get("CARD/Card_Add.aspx");
             Assert.Contains("就诊卡", visitor.Html);
             Assert.Contains("临时卡", visitor.Html);
@@ -77,7 +77,7 @@ namespace Web.Tests
         public void PatientListSearchesSortsAndPages()
         {
             Visitor visitor = new Visitor();
-            for (int i = 0; i < 11; i++) Issue(visitor, "W3-" + i, "李" + (char)('A' + i));
+            for (int i = 0; i < 11; i++) Issue(visitor, "LIST-" + i, "李" + (char)('A' + i));
             visitor.Get("CARD/Card_PatList.aspx?para=|李|-1||");
             Assert.Equal("text/html", visitor.ContentType);
             List<string[]> rows = visitor.Rows();
@@ -113,15 +113,15 @@ namespace Web.Tests
             Assert.Contains("城镇职工", visitor.Html);
             string next = visitor.Field("txt_patID");
 
-            string patientID = Issue(visitor, "W4-001", "赵四");
+            string patientID = Issue(visitor, "ISSUE-001", "赵四");
             Assert.Equal(next, patientID);
-            Assert.Equal("0", visitor.Ajax(AddType, "CardFlag", new { CardNo = "W4-001", Hid = "H001" }));
+            Assert.Equal("0", visitor.Ajax(AddType, "CardFlag", new { CardNo = "ISSUE-001", Hid = "H001" }));
             Assert.Equal("1", visitor.Ajax(AddType, "Card_Master_Info", new { PatientID = patientID, HospitalID = "H001" }));
-            Assert.Equal(patientID, visitor.Ajax(AddType, "GetPatientID", new { CarNo = "W4-001", HospitalID = "H001" }));
+            Assert.Equal(patientID, visitor.Ajax(AddType, "GetPatientID", new { CarNo = "ISSUE-001", HospitalID = "H001" }));
             Assert.Equal(true, visitor.Ajax(AddType, "Check_PatientID_In_Pat_Master_Info", new { strPatientID = patientID }));
-            Assert.Equal(true, visitor.Ajax(AddType, "Check_CardNo_In_Card_Master_Info", new { strPatientID = patientID, CardNo = "W4-001" }));
-            Assert.Equal(patientID, visitor.Ajax(AddType, "GetPatient_PatientID", new { Hid = "H001", InsuraceType = "城镇职工", InsuranceNO = "INS-W4-001" }));
-            Assert.Equal(true, visitor.Ajax(AddType, "GetPatient_InsuranceNO_Bool", new { Hid = "H001", InsuraceType = "城镇职工", InsuranceNO = "INS-W4-001" }));
+            Assert.Equal(true, visitor.Ajax(AddType, "Check_CardNo_In_Card_Master_Info", new { strPatientID = patientID, CardNo = "ISSUE-001" }));
+            Assert.Equal(patientID, visitor.Ajax(AddType, "GetPatient_PatientID", new { Hid = "H001", InsuraceType = "城镇职工", InsuranceNO = "INS-ISSUE-001" }));
+            Assert.Equal(true, visitor.Ajax(AddType, "GetPatient_InsuranceNO_Bool", new { Hid = "H001", InsuraceType = "城镇职工", InsuranceNO = "INS-ISSUE-001" }));
             Assert.Equal("1", visitor.Ajax(AddType, "GetRights_Flag", new { }));
             Assert.Equal("10", visitor.Ajax(AddType, "GetCardFee", new { cardType = "01" }));
             Assert.Equal("医保", visitor.Ajax(AddType, "InsuranceTypeSelectedFeeType", new { InsuranceType = "城镇职工" }));
@@ -132,21 +132,21 @@ namespace Web.Tests
             Assert.Empty((ArrayList)elsewhere["Rows"]);
             Assert.Equal((int.Parse(patientID) + 1).ToString(), visitor.Ajax(AddType, "MaxPatientID", new { HospitalID = "H001" }));
 
-            Issue(visitor, "W4-002", "赵四改", patientID);
-            Assert.Equal(patientID, visitor.Ajax(AddType, "GetPatientID", new { CarNo = "W4-002", HospitalID = "H001" }));
+            Issue(visitor, "ISSUE-002", "赵四改", patientID);
+            Assert.Equal(patientID, visitor.Ajax(AddType, "GetPatientID", new { CarNo = "ISSUE-002", HospitalID = "H001" }));
             Assert.Equal("赵四改", ((Dictionary<string, object>)((ArrayList)((Dictionary<string, object>)visitor.Ajax(AddType, "GetPatient_Info", new { PID = patientID, HID = "H001" }))["Rows"])[0])["Name"]);
 
-            Assert.Equal("1", SetState(visitor, "W4-001", "2", patientID, "0", "", "", "", "01"));
-            Assert.Equal("2", visitor.Ajax(AddType, "CardFlag", new { CardNo = "W4-001", Hid = "H001" }));
+            Assert.Equal("1", SetState(visitor, "ISSUE-001", "2", patientID, "0", "", "", "", "01"));
+            Assert.Equal("2", visitor.Ajax(AddType, "CardFlag", new { CardNo = "ISSUE-001", Hid = "H001" }));
             string meanwhileID = null;
-            string other = Issue(visitor, "W4-001", "钱五", null, true, meanwhile: () => meanwhileID = Issue(new Visitor(), "W4-003", "孙三"));
+            string other = Issue(visitor, "ISSUE-001", "钱五", null, true, meanwhile: () => meanwhileID = Issue(new Visitor(), "ISSUE-003", "孙三"));
             Assert.NotEqual(patientID, other);
             Assert.NotEqual(meanwhileID, other);
-            Assert.Equal("0", visitor.Ajax(AddType, "CardFlag", new { CardNo = "W4-001", Hid = "H001" }));
-            Assert.Equal(other, visitor.Ajax(AddType, "GetPatientID", new { CarNo = "W4-001", HospitalID = "H001" }));
+            Assert.Equal("0", visitor.Ajax(AddType, "CardFlag", new { CardNo = "ISSUE-001", Hid = "H001" }));
+            Assert.Equal(other, visitor.Ajax(AddType, "GetPatientID", new { CarNo = "ISSUE-001", HospitalID = "H001" }));
 
             visitor.Get(AddPage);
-            visitor.PostBack("LbtnSave", "", new Dictionary<string, string> { { "txt_cardNo", "W4-001" }, { "txt_Name", "钱六" }, { "txt_Birthday", "1980-05-01" }, { "ddl_cardType", "01" } });
+            visitor.PostBack("LbtnSave", "", new Dictionary<string, string> { { "txt_cardNo", "ISSUE-001" }, { "txt_Name", "钱六" }, { "txt_Birthday", "1980-05-01" }, { "ddl_cardType", "01" } });
             Assert.Contains("操作失败", visitor.Html);
         }
 
@@ -165,15 +165,15 @@ namespace Web.Tests
         public void CardListSearchesSortsPagesAndRunsEachRowAction()
         {
             Visitor visitor = new Visitor();
-            string patientID = Issue(visitor, "W6-001", "孙<六>");
-            Issue(visitor, "W6-IN-USE", "周七");
+            string patientID = Issue(visitor, "MANAGE-001", "孙<六>");
+            Issue(visitor, "MANAGE-IN-USE", "周七");
             visitor.Get("CardManagement/card_list.aspx");
-            Assert.Contains(visitor.Rows(), r => r[4] == "W6-001");
+            Assert.Contains(visitor.Rows(), r => r[4] == "MANAGE-001");
             Assert.Contains("OpenCardList()", visitor.Html);
 
             visitor.PostBack("btn_search", "", new Dictionary<string, string> { { "h_value", patientID + "|||||||||1|1|1|1" } });
             string[] row = visitor.Rows().Single();
-            Assert.Equal(new[] { "W6-001", "在用", "01" }, row.Skip(4).Take(3).ToArray());
+            Assert.Equal(new[] { "MANAGE-001", "在用", "01" }, row.Skip(4).Take(3).ToArray());
             Assert.Equal("孙<六>", row[10]);
             visitor.PostBack("sgv1", "Sort$Name");
             Assert.Single(visitor.Rows());
@@ -181,64 +181,64 @@ namespace Web.Tests
             Assert.Single(visitor.Rows());
             visitor.PostBack("sgv1", "Page$1");
 
-            string[] card = { "W6-001", "", patientID, "0", "2026-01-02", "test", "", "01" };
+            string[] card = { "MANAGE-001", "", patientID, "0", "2026-01-02", "test", "", "01" };
             card[1] = "1";
             Assert.Equal("1", SetState(visitor, card));
-            Assert.Equal("1", visitor.Ajax(AddType, "CardFlag", new { CardNo = "W6-001", Hid = "H001" }));
+            Assert.Equal("1", visitor.Ajax(AddType, "CardFlag", new { CardNo = "MANAGE-001", Hid = "H001" }));
             card[1] = "5";
             Assert.Equal("1", SetState(visitor, card));
-            Assert.Equal("0", visitor.Ajax(AddType, "CardFlag", new { CardNo = "W6-001", Hid = "H001" }));
+            Assert.Equal("0", visitor.Ajax(AddType, "CardFlag", new { CardNo = "MANAGE-001", Hid = "H001" }));
             card[1] = "3";
             Assert.Equal("1", SetState(visitor, card));
-            Assert.Equal("3", visitor.Ajax(AddType, "CardFlag", new { CardNo = "W6-001", Hid = "H001" }));
+            Assert.Equal("3", visitor.Ajax(AddType, "CardFlag", new { CardNo = "MANAGE-001", Hid = "H001" }));
             card[1] = "5";
             SetState(visitor, card);
 
             card[1] = "4";
-            card[6] = "W6-IN-USE";
+            card[6] = "MANAGE-IN-USE";
             Assert.Equal("Err1", SetState(visitor, card));
             card[6] = "";
             Assert.Equal("", SetState(visitor, card));
-            card[6] = "W6-002";
+            card[6] = "MANAGE-002";
             Assert.Equal("4", SetState(visitor, card));
-            Assert.Equal("2", visitor.Ajax(AddType, "CardFlag", new { CardNo = "W6-001", Hid = "H001" }));
-            Assert.Equal("0", visitor.Ajax(AddType, "CardFlag", new { CardNo = "W6-002", Hid = "H001" }));
-            Assert.Equal(patientID, visitor.Ajax(AddType, "GetPatientID", new { CarNo = "W6-002", HospitalID = "H001" }));
+            Assert.Equal("2", visitor.Ajax(AddType, "CardFlag", new { CardNo = "MANAGE-001", Hid = "H001" }));
+            Assert.Equal("0", visitor.Ajax(AddType, "CardFlag", new { CardNo = "MANAGE-002", Hid = "H001" }));
+            Assert.Equal(patientID, visitor.Ajax(AddType, "GetPatientID", new { CarNo = "MANAGE-002", HospitalID = "H001" }));
 
             card[1] = "2";
-            card[0] = "W6-002";
+            card[0] = "MANAGE-002";
             Assert.Equal("1", SetState(visitor, card));
-            Assert.Equal("2", visitor.Ajax(AddType, "CardFlag", new { CardNo = "W6-002", Hid = "H001" }));
+            Assert.Equal("2", visitor.Ajax(AddType, "CardFlag", new { CardNo = "MANAGE-002", Hid = "H001" }));
         }
 
         [Fact]
         public void CardsOfAPatientWithTheirLastOperation()
         {
             Visitor visitor = new Visitor();
-            string patientID = Issue(visitor, "W7-001", "吴八");
-            Issue(visitor, "W7-002", "吴八", patientID);
-            Assert.Equal("1", SetState(visitor, "W7-002", "1", patientID, "0", "2030/01/01", "lost", "", "01"));
+            string patientID = Issue(visitor, "BYPAT-001", "吴八");
+            Issue(visitor, "BYPAT-002", "吴八", patientID);
+            Assert.Equal("1", SetState(visitor, "BYPAT-002", "1", patientID, "0", "2030/01/01", "lost", "", "01"));
             visitor.Get("CardManagement/CardListByPatID.aspx?PatID=" + patientID);
             Assert.Equal("吴八", visitor.Field("txt_name"));
             Assert.Equal("男", visitor.Field("txt_sex"));
             Assert.Equal((System.DateTime.Today.Year - 1980).ToString(), visitor.Field("txt_age"));
             List<string[]> rows = visitor.Rows();
             Assert.Equal(2, rows.Count);
-            string[] lost = rows.Single(r => r[0] == "W7-002");
+            string[] lost = rows.Single(r => r[0] == "BYPAT-002");
             Assert.Equal("挂起", lost[1]);
             Assert.Equal("挂起", lost[8]);
             Assert.Equal("lost", lost[9]);
             Assert.Equal("张护士", lost[11]);
-            Assert.Equal("发卡", rows.Single(r => r[0] == "W7-001")[8]);
+            Assert.Equal("发卡", rows.Single(r => r[0] == "BYPAT-001")[8]);
             visitor.PostBack("sgv1", "Sort$OperDate");
-            Assert.Equal(new[] { "W7-001", "W7-002" }, visitor.Rows().Select(r => r[0]).ToArray());
+            Assert.Equal(new[] { "BYPAT-001", "BYPAT-002" }, visitor.Rows().Select(r => r[0]).ToArray());
         }
 
         [Fact]
         public void PatientSearchJoinsNamesAndFindsByCard()
         {
             Visitor visitor = new Visitor();
-            string patientID = Issue(visitor, "W8-001", "郑九");
+            string patientID = Issue(visitor, "FIND-001", "郑九");
             visitor.Get("CardManagement/PatList.aspx?para=|郑九||||");
             Assert.Equal("text/html", visitor.ContentType);
             string[] row = visitor.Rows().Single();
@@ -246,7 +246,7 @@ namespace Web.Tests
             Assert.Equal("1980-05-01", row[3]);
             Assert.Equal("汉族", row[5]);
             Assert.Equal("中国", row[8]);
-            visitor.Get("CardManagement/PatList.aspx?para=|||||W8-001");
+            visitor.Get("CardManagement/PatList.aspx?para=|||||FIND-001");
             Assert.Equal(patientID, visitor.Rows().Single()[0]);
         }
 
@@ -256,7 +256,7 @@ namespace Web.Tests
             Visitor visitor = new Visitor();
             Assert.Equal("error", visitor.Ajax(AddType, "GetCardFee", new { cardType = "99" }));
             Assert.Equal("9", visitor.Ajax(AddType, "CardFlag", new { CardNo = "NO-SUCH-CARD", Hid = "H001" }));
-            Assert.Equal("", SetState(new Visitor(false), "W4-001", "1", "1", "0", "", "", "", "01"));
+            Assert.Equal("", SetState(new Visitor(false), "ISSUE-001", "1", "1", "0", "", "", "", "01"));
         }
     }
 }
