@@ -85,15 +85,15 @@ namespace Web.CardManagement
 
             //建立Select参数
             objSrc.SelectMethod = "GetOnePageData";
-            Parameter _Page = new Parameter("strSQL", TypeCode.String);
-            Parameter _PageSize = new Parameter("order", TypeCode.String);
-            Parameter _OrderBy = new Parameter("orderType", TypeCode.String);
-            objSrc.SelectParameters.Add(_Page);
-            objSrc.SelectParameters.Add(_PageSize);
-            objSrc.SelectParameters.Add(_OrderBy);
-            _Page.DefaultValue = strSQL;
-            _PageSize.DefaultValue = order;
-            _OrderBy.DefaultValue = orderType;
+            Parameter _SQL = new Parameter("strSQL", TypeCode.String);
+            Parameter _Order = new Parameter("order", TypeCode.String);
+            Parameter _OrderType = new Parameter("orderType", TypeCode.String);
+            objSrc.SelectParameters.Add(_SQL);
+            objSrc.SelectParameters.Add(_Order);
+            objSrc.SelectParameters.Add(_OrderType);
+            _SQL.DefaultValue = strSQL;
+            _Order.DefaultValue = order;
+            _OrderType.DefaultValue = orderType;
         }
 
         protected void sgv1_Sorting(object sender, GridViewSortEventArgs e)

@@ -207,21 +207,21 @@ namespace Web.CardManagement
         public void CreateObjSrcPara(ObjectDataSource objSrc, string strSQL, string order, string orderType)
         {
             
-            System.Web.UI.WebControls.Parameter pfromClauses;
+            System.Web.UI.WebControls.Parameter pstrSQL;
             System.Web.UI.WebControls.Parameter porder;
             System.Web.UI.WebControls.Parameter porderType;
 
             objSrc.SelectParameters.Clear();
             objSrc.SelectMethod = "GetOnePageData";
-            pfromClauses = new Parameter("strSQL", TypeCode.String);
+            pstrSQL = new Parameter("strSQL", TypeCode.String);
             porder = new Parameter("order", TypeCode.String);
             porderType = new Parameter("orderType", TypeCode.String);
 
-            objSrc.SelectParameters.Add(pfromClauses);
+            objSrc.SelectParameters.Add(pstrSQL);
             objSrc.SelectParameters.Add(porder);
             objSrc.SelectParameters.Add(porderType);
 
-            pfromClauses.DefaultValue=strSQL;
+            pstrSQL.DefaultValue=strSQL;
             porder.DefaultValue=order;
             porderType.DefaultValue=orderType;
         }
